@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Shared.Base.Types;
-using Shared.Client.Logic.Components.Controller.Contracts.Appliance;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui;
@@ -16,18 +15,13 @@ using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
-using Shared.Client.Logic.IdentityProviders.Types;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
-using Shared.Client.Extensions;
 using Shared.Debug;
-using Shared.Environment;
 using Shared.Http;
-using Shared.Http.Contracts;
 using Shared.Http.Exceptions;
 using Shared.Ssl.Exceptions;
-using Shared.Ssl.Ssl;
 
 namespace Shared.Client.Logic.Components.Controller {
     [SuppressMessage("ReSharper", "StringLiteralTypo", Justification = "OS names")]

@@ -17,7 +17,6 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Spa;
 using Shared.Cryptography;
-using Shared.Client.Requests;
 using Shared.Client.Logic.Components.Controller;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;

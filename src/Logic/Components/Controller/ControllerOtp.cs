@@ -1,4 +1,3 @@
-using Shared.Client.Requests;
 using Shared.Client.Resources;
 
 namespace Shared.Client.Logic.Components.Controller;

@@ -9,14 +9,8 @@ using System.Threading.Tasks;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
-using Shared.Client.App.Connection.LiveApps.Empower.Contracts.UserApp;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
-using Shared.Client.App.Connection.LiveApps.Neoservice.Outgoing.Helper;
-using Shared.Client.App.Exceptions;
 using Shared.Client.App.Interfaces;
-using Shared.Client.Appliance.Outgoing.Contracts;
-using Shared.Client.Appliance.Support.Api.Contract.ClientInformation.Components;
-using Shared.Client.Appliance.Support.Api.Contract.Entitlements;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Base.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate;
@@ -47,11 +41,10 @@ using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Client.Vpn;
 using Shared.Cryptography;
-using Shared.Cryptography.Certificate;
-using Shared.Cryptography.Interfaces;
 using Shared.Debug;
 using Shared.Extensions;
 using Shared.Utility.Json;
+using CertificateProvider = Shared.Client.Logic.IdentityProviders.CertificateProvider;
 
 namespace Shared.Client.Logic.Components.Session;
 

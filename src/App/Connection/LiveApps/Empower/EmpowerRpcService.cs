@@ -3,7 +3,6 @@ using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Reflection;
 using StreamJsonRpc;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower;

@@ -3,13 +3,14 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
+using Shared.Client.App;
 using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Components.Ui.Actions;
 using Shared.Client.Logic.Components.Ui.Extensions;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
-using Shared.Client.Logic.Components.Ui.Types.ViewControls;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
@@ -35,6 +36,15 @@ namespace Shared.Client.Logic.Components.Login.Handler
         private bool _tryProviderLogin;
         private bool _switchUser;
         private bool _blockRetry;
+
+        public ConnectOidcLoginHandler(IActionCenter actionCenter, ControllerLoginApi controllerLoginApi, LoginData loginData,
+            AppSettings appSettings, ISecureStorage storage, ProviderHandlerFactory handlerFactory, OidcProvider provider)
+            : base(actionCenter, controllerLoginApi, loginData, appSettings)
+        {
+            this.storage = storage;
+            this.handlerFactory = handlerFactory;
+            this.provider = provider;
+        }
 
         /// <summary>
         /// Cancelling only matters while a handler-driven login is running. After the handler has

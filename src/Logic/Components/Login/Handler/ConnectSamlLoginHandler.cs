@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using Shared.Client.App;
+using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Exceptions;
@@ -25,6 +28,14 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         private ProviderHandler? _providerHandler;
         private bool _tryProviderLogin;
+
+        public ConnectSamlLoginHandler(IActionCenter actionCenter, ControllerLoginApi controllerLoginApi, LoginData loginData,
+            AppSettings appSettings, ProviderHandlerFactory handlerFactory, SamlProvider provider)
+            : base(actionCenter, controllerLoginApi, loginData, appSettings)
+        {
+            this.handlerFactory = handlerFactory;
+            this.provider = provider;
+        }
 
         /// <summary>
         /// Only a handler-driven login that has not yet called back is cancelled here. After the

@@ -12,5 +12,13 @@ public class EnterPasswordCertificateAction : UserAction
 {
     public RemedyProperties RemedyProperties { get; }
     public Func<SignedData> CreateSignedDataFunction { get; }
+
+    public EnterPasswordCertificateAction(string id, string message, RemedyProperties remedyProperties, string groupId,
+        Func<SignedData> createSignedDataFunction) : base(id, message, remedyProperties.DisplayName, groupId)
+    {
+        RemedyProperties = remedyProperties;
+        CreateSignedDataFunction = createSignedDataFunction;
+    }
+
     public override string Type => "enterPasswordCertificate";
 }

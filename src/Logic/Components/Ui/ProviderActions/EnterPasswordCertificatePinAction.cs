@@ -12,6 +12,13 @@ public class EnterPasswordCertificatePinAction : UserAction
     /// </summary>
     public Func<string,SignedData> CreateSignedDataFunction { get; }
 
+    public EnterPasswordCertificatePinAction(string id, string message, RemedyProperties remedyProperties, string groupId,
+        Func<string, SignedData> createSignedDataFunction) : base(id, message, remedyProperties.DisplayName, groupId)
+    {
+        RemedyProperties = remedyProperties;
+        CreateSignedDataFunction = createSignedDataFunction;
+    }
+
     public string Pin { get; set; }
 
     public override string Type => "enterPasswordCertificatePin";

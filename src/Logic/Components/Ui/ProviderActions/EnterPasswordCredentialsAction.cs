@@ -11,6 +11,12 @@ public class EnterPasswordCredentialsAction : UserAction
     
     public string Password {get; set; }
 
+    public EnterPasswordCredentialsAction(string id, string message, RemedyProperties remedyProperties, string groupId)
+        : base(id, message, remedyProperties.DisplayName, groupId)
+    {
+        RemedyProperties = remedyProperties;
+    }
+
     public override string ToString()
     {
         // The output includes the password in plain text, so keep it out of logs.
@@ -27,5 +33,13 @@ public class EnterPasswordExternalAction : UserAction
 {
     public RemedyProperties RemedyProperties { get; }
     public string Name { get; }
+
+    public EnterPasswordExternalAction(string id, string message, RemedyProperties remedyProperties, string groupId, string name)
+        : base(id, message, remedyProperties.DisplayName, groupId)
+    {
+        RemedyProperties = remedyProperties;
+        Name = name;
+    }
+
     public override string Type => "enterPasswordExternal";
 }

@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Base.Interfaces;
+
+public enum LogicStatus
+{
+    Idle,
+    Working
+}

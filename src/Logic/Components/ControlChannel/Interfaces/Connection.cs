@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Interfaces;
+
+public enum Connection
+{
+    Connected,
+    Disconnected
+}

@@ -1,0 +1,12 @@
+namespace Shared.Client.Logic.Components.Controller.Contracts;
+
+public class ProviderNameObject
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; }
+    /// <summary>
+    /// Credentials, Saml, Oidc or Certificate.
+    /// </summary>
+    public string Type { get; set; }
+    public string RedirectUrl { get; set; }
+}

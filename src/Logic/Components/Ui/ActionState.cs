@@ -1,0 +1,10 @@
+namespace Shared.Client.Logic.Components.Ui;
+
+public enum ActionState
+{
+    Waiting,
+    Submitted,
+    Cancelled,
+    Executed,
+    Disabled
+}

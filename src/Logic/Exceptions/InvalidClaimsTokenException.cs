@@ -1,0 +1,5 @@
+namespace Shared.Client.Logic.Exceptions;
+
+public class InvalidClaimsTokenException(string message) : Exception(message)
+{
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.IdentityProviders.Handler;
+
+public class ProviderHandlerFactory
+{
+    public ProviderHandler CreateProviderHandler(IdentityProvider provider) => throw new NotImplementedException();
+}

@@ -1,0 +1,5 @@
+namespace Shared.Base.Exceptions;
+
+public class OperationFailedException(string message, Exception inner) : Exception(message, inner)
+{
+}

@@ -1,0 +1,5 @@
+namespace Shared.Base.Exceptions;
+
+public class SessionNotFoundException() : Exception("The gateway has no session for this client.")
+{
+}

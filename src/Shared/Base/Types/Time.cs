@@ -1,0 +1,25 @@
+using System.Diagnostics;
+
+namespace Shared.Base.Types;
+
+/// <summary>
+/// A point in time, in seconds since the program started.
+/// </summary>
+public readonly struct Time(double seconds) : IComparable<Time>
+{
+    private static readonly Stopwatch Clock = Stopwatch.StartNew();
+
+    public double Seconds { get; } = seconds;
+
+    public static Time GetTimeInSecondsSinceStart() => new(Clock.Elapsed.TotalSeconds);
+
+    public static Time operator +(Time time, TimePassed passed) => new(time.Seconds + passed.Seconds);
+    public static bool operator >=(Time left, Time right) => left.Seconds >= right.Seconds;
+    public static bool operator <=(Time left, Time right) => left.Seconds <= right.Seconds;
+    public static bool operator >(Time left, Time right) => left.Seconds > right.Seconds;
+    public static bool operator <(Time left, Time right) => left.Seconds < right.Seconds;
+
+    public int CompareTo(Time other) => Seconds.CompareTo(other.Seconds);
+
+    public override string ToString() => $"{Seconds:F1}s";
+}

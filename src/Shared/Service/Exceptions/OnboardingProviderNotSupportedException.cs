@@ -1,0 +1,5 @@
+namespace Shared.Service.Exceptions;
+
+public class OnboardingProviderNotSupportedException(string message) : Exception(message)
+{
+}

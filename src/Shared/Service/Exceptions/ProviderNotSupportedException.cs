@@ -1,0 +1,5 @@
+namespace Shared.Service.Exceptions;
+
+public class ProviderNotSupportedException(string message) : Exception(message)
+{
+}
