@@ -157,12 +157,12 @@ public class ControlChannelClientRpcService
         }
         catch (NotImplementedException)
         {
-            throw new RemoteInvocationException("Log collection is not supported on this Client.", -33000, null);
+            throw new RemoteInvocationException("Log collection is not supported on this Client.", -33000, (object?)null);
         }
         catch (Exception e)
         {
             Log.Error("Failed to collect logs. " + e);
-            throw new RemoteInvocationException("Failed to collect logs. " + e.Message, -32000, null);
+            throw new RemoteInvocationException("Failed to collect logs. " + e.Message, -32000, (object?)null);
         }
     }
 
@@ -179,6 +179,6 @@ public class ControlChannelClientRpcService
         var contract = JsonSerializer.Deserialize<T>(node);
         if (contract != null) return contract;
         Log.Warn("Failed to convert control channel contract.");
-        throw new RemoteInvocationException("Invalid request", -32600, null);
+        throw new RemoteInvocationException("Invalid request", -32600, (object?)null);
     }
 }

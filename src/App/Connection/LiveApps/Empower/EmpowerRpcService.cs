@@ -612,7 +612,7 @@ public class EmpowerRpcService
         Debug.Log.Warn("Web Client attempted an API that is not allowed.");
         // RemoteInvocationException is sent back to the JSON-RPC caller as an error reply with
         // this code and message rather than ending the connection.
-        throw new RemoteInvocationException("Not allowed", -10, null);
+        throw new RemoteInvocationException("Not allowed", -10, (object?)null);
     }
 
     /// <summary>
@@ -626,6 +626,6 @@ public class EmpowerRpcService
         if (_isMainConnection || _isWebConnection) return;
         Debug.Log.Warn("API requires main connection");
         throw new RemoteInvocationException("API can only be called from main connection",
-            -10, null);
+            -10, (object?)null);
     }
 }

@@ -27,7 +27,7 @@ public abstract class ContractLogic<T>(T contract)
     protected static TAction GetUserAction<TAction>(StatusProvider statusProvider, string id) where TAction : class
     {
         return statusProvider.GetUserActionFromId(id) as TAction
-               ?? throw new RemoteInvocationException($"No pending {typeof(TAction).Name} with id '{id}'.", UnknownActionCode, null);
+               ?? throw new RemoteInvocationException($"No pending {typeof(TAction).Name} with id '{id}'.", UnknownActionCode, (object?)null);
     }
 
     /// <summary>
@@ -36,6 +36,6 @@ public abstract class ContractLogic<T>(T contract)
     protected static TAction GetLoginAction<TAction>(StatusProvider statusProvider) where TAction : class
     {
         return statusProvider.GetPendingConsumerActions().OfType<TAction>().FirstOrDefault()
-               ?? throw new RemoteInvocationException($"No pending {typeof(TAction).Name}.", UnknownActionCode, null);
+               ?? throw new RemoteInvocationException($"No pending {typeof(TAction).Name}.", UnknownActionCode, (object?)null);
     }
 }

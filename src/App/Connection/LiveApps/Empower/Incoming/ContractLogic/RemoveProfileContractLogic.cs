@@ -9,7 +9,7 @@ public class RemoveProfileContractLogic(SetProfileContract contract) : ContractL
     public override object Execute(StatusProvider statusProvider)
     {
         var profile = statusProvider.AppSettings.Setup.Profiles.Find(profile => profile.Id == Contract.Profile)
-                      ?? throw new RemoteInvocationException($"No profile '{Contract.Profile}'.", UnknownActionCode, null);
+                      ?? throw new RemoteInvocationException($"No profile '{Contract.Profile}'.", UnknownActionCode, (object?)null);
         statusProvider.SetupLogic.RemoveProfileAsync(profile);
         return true;
     }

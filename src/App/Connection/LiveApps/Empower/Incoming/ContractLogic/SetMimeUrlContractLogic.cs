@@ -18,7 +18,7 @@ public class SetMimeUrlContractLogic(UrlContract contract) : ContractLogic<UrlCo
         }
         catch (FormatException e)
         {
-            throw new RemoteInvocationException($"{DisplayMessages.InvalidProfileLink} {e.Message}", InvalidInputCode, null);
+            throw new RemoteInvocationException($"{DisplayMessages.InvalidProfileLink} {e.Message}", InvalidInputCode, (object?)null);
         }
     }
 }
