@@ -35,7 +35,7 @@ public sealed class UiConnection : IDisposable
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException or ObjectDisposedException)
             {
             }
         }) { IsBackground = true }.Start();

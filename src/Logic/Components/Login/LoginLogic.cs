@@ -10,6 +10,7 @@ using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Resources;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Login;
@@ -136,6 +137,11 @@ public class LoginLogic : IDisposable
         catch (IOErrorMessageException e)
         {
             ShowSetupError(e.ErrorMessage);
+        }
+        catch (IOException e)
+        {
+            Log.Debug($"Controller of {_profile.ToLogString()} not reachable: {e.Message}");
+            ShowSetupError(new ErrorMessage(DisplayMessages.ControllerConnectionError));
         }
         catch (ErrorMessageException e)
         {

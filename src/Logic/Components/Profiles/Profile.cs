@@ -44,7 +44,8 @@ public class Profile
     public string? ConfiguredBy { get; set; }
 
     /// <summary>
-    /// Profiles of one group share a name; a group picks one of its Controllers by weight.
+    /// Configured profiles with the same name form a group, which picks one of its Controllers by
+    /// weight.
     /// </summary>
     public int Weight { get; init; } = 1;
 

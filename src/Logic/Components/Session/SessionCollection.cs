@@ -75,11 +75,13 @@ public class SessionCollection(Setup.Setup setup)
     }
 
     /// <summary>
-    /// The sessions of the profile's group: the profiles with the same name.
+    /// The sessions of the profile's group: the profile itself, and for a profile a Controller
+    /// configured, the configured profiles with the same name.
     /// </summary>
     public bool TryGetSessionLogics(Profile profile, out List<ISessionLogic> sessionLogics)
     {
-        sessionLogics = SessionLogics.FindAll(session => session.Profile.Name == profile.Name);
+        sessionLogics = SessionLogics.FindAll(session => session.Profile.Id == profile.Id ||
+            (profile.ConfiguredBy != null && session.Profile.ConfiguredBy != null && session.Profile.Name == profile.Name));
         return sessionLogics.Count > 0;
     }
 

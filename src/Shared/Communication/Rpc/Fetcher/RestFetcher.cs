@@ -26,9 +26,24 @@ public class RestFetcher(Uri baseUri, int apiVersion, string? caCertificate, str
     private HttpClient? _client;
     private CertificateInvalidException? _certificateError;
 
+    /// <summary>
+    /// Checks that the server takes connections; IOException when it does not.
+    /// </summary>
     public void Connect()
     {
         _client ??= CreateClient();
+        using var probe = new TcpClient();
+        try
+        {
+            if (!probe.ConnectAsync(baseUri.DnsSafeHost, baseUri.Port).Wait(TimeSpan.FromSeconds(connectionTimeoutSeconds)))
+            {
+                throw new IOException($"Connecting to '{baseUri.Authority}' timed out.");
+            }
+        }
+        catch (AggregateException e)
+        {
+            throw new IOException($"Connecting to '{baseUri.Authority}' failed: {e.GetBaseException().Message}", e);
+        }
     }
 
     public void ResetConnection()
@@ -82,7 +97,7 @@ public class RestFetcher(Uri baseUri, int apiVersion, string? caCertificate, str
 
     private string Send(HttpRequestMessage request, AuthorizationHeader? header, int extraTimeout)
     {
-        Connect();
+        _client ??= CreateClient();
         request.Headers.Accept.Add(MediaTypeWithQualityHeaderValue.Parse($"application/json; version={apiVersion}"));
         if (header?.Authorization != null)
         {

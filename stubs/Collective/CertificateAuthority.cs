@@ -1,0 +1,67 @@
+// Stand-in certificate authority: a CA and a localhost server certificate made at the first
+// start and kept in the stand-in's folder, and client certificates signed for the public keys
+// clients send.
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+
+namespace Collective;
+
+public class CertificateAuthority
+{
+    public CertificateAuthority(string folder)
+    {
+        var caPath = Path.Combine(folder, "ca.pfx");
+        if (!File.Exists(caPath))
+        {
+            using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            var request = new CertificateRequest("CN=Collective Stand-in CA", key, HashAlgorithmName.SHA256);
+            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
+            using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
+            File.WriteAllBytes(caPath, created.Export(X509ContentType.Pfx));
+        }
+
+        Ca = X509CertificateLoader.LoadPkcs12FromFile(caPath, null);
+
+        var serverPath = Path.Combine(folder, "server.pfx");
+        if (!File.Exists(serverPath))
+        {
+            using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256);
+            var names = new SubjectAlternativeNameBuilder();
+            names.AddDnsName("localhost");
+            names.AddIpAddress(IPAddress.Loopback);
+            request.CertificateExtensions.Add(names.Build());
+            request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
+            using var signed = request.Create(Ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(2), RandomNumberGenerator.GetBytes(16));
+            using var withKey = signed.CopyWithPrivateKey(key);
+            File.WriteAllBytes(serverPath, withKey.Export(X509ContentType.Pfx));
+        }
+
+        Server = X509CertificateLoader.LoadPkcs12FromFile(serverPath, null);
+    }
+
+    public X509Certificate2 Ca { get; }
+
+    public X509Certificate2 Server { get; }
+
+    public string CaPem => Ca.ExportCertificatePem();
+
+    public string CaFingerprint => Ca.GetCertHashString(HashAlgorithmName.SHA256).ToLowerInvariant();
+
+    /// <summary>
+    /// A client certificate for the PEM public key, named after the user.
+    /// </summary>
+    public string SignClientCertificate(string publicKeyPem, string subject)
+    {
+        using var rsa = RSA.Create();
+        rsa.ImportFromPem(publicKeyPem);
+        var request = new CertificateRequest(new X500DistinguishedName(subject), rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.2")], false));
+        using var caKey = Ca.GetECDsaPrivateKey()!;
+        using var certificate = request.Create(Ca.SubjectName, X509SignatureGenerator.CreateForECDsa(caKey),
+            DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30), RandomNumberGenerator.GetBytes(16));
+        return certificate.ExportCertificatePem();
+    }
+}

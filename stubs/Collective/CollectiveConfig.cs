@@ -1,0 +1,71 @@
+// Stand-in configuration: the users, identity providers and sites of the stand-in Controller
+// and Gateways, read from a JSON file.
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Collective;
+
+public class CollectiveConfig
+{
+    public string ProfileName { get; set; } = "Collective";
+    public int ClaimsTokenSeconds { get; set; } = 3600;
+    public int EntitlementTokenSeconds { get; set; } = 3600;
+    public List<IdentityProviderConfig> IdentityProviders { get; set; } = [];
+    public List<UserConfig> Users { get; set; } = [];
+    public List<SiteConfig> Sites { get; set; } = [];
+    public List<string> DnsServers { get; set; } = [];
+    public List<string> DnsSearchDomains { get; set; } = [];
+    public JsonObject? ClientSettings { get; set; }
+    public JsonObject? ProfileSettings { get; set; }
+    public string? MessageOfTheDay { get; set; }
+    public string? HelpUrl { get; set; }
+
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+    public static CollectiveConfig Load(string path) => JsonSerializer.Deserialize<CollectiveConfig>(File.ReadAllText(path), Json)!;
+}
+
+public class IdentityProviderConfig
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string Name { get; set; } = "";
+    public string Type { get; set; } = "Credentials";
+}
+
+public class UserConfig
+{
+    public string Username { get; set; } = "";
+    public string Password { get; set; } = "";
+    public List<string> Sites { get; set; } = [];
+}
+
+public class SiteConfig
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string? ShortName { get; set; }
+    public string? Description { get; set; }
+    public string AllocatedIpv4 { get; set; } = "10.200.0.2";
+    public List<string> Routes { get; set; } = [];
+    public List<GatewayConfig> Gateways { get; set; } = [];
+    public List<EntitlementConfig> Entitlements { get; set; } = [];
+}
+
+public class GatewayConfig
+{
+    public string Name { get; set; } = "";
+
+    /// <summary>
+    /// 0 picks a free port at start.
+    /// </summary>
+    public int Port { get; set; }
+
+    public int Weight { get; set; } = 1;
+}
+
+public class EntitlementConfig
+{
+    public string Name { get; set; } = "";
+    public string Host { get; set; } = "";
+    public List<string> PolicyNames { get; set; } = [];
+}
