@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Shared.Debug;
 
 namespace Shared.Client.App;
@@ -27,6 +28,11 @@ public static class Program
             e.Cancel = true;
             host.Stop();
         };
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal =>
+        {
+            signal.Cancel = true;
+            host.Stop();
+        });
         host.Stopped.Wait();
         return 0;
     }

@@ -49,6 +49,11 @@ public class SiteConfig
     public List<string> Routes { get; set; } = [];
     public List<GatewayConfig> Gateways { get; set; } = [];
     public List<EntitlementConfig> Entitlements { get; set; } = [];
+
+    /// <summary>
+    /// The site's Gateways refuse this many entitlement tokens as expired before they take one.
+    /// </summary>
+    public int RefuseEntitlementTokens { get; set; }
 }
 
 public class GatewayConfig

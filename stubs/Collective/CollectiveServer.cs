@@ -1,5 +1,5 @@
 // Stand-in for the servers a client talks to: the Controller's HTTPS REST API, answering from
-// its configuration with tokens its TokenIssuer signs.
+// its configuration with tokens its TokenIssuer signs, and its sites' Gateways.
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -16,6 +16,7 @@ public sealed class CollectiveServer : IDisposable
     private readonly TokenIssuer _tokens;
     private readonly CertificateAuthority _authority;
     private readonly WebApplication _app;
+    private readonly List<Gateway> _gateways;
 
     private CollectiveServer(string configPath, int port)
     {
@@ -23,6 +24,7 @@ public sealed class CollectiveServer : IDisposable
         _config = CollectiveConfig.Load(configPath);
         _tokens = new TokenIssuer(folder);
         _authority = new CertificateAuthority(folder);
+        _gateways = _config.Sites.SelectMany(site => site.Gateways.Select(gateway => new Gateway(gateway, site, _tokens))).ToList();
 
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
@@ -48,6 +50,11 @@ public sealed class CollectiveServer : IDisposable
                           $"&profileName={Uri.EscapeDataString(_config.ProfileName)}";
 
     public static CollectiveServer Start(string configPath, int port) => new(configPath, port);
+
+    /// <summary>
+    /// The Gateway with the name; stopping it drops its clients until it starts again.
+    /// </summary>
+    public Gateway GetGateway(string name) => _gateways.Single(gateway => gateway.Name == name);
 
     private async Task CheckApiVersion(HttpContext context, RequestDelegate next)
     {
@@ -188,5 +195,9 @@ public sealed class CollectiveServer : IDisposable
 
     private static void Log(string message) => Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} [controller] {message}");
 
-    public void Dispose() => _app.StopAsync().Wait();
+    public void Dispose()
+    {
+        _gateways.ForEach(gateway => gateway.Dispose());
+        _app.StopAsync().Wait();
+    }
 }

@@ -1,4 +1,6 @@
 // Stand-in for a Controller and its Gateways; see CollectiveServer.
+using System.Runtime.InteropServices;
+
 namespace Collective;
 
 public static class Program
@@ -14,13 +16,51 @@ public static class Program
         using var server = CollectiveServer.Start(args[0], port);
         Console.WriteLine($"Controller on https://localhost:{server.Port}/");
         Console.WriteLine($"Profile link: {server.Link}");
-        var stop = new ManualResetEventSlim();
+        Console.WriteLine("Commands: 'stop <gateway>', 'start <gateway>', 'quit'.");
+        var stopped = new ManualResetEventSlim();
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal =>
+        {
+            signal.Cancel = true;
+            stopped.Set();
+        });
         Console.CancelKeyPress += (_, e) =>
         {
             e.Cancel = true;
-            stop.Set();
+            stopped.Set();
         };
-        stop.Wait();
+        new Thread(() => RunCommands(server, stopped)) { IsBackground = true }.Start();
+        stopped.Wait();
         return 0;
+    }
+
+    private static void RunCommands(CollectiveServer server, ManualResetEventSlim stopped)
+    {
+        while (Console.ReadLine() is { } line)
+        {
+            var words = line.Split(' ', 2, StringSplitOptions.TrimEntries);
+            try
+            {
+                var gateway = words.Length == 2 ? server.GetGateway(words[1]) : null;
+                switch (words[0])
+                {
+                    case "quit":
+                        stopped.Set();
+                        return;
+                    case "stop" when gateway != null:
+                        gateway.Stop();
+                        break;
+                    case "start" when gateway != null:
+                        gateway.Start(gateway.Port);
+                        break;
+                    default:
+                        Console.WriteLine("Unknown command.");
+                        break;
+                }
+            }
+            catch (InvalidOperationException)
+            {
+                Console.WriteLine($"No gateway '{words[1]}'.");
+            }
+        }
     }
 }

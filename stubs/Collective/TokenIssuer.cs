@@ -32,8 +32,15 @@ public class TokenIssuer
     /// <summary>
     /// The payload of a token this issuer signed that has not expired, else null.
     /// </summary>
-    public JsonObject? Verify(string? token)
+    public JsonObject? Verify(string? token) => Verify(token, out var expired) is { } payload && !expired ? payload : null;
+
+    /// <summary>
+    /// The payload of a token this issuer signed, and whether it has expired; null when not signed
+    /// here.
+    /// </summary>
+    public JsonObject? Verify(string? token, out bool expired)
     {
+        expired = false;
         var parts = token?.Split('.') ?? [];
         if (parts.Length != 3)
         {
@@ -49,7 +56,8 @@ public class TokenIssuer
             }
 
             var payload = JsonNode.Parse(Base64Url.DecodeFromChars(parts[1]))!.AsObject();
-            return payload["expirationTime"]!.GetValue<DateTime>() > DateTime.UtcNow ? payload : null;
+            expired = payload["expirationTime"]!.GetValue<DateTime>() <= DateTime.UtcNow;
+            return payload;
         }
         catch (Exception e) when (e is FormatException or JsonException or InvalidOperationException)
         {

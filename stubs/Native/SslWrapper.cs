@@ -42,6 +42,7 @@ public static class SslWrapper
         catch (Exception e)
         {
             client.Dispose();
+            driverError.VpnErrorCode = VpnErrorCode.ConnectionFailed;
             driverError.Message = e.GetBaseException().Message;
             return 0;
         }
@@ -85,8 +86,9 @@ public static class SslWrapper
             target?.Client.GetStream().Write(buffer, 0, length);
             return target == null ? -1 : length;
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            Log.Debug($"[tunnel] write to tunnel {tunnel} failed: {e.Message}");
             return -1;
         }
     }
@@ -97,7 +99,7 @@ public static class SslWrapper
     public static int shim_pack(byte compression, byte[] src, int srcLength, byte[] dst, int dstOffset, int dstMaxLength)
     {
         using var packed = new MemoryStream();
-        using (var zlib = new ZLibStream(packed, CompressionLevel.Optimal))
+        using (var zlib = new ZLibStream(packed, CompressionLevel.Optimal, true))
         {
             zlib.Write(src, 0, srcLength);
         }
@@ -163,9 +165,11 @@ public static class SslWrapper
             closed = target.Closed;
         }
 
-        if (closed)
+        if (closed && onClose != null)
         {
-            onClose?.Invoke();
+            // Like the native library's event loop, report the end after the caller has
+            // finished registering the tunnel.
+            Task.Delay(500).ContinueWith(_ => onClose());
         }
     }
 

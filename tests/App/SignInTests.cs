@@ -21,7 +21,7 @@ public class SignInTests
 
         Assert.Equal("connecting", (string?)ui.SignIn()["connectionStatus"]);
         var entitlements = ui.Result("getEntitlements")!.AsArray();
-        Assert.Equal("Wiki", (string?)entitlements.Single()!["entitlements"]![0]!["name"]);
+        Assert.Equal(["Lab wiki", "Office wiki"], entitlements.Select(site => (string?)site!["entitlements"]![0]!["name"]));
     }
 
     [Fact]

@@ -4,7 +4,8 @@ using Collective;
 namespace Shared.Client.Tests.Support;
 
 /// <summary>
-/// The stand-in Controller with one user, alice, entitled to the site Lab, over a folder of its own.
+/// The stand-in Controller with one user, alice, entitled to the sites Lab and Office, each with
+/// one Gateway, over a folder of its own.
 /// </summary>
 public sealed class TestCollective : IDisposable
 {
@@ -20,16 +21,8 @@ public sealed class TestCollective : IDisposable
         {
             ["profileName"] = "Lab",
             ["identityProviders"] = new[] { new { name = "local", type = "Credentials" } },
-            ["users"] = new[] { new { username = Username, password = Password, sites = new[] { "Lab" } } },
-            ["sites"] = new[]
-            {
-                new
-                {
-                    id = "lab", name = "Lab", shortName = "lab", allocatedIpv4 = "10.200.0.2",
-                    gateways = new[] { new { name = "gateway-1", port = 0 } },
-                    entitlements = new[] { new { name = "Wiki", host = "wiki.lab.example", policyNames = new[] { "Engineering" } } }
-                }
-            }
+            ["users"] = new[] { new { username = Username, password = Password, sites = new[] { "Lab", "Office" } } },
+            ["sites"] = new[] { Site("Lab", "10.200.0.2", "gateway-1"), Site("Office", "10.201.0.2", "gateway-2") }
         };
         configure?.Invoke(config);
         _configPath = Path.Combine(folder, "collective.json");
@@ -38,6 +31,34 @@ public sealed class TestCollective : IDisposable
     }
 
     public CollectiveServer Server { get; private set; }
+
+    public static Dictionary<string, object> Site(string name, string ip, string gateway, int refuseEntitlementTokens = 0) => new()
+    {
+        ["id"] = name.ToLowerInvariant(), ["name"] = name, ["shortName"] = name.ToLowerInvariant(), ["allocatedIpv4"] = ip,
+        ["gateways"] = new[] { new { name = gateway, port = 0 } },
+        ["entitlements"] = new[] { new { name = name + " wiki", host = "wiki." + name.ToLowerInvariant() + ".example", policyNames = new[] { "Engineering" } } },
+        ["refuseEntitlementTokens"] = refuseEntitlementTokens
+    };
+
+    /// <summary>
+    /// Waits until the Gateway has logged an event that matches.
+    /// </summary>
+    public string WaitForGatewayEvent(string gateway, Func<string, bool> matches)
+    {
+        var events = Server.GetGateway(gateway).Events;
+        for (var end = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < end; Thread.Sleep(100))
+        {
+            lock (events)
+            {
+                if (events.FirstOrDefault(matches) is { } found)
+                {
+                    return found;
+                }
+            }
+        }
+
+        throw new TimeoutException($"Gateway {gateway} did not log the event awaited: {string.Join(" | ", events)}");
+    }
 
     public string Link => Server.Link;
 

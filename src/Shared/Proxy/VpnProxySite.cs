@@ -482,7 +482,7 @@ public class VpnProxySite
             UpdateDynamicRoutes(routesList, packet[1] == 10); // Ugly hack to get which routes to update from subtype
             break;
         case VpnSubTypeFragment:
-            if (messagelen <= (CTRL_MSG_HDR_SIZE+CTRL_FRAGMENT_HDR_SIZE+1)) // Also means "must have some data in it".
+            if (messagelen <= CTRL_FRAGMENT_HDR_SIZE) // Also means "must have some data in it".
             {
                 Log.Debug(_debugName.CreateCallerLog($"Too short fragment"));
                 fragmentPacketPos = 0;
@@ -491,7 +491,7 @@ public class VpnProxySite
             }
 
             var thislen = GetUInt32(packet, 6);
-            var fraglen = (uint)(messagelen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+            var fraglen = (uint)(messagelen - CTRL_FRAGMENT_HDR_SIZE);
             var remaining = (ulong)thislen + fraglen;
 
             if (fragmentPacketPos == 0) // first fragment, save some info

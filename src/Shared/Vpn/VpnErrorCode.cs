@@ -11,5 +11,10 @@ public enum VpnErrorCode
     BadCACertificate = 3,
     ServerNameError = 4,
     CrlMissing = 5,
-    CrlCertRevoked = 6
+    CrlCertRevoked = 6,
+
+    /// <summary>
+    /// The gateway could not be reached; connecting is tried again.
+    /// </summary>
+    ConnectionFailed = 7
 }

@@ -82,10 +82,15 @@ public class SessionDetailsHandler
         }).ToList();
     }
 
+    /// <summary>
+    /// The sites are taken down while suspended.
+    /// </summary>
     public void Suspend(bool byPolicy)
     {
         SessionDetails.Suspended = true;
         SessionDetails.SuspendedByPolicy = byPolicy;
+        SessionDetails.Sites.ForEach(site => site.Status = "disconnected");
+        _sitesSignature = "";
         Updated();
     }
 

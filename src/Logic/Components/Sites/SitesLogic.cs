@@ -61,7 +61,8 @@ public class SitesLogic(
     }
 
     /// <summary>
-    /// The entitled sites with the state of their tunnel; null before any entitlement.
+    /// The entitled sites with their state: "down" or "disconnected", "connecting" while the tunnel
+    /// is open, and "connected" once its Gateway took the login. Null before any entitlement.
     /// </summary>
     public List<Site>? GetSites()
     {
@@ -77,7 +78,7 @@ public class SitesLogic(
             var site = SiteParser.CreateSite(token, Spa.SpaConfigWithMode.From(certificateProvider.GetSpa(token)));
             if (statuses.TryGetValue(site.Name, out var status))
             {
-                site.Status = status.Status;
+                site.Status = status.Status is "connected" or "up" ? "connecting" : status.Status;
                 site.GatewayId = status.GatewayId;
             }
 

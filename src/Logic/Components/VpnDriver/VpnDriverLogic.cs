@@ -53,11 +53,6 @@ public class VpnDriverLogic : ITextMessageCommunicationFactory, IDisposable
     public void Process(Time currentTime)
     {
         OnNetworkIdleStatus?.Invoke((uint)(DateTime.UtcNow - _lastChannelActivity).TotalSeconds);
-        if (Status == LogicStatus.Working)
-        {
-            return;
-        }
-
         if (_siteStatusProvider.Suspended)
         {
             if (_deployedJson != null)
@@ -67,6 +62,11 @@ public class VpnDriverLogic : ITextMessageCommunicationFactory, IDisposable
                 _device.Logout();
             }
 
+            return;
+        }
+
+        if (Status == LogicStatus.Working)
+        {
             return;
         }
 

@@ -1,0 +1,66 @@
+using Nerdbank.Streams;
+using Shared.Base.Exceptions;
+using Shared.Client.Logic.Components.ControlChannel;
+using Shared.Client.Logic.Components.ControlChannel.Interfaces;
+using Shared.Client.Tokens;
+using StreamJsonRpc;
+
+namespace Shared.Client.Tests.Logic;
+
+public class ControlChannelClientTests
+{
+    /// <summary>
+    /// A Gateway that refuses every request with the error code it is given.
+    /// </summary>
+    private class RefusingGateway(int code)
+    {
+        [JsonRpcMethod("login", UseSingleObjectParameterDeserialization = true)]
+        public bool Login(object tokens) => throw new LocalRpcException("refused") { ErrorCode = code };
+    }
+
+    private static Exception? LoginRefusedWith(int code)
+    {
+        var (gatewayStream, clientStream) = FullDuplexStream.CreatePair();
+        using var gateway = JsonRpc.Attach(gatewayStream, new RefusingGateway(code));
+        var rpc = new JsonRpc(clientStream);
+        rpc.StartListening();
+        using var client = new ControlChannelClient(rpc, 4, "test");
+        var claims = new ClaimsToken("claims", new ClaimsTokenInfo { TokenId = "claims-id" });
+        var entitlement = new EntitlementToken("entitlement", new EntitlementTokenInfo { TokenId = "entitlement-id" }, new SiteInfo(), new SiteEntitlements());
+
+        var request = client.BeginLogin(claims, new DeviceClaimsToken(), entitlement);
+        SpinWait.SpinUntil(request.ResultCollected, TimeSpan.FromSeconds(10));
+        return Record.Exception(() => request.GetResult());
+    }
+
+    [Fact]
+    public void EachGatewayErrorCodeBecomesTheExceptionThatAsksForItsRemedy()
+    {
+        Assert.IsType<SessionNotFoundException>(LoginRefusedWith(0));
+        Assert.IsType<OperationFailedException>(LoginRefusedWith(1));
+        Assert.Equal("claims-id", Assert.IsType<ClaimsTokenInvalidException>(LoginRefusedWith(3)).TokenId);
+        Assert.Equal("claims-id", Assert.IsType<NewClaimsTokenRequiredException>(LoginRefusedWith(5)).TokenId);
+        Assert.IsType<NewClaimsTokenRequiredException>(LoginRefusedWith(8));
+        foreach (var code in new[] { 4, 6, 7 })
+        {
+            Assert.Equal("entitlement-id", Assert.IsType<NewEntitlementTokenRequiredException>(LoginRefusedWith(code)).TokenId);
+        }
+
+        Assert.IsType<InvalidDeviceClaimsException>(LoginRefusedWith(9));
+    }
+
+    [Fact]
+    public void ALostConnectionIsAnIoFailureAndDisconnectsTheClient()
+    {
+        var (gatewayStream, clientStream) = FullDuplexStream.CreatePair();
+        var rpc = new JsonRpc(clientStream);
+        rpc.StartListening();
+        using var client = new ControlChannelClient(rpc, 4, "test");
+
+        var request = client.SendUnreachableSites(["Office"]);
+        gatewayStream.Dispose();
+
+        Assert.True(SpinWait.SpinUntil(() => request.ResultCollected() && client.Connection == Connection.Disconnected, TimeSpan.FromSeconds(10)));
+        Assert.IsType<IOException>(Record.Exception(() => request.GetResult()));
+    }
+}
