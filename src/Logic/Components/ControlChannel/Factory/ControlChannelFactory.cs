@@ -1,5 +1,6 @@
 using Shared.Base.Stream;
 using Shared.Base.Stream.Interfaces;
+using Shared.Client.App.Connection.LiveApps.Empower;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.ControlChannel.Contracts;
 using Shared.Client.Logic.Components.ControlChannel.Factory.Interfaces;
@@ -18,7 +19,8 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory;
 
 /// <summary>
 /// Opens the control channel to the Gateway of a site: JSON-RPC over the site's text message
-/// channel, with what the Gateway asks of the client handed to the remedy consumer.
+/// channel, with what the Gateway asks of the client handed to the remedy consumer; a refused
+/// notification answers with its own error code.
 /// </summary>
 public class ControlChannelFactory(
     int apiVersion,
@@ -36,7 +38,7 @@ public class ControlChannelFactory(
     {
         Log.Debug(debugName.CreateCallerLog($"Opening the control channel to '{gatewayName}'."));
         var stream = vpnCommunicationFactory.Create(siteId).AsStream(debugName);
-        var rpc = new JsonRpc(new NewLineDelimitedMessageHandlerWrapper(stream, stream, new SystemTextJsonFormatter()),
+        var rpc = new NoStackTraceJsonRpc(new NewLineDelimitedMessageHandlerWrapper(stream, stream, new SystemTextJsonFormatter()),
             new ControlChannelClientRpcService(this))
         {
             TraceSource = LogTraceSourceCreator.CreateDefaultTraceSource(debugName)
