@@ -8,7 +8,6 @@ namespace Shared.Client.Logic.IdentityProviders;
 /// </summary>
 public abstract class IdentityProvider(ProviderNameObject details)
 {
-    public Guid Id { get; } = details.Id;
     public string Name { get; } = details.Name;
     public string? RedirectUrl { get; set; } = details.RedirectUrl;
 

@@ -8,12 +8,10 @@ namespace Shared.Client.Logic.Components.Session;
 public class SessionDetails
 {
     public string? Username { get; set; }
-    public string? DistinguishedName { get; set; }
     public DateTime? ClaimsTokenExpiration { get; set; }
     public bool ClaimsTokenExpired { get; set; }
     public List<Site> Sites { get; set; } = [];
     public int EntitlementCount { get; set; }
-    public bool Suspended { get; set; }
     public bool SuspendedByPolicy { get; set; }
     public bool PortalBannerShown { get; set; }
 }

@@ -27,7 +27,6 @@ public class SessionDetailsHandler
     {
         var info = authenticationData?.ClaimsToken.Info;
         SessionDetails.Username = info?.Username;
-        SessionDetails.DistinguishedName = info?.DistinguishedName;
         SessionDetails.ClaimsTokenExpiration = info?.ExpirationTime;
         SessionDetails.ClaimsTokenExpired = false;
         Updated();
@@ -87,7 +86,6 @@ public class SessionDetailsHandler
     /// </summary>
     public void Suspend(bool byPolicy)
     {
-        SessionDetails.Suspended = true;
         SessionDetails.SuspendedByPolicy = byPolicy;
         SessionDetails.Sites.ForEach(site => site.Status = "disconnected");
         _sitesSignature = "";
@@ -96,7 +94,6 @@ public class SessionDetailsHandler
 
     public void Resume()
     {
-        SessionDetails.Suspended = false;
         SessionDetails.SuspendedByPolicy = false;
         Updated();
     }

@@ -2,14 +2,12 @@ using System.Collections.Concurrent;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.ControlChannel.Types;
-using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
-using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.UserAction;
@@ -23,8 +21,6 @@ public class UserActionLifeCycleLogic(
     ActionCenter actionCenter,
     IRemedyActionHandler remedyActionHandler,
     IDeviceClaimsHandler deviceClaimsHandler,
-    ITokenProvider tokenProvider,
-    LoginData loginData,
     ProviderHandlerFactory providerHandlerFactory) : IRemedyConsumer, IDisposable
 {
     private readonly ConcurrentQueue<System.Action> _work = new();

@@ -15,8 +15,6 @@ public class TextMessageCommunication(Action<string> send) : ITextMessageCommuni
     private readonly Action<string> _send = send;
     private bool _closed;
 
-    public event Action OnClosed;
-
     public System.IO.Stream AsStream(string name) => new MessageStream(this);
 
     public void Receive(string message)
@@ -49,7 +47,6 @@ public class TextMessageCommunication(Action<string> send) : ITextMessageCommuni
             _incoming.Writer.Complete();
         }
 
-        OnClosed?.Invoke();
     }
 
     private class MessageStream(TextMessageCommunication owner) : System.IO.Stream

@@ -5,7 +5,7 @@ namespace Shared.Base.Types;
 /// <summary>
 /// A point in time, in seconds since the program started.
 /// </summary>
-public readonly struct Time(double seconds) : IComparable<Time>
+public readonly struct Time(double seconds)
 {
     private static readonly Stopwatch Clock = Stopwatch.StartNew();
 
@@ -18,8 +18,6 @@ public readonly struct Time(double seconds) : IComparable<Time>
     public static bool operator <=(Time left, Time right) => left.Seconds <= right.Seconds;
     public static bool operator >(Time left, Time right) => left.Seconds > right.Seconds;
     public static bool operator <(Time left, Time right) => left.Seconds < right.Seconds;
-
-    public int CompareTo(Time other) => Seconds.CompareTo(other.Seconds);
 
     public override string ToString() => $"{Seconds:F1}s";
 }

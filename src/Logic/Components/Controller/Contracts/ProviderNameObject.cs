@@ -2,7 +2,6 @@ namespace Shared.Client.Logic.Components.Controller.Contracts;
 
 public class ProviderNameObject
 {
-    public Guid Id { get; set; }
     public string Name { get; set; }
     /// <summary>
     /// Credentials, Saml, Oidc or Certificate.

@@ -9,7 +9,4 @@ public interface IActionCenterSession
     void ActivateAction(string id);
     void DeactivateAction(string id);
     void CancelAutoLogin();
-    void SendCurrentState();
-    void SendWeblink(string url);
-    void SendSamlLink(string url, Guid? liveAppInstance);
 }

@@ -1,18 +1,9 @@
-using Shared.Client.Logic.Components.Ui.Types;
-using Shared.Client.Logic.Components.UserAction.Types;
-using Shared.Client.Logic.Components.UserAction.Types.Otp;
-using Shared.Client.Logic.IdentityProviders;
-
 namespace Shared.Client.Logic.Components.UserAction.Interfaces;
 
 /// <summary>
-/// Takes the user's answers to a Gateway's remedies to the Controller.
+/// Takes what the user gives for a Gateway's requests to the Controller.
 /// </summary>
 public interface IRemedyActionHandler
 {
-    bool InitializeOtpSeed(IdentityProvider identityProvider, Guid providerId, out IOtpSeed otpSeed);
-    void ValidateOtp(IdentityProvider identityProvider, OtpRequestInformation info, Func<bool> isCanceled);
-    bool ValidateEnterPassword(EnterPasswordInfo info, out ErrorMessage errorMessage);
     void UploadLogs(string id, string hostname, string zipPath);
-    void StartScheduledDeviceClaimUpdate();
 }
