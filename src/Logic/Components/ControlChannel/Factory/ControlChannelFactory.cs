@@ -65,10 +65,12 @@ public class ControlChannelFactory(
 
     public void HandleSessionRemoved(SessionRemoved sessionRemoved) => remedyConsumer.HandleSessionRemoved(sessionRemoved);
 
+    public void UploadLogs(string id, string hostname, string zipPath) => remedyConsumer.UploadLogs(id, hostname, zipPath);
+
     public void HandleAppUpdate(AppsContract apps) => clientAppSource.Update(siteId, apps.Apps);
 
     /// <summary>
     /// Packs the logs and uploads them to the Controller, as the Gateway asked.
     /// </summary>
-    public void HandleSendLogs(string id, string hostname) => remedyConsumer.UploadLogs(id, hostname, logPackageHandler.SaveLogs());
+    public void HandleSendLogs(string id, string hostname) => UploadLogs(id, hostname, logPackageHandler.SaveLogs());
 }
