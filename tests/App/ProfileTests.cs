@@ -55,6 +55,21 @@ public class ProfileTests
     }
 
     [Fact]
+    public void AControllerWhoseCertificateIsRefusedAtSetupShowsWhy()
+    {
+        using var collective = new TestCollective();
+        using var otherCollective = new TestCollective();
+        using var client = new TestClient();
+        using var ui = client.ConnectReady();
+        ui.AddProfile(collective.Link);
+
+        var other = (string)ui.Result("setProvidedUrl", new { url = otherCollective.Link.Replace("profileName=Lab", "profileName=Other") })!;
+
+        ui.WaitForModel(model => (string?)model["selectedProfile"] == other
+            && model.Actions().Any(action => ((string?)action!["message"])?.Contains("certificate") == true));
+    }
+
+    [Fact]
     public void AProfileConfigurationFromTheControllerIsAppliedWhenTheUserAgrees()
     {
         using var collective = new TestCollective(config => config["profileSettings"] = new

@@ -47,16 +47,25 @@ public class SignInTests
     }
 
     [Fact]
+    public void ReadyWithoutAutoLoginShowsTheFormOfARememberedProfile()
+    {
+        using var collective = new TestCollective();
+        var dataFolder = RememberedProfile(collective);
+
+        using var second = new TestClient(dataFolder);
+        // A second UI open before ready makes a session made too early all but certain.
+        using var other = second.Connect();
+        using var restarted = second.ConnectReady(autoLogin: false);
+
+        restarted.WaitForModel(model => model.HasAction("loginCredentials"));
+        Assert.Throws<TimeoutException>(() => restarted.WaitForModel(model => model.Username() != null, TimeSpan.FromSeconds(3)));
+    }
+
+    [Fact]
     public void CancellingAutoSignInWhileTheControllerIsAwayShowsTheFormWhenItIsBack()
     {
         using var collective = new TestCollective();
-        var dataFolder = Directory.CreateTempSubdirectory("client-test-").FullName;
-        using (var first = new TestClient(dataFolder))
-        {
-            using var ui = first.ConnectReady();
-            ui.AddProfile(collective.Link);
-            ui.SignIn(rememberMe: true);
-        }
+        var dataFolder = RememberedProfile(collective);
 
         TestClient? second = null;
         UiConnection? restarted = null;
@@ -74,6 +83,19 @@ public class SignInTests
             var model = restarted!.WaitForModel(model => model.HasAction("loginCredentials"));
             Assert.Null(model.Username());
         }
+    }
+
+    /// <summary>
+    /// A data folder whose profile of the Controller has its credentials remembered.
+    /// </summary>
+    private static string RememberedProfile(TestCollective collective)
+    {
+        var dataFolder = Directory.CreateTempSubdirectory("client-test-").FullName;
+        using var client = new TestClient(dataFolder);
+        using var ui = client.ConnectReady();
+        ui.AddProfile(collective.Link);
+        ui.SignIn(rememberMe: true);
+        return dataFolder;
     }
 
     [Fact]

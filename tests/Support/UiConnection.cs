@@ -64,14 +64,14 @@ public sealed class UiConnection : IDisposable
     /// <summary>
     /// The params of the first notification of the method that matches, waiting for it.
     /// </summary>
-    public JsonObject WaitForNotification(string method, Func<JsonObject, bool> matches) =>
-        WaitFor(message => (string?)message["method"] == method && matches(message["params"]!.AsObject()))["params"]!.AsObject();
+    public JsonObject WaitForNotification(string method, Func<JsonObject, bool> matches, TimeSpan? timeout = null) =>
+        WaitFor(message => (string?)message["method"] == method && matches(message["params"]!.AsObject()), timeout)["params"]!.AsObject();
 
-    public JsonObject WaitForModel(Func<JsonObject, bool> matches) => WaitForNotification("setModel", matches);
+    public JsonObject WaitForModel(Func<JsonObject, bool> matches, TimeSpan? timeout = null) => WaitForNotification("setModel", matches, timeout);
 
-    private JsonObject WaitFor(Func<JsonObject, bool> matches)
+    private JsonObject WaitFor(Func<JsonObject, bool> matches, TimeSpan? timeout = null)
     {
-        var end = DateTime.UtcNow + Timeout;
+        var end = DateTime.UtcNow + (timeout ?? Timeout);
         lock (_messages)
         {
             while (true)

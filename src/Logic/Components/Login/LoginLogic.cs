@@ -12,6 +12,7 @@ using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Resources;
 using Shared.Debug;
+using Shared.Ssl.Exceptions;
 
 namespace Shared.Client.Logic.Components.Login;
 
@@ -143,10 +144,11 @@ public class LoginLogic : IDisposable
             Log.Debug($"Controller of {_profile.ToLogString()} not reachable: {e.Message}");
             ShowSetupError(new ErrorMessage(DisplayMessages.ControllerConnectionError));
         }
-        catch (ErrorMessageException e)
+        catch (Exception e) when (e is ErrorMessageException or CertificateInvalidException)
         {
-            // Nothing changes by waiting, so the next try waits for the user.
-            ShowSetupError(e.ErrorMessage);
+            // Nothing changes by waiting, so the next try waits for the user. A certificate refused
+            // after the CA checks, as by the identity-provider lookup, is shown as they are.
+            ShowSetupError((e as ErrorMessageException)?.ErrorMessage ?? new ErrorMessage(DisplayMessages.InvalidCertificateError));
             _setupRetryTimer.TimeoutBehavior = RetryTimer.Behavior.ForceNeverTimeout;
         }
     }

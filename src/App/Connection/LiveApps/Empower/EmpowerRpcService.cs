@@ -40,7 +40,7 @@ public class EmpowerRpcService
     public void ready(bool autoLogin = true, string? storedSettingsBlob = null)
     {
         // This starts AppSettings.json loading 
-        _statusProvider.Ready(new ReadyParams { AutoLogin = autoLogin, StoredSettingsBlob = storedSettingsBlob });
+        _incomingContractLogic.Ready(new ReadyParams { AutoLogin = autoLogin, StoredSettingsBlob = storedSettingsBlob });
 
         // This is cleanup for a web browser only, when login issues were present within multiple client instances
         if (_statusProvider.AppSettings.ClientType == ClientType.Web)

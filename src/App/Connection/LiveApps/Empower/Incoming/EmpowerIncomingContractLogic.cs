@@ -19,6 +19,15 @@ public class EmpowerIncomingContractLogic(StatusProvider statusProvider) : IDisp
     }
 
     /// <summary>
+    /// Ready runs whole on the logic thread, so no session is made before it has set auto sign-in.
+    /// </summary>
+    public void Ready(ReadyParams readyParams) => _dispatcher.Invoke(() =>
+    {
+        statusProvider.Ready(readyParams);
+        return null;
+    });
+
+    /// <summary>
     /// Signs out; the stored credentials go unless the keep-credentials setting is on.
     /// </summary>
     public void Logout() => _dispatcher.Invoke(() =>
