@@ -29,6 +29,10 @@ public class IdentityProviderConfig
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public string Name { get; set; } = "";
+
+    /// <summary>
+    /// Credentials to sign in with; Totp or Push for the one-time codes a Gateway asks for.
+    /// </summary>
     public string Type { get; set; } = "Credentials";
 }
 
@@ -73,4 +77,17 @@ public class EntitlementConfig
     public string Name { get; set; } = "";
     public string Host { get; set; } = "";
     public List<string> PolicyNames { get; set; } = [];
+
+    /// <summary>
+    /// What the Gateway asks for before it grants the entitlement: message, reason, otp, password,
+    /// or oneOf (an OTP or the password); null for nothing.
+    /// </summary>
+    public string? Requires { get; set; }
+
+    /// <summary>
+    /// The name of the identity provider of the OTP.
+    /// </summary>
+    public string? Provider { get; set; }
+
+    public string? Message { get; set; }
 }

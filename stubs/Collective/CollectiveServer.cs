@@ -1,6 +1,8 @@
 // Stand-in for the servers a client talks to: the Controller's HTTPS REST API, answering from
 // its configuration with tokens its TokenIssuer signs, and its sites' Gateways.
+using System.Collections.Concurrent;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -11,12 +13,15 @@ namespace Collective;
 public sealed class CollectiveServer : IDisposable
 {
     private const int MaxApiVersion = 4;
+    private const int PushSeconds = 60;
 
     private readonly CollectiveConfig _config;
     private readonly TokenIssuer _tokens;
     private readonly CertificateAuthority _authority;
     private readonly WebApplication _app;
     private readonly List<Gateway> _gateways;
+    private readonly ConcurrentDictionary<string, string> _otpSecrets = new();
+    private readonly ConcurrentDictionary<string, TaskCompletionSource> _pushes = new();
 
     private CollectiveServer(string configPath, int port)
     {
@@ -24,7 +29,7 @@ public sealed class CollectiveServer : IDisposable
         _config = CollectiveConfig.Load(configPath);
         _tokens = new TokenIssuer(folder);
         _authority = new CertificateAuthority(folder);
-        _gateways = _config.Sites.SelectMany(site => site.Gateways.Select(gateway => new Gateway(gateway, site, _tokens))).ToList();
+        _gateways = _config.Sites.SelectMany(site => site.Gateways.Select(gateway => new Gateway(gateway, site, _tokens, _config.IdentityProviders))).ToList();
 
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
@@ -56,6 +61,11 @@ public sealed class CollectiveServer : IDisposable
     /// </summary>
     public Gateway GetGateway(string name) => _gateways.Single(gateway => gateway.Name == name);
 
+    /// <summary>
+    /// Approves the push sign-in the user's client waits for; false when none waits.
+    /// </summary>
+    public bool ApprovePush(string username) => _pushes.TryRemove(username, out var push) && push.TrySetResult();
+
     private async Task CheckApiVersion(HttpContext context, RequestDelegate next)
     {
         var accept = context.Request.Headers.Accept.ToString();
@@ -81,6 +91,13 @@ public sealed class CollectiveServer : IDisposable
         _app.MapGet("/authorization/", (HttpContext context) => WithUser(context, Authorize));
         _app.MapPost("/certificate-authority/csr/client/", (HttpContext context, JsonObject body) => WithUser(context, user =>
             Results.Json(new { certificate = _authority.SignClientCertificate((string)body["publicKey"]!, $"CN={user.Username}") })));
+        _app.MapPost("/authentication/otp/initialize/", (HttpContext context, JsonObject body) => WithUser(context, user =>
+            InitializeOtp(user, _config.IdentityProviders.Find(p => p.Id.ToString() == (string?)body["providerId"]))));
+        _app.MapPost("/authentication/otp/", (HttpContext context, JsonObject body) => WithUser(context, user => ValidateOtp(context, user, body)));
+        _app.MapPost("/authentication/enter-password", (HttpContext context, JsonObject body) => WithUser(context, user =>
+            (string?)body["password"] == user.Password
+                ? AddClaim(context, user, "password", (string)body["claimSuffix"]!)
+                : Refuse($"password of '{user.Username}' for '{body["claimSuffix"]}' refused", "Wrong password.")));
         _app.MapPost("/authentication/logout/", (HttpContext context) => WithUser(context, user =>
         {
             Log($"'{user.Username}' signed out");
@@ -120,6 +137,69 @@ public sealed class CollectiveServer : IDisposable
         });
     }
 
+    /// <summary>
+    /// A TOTP provider hands out the user's secret the first time; a push provider waits for the
+    /// approval.
+    /// </summary>
+    private IResult InitializeOtp(UserConfig user, IdentityProviderConfig? provider)
+    {
+        switch (provider?.Type)
+        {
+            case "Totp" when !_otpSecrets.ContainsKey(user.Username):
+                var secret = _otpSecrets[user.Username] = Totp.ToBase32(RandomNumberGenerator.GetBytes(20));
+                Log($"OTP secret handed out to '{user.Username}'");
+                return Results.Json(new
+                {
+                    type = "Secret", secret, inputType = "numeric",
+                    otpAuthUrl = $"otpauth://totp/{Uri.EscapeDataString(_config.ProfileName)}:{user.Username}?secret={secret}"
+                });
+            case "Totp":
+                return Results.Json(new { type = "Initialized", inputType = "numeric" });
+            case "Push":
+                return Results.Json(new { type = "Push", timeout = PushSeconds });
+            default:
+                return Results.Json(new { message = "Unknown OTP provider." }, statusCode: 400);
+        }
+    }
+
+    private IResult ValidateOtp(HttpContext context, UserConfig user, JsonObject body)
+    {
+        var suffix = (string)body["claimSuffix"]!;
+        var provider = _config.IdentityProviders.Find(p => p.Id.ToString() == (string?)body["providerId"]);
+        if (provider?.Type == "Push")
+        {
+            var push = _pushes[user.Username] = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            Log($"push for '{user.Username}' waits: type 'approve {user.Username}'");
+            return push.Task.Wait(TimeSpan.FromSeconds(PushSeconds))
+                ? AddClaim(context, user, "otp", suffix)
+                : Refuse($"push of '{user.Username}' for '{suffix}' not approved", "The push was not approved in time.");
+        }
+
+        return provider?.Type == "Totp" && _otpSecrets.TryGetValue(user.Username, out var secret) && Totp.IsValid(Totp.FromBase32(secret), (string?)body["otp"])
+            ? AddClaim(context, user, "otp", suffix)
+            : Refuse($"OTP of '{user.Username}' for '{suffix}' refused", "Wrong code.");
+    }
+
+    /// <summary>
+    /// A new claims token for the user with the claims of the one in the bearer header and one more
+    /// of the kind for the suffix.
+    /// </summary>
+    private IResult AddClaim(HttpContext context, UserConfig user, string kind, string suffix)
+    {
+        var claims = ClaimsOf(context);
+        JsonObject Earned(string name) => claims?[name]?.DeepClone() as JsonObject ?? [];
+        var (otp, password) = (Earned("otp"), Earned("password"));
+        (kind == "otp" ? otp : password)[suffix] = DateTime.UtcNow;
+        Log($"'{user.Username}' earned the {kind} claim for '{suffix}'");
+        return Results.Json(new { claimsToken = IssueClaimsToken(user, otp, password) });
+    }
+
+    private static IResult Refuse(string log, string message)
+    {
+        Log(log);
+        return Results.Json(new { message }, statusCode: 401);
+    }
+
     private IResult Authorize(UserConfig user)
     {
         var tokens = _config.Sites.Where(site => user.Sites.Contains(site.Name)).Select(site => IssueEntitlementToken(site)).ToList();
@@ -134,12 +214,14 @@ public sealed class CollectiveServer : IDisposable
         });
     }
 
-    private string IssueClaimsToken(UserConfig user) => _tokens.Issue(new JsonObject
+    private string IssueClaimsToken(UserConfig user, JsonObject? otp = null, JsonObject? password = null) => _tokens.Issue(new JsonObject
     {
         ["tokenId"] = Guid.NewGuid().ToString(),
         ["username"] = user.Username,
         ["distinguishedName"] = $"CN={user.Username}",
-        ["expirationTime"] = DateTime.UtcNow.AddSeconds(_config.ClaimsTokenSeconds)
+        ["expirationTime"] = DateTime.UtcNow.AddSeconds(_config.ClaimsTokenSeconds),
+        ["otp"] = otp,
+        ["password"] = password
     });
 
     private string IssueEntitlementToken(SiteConfig site) => _tokens.Issue(new JsonObject
@@ -173,7 +255,9 @@ public sealed class CollectiveServer : IDisposable
     /// The user of the claims token in the bearer header, if this Controller signed it and it is
     /// still valid.
     /// </summary>
-    private UserConfig? UserOf(HttpContext context)
+    private UserConfig? UserOf(HttpContext context) => ClaimsOf(context) is { } claims ? _config.Users.Find(u => u.Username == (string?)claims["username"]) : null;
+
+    private JsonObject? ClaimsOf(HttpContext context)
     {
         var header = context.Request.Headers.Authorization.ToString();
         if (!header.StartsWith("Bearer "))
@@ -184,8 +268,7 @@ public sealed class CollectiveServer : IDisposable
         try
         {
             var bearer = JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(header[7..])));
-            var claims = _tokens.Verify((string?)bearer?["claimsToken"]);
-            return claims == null ? null : _config.Users.Find(u => u.Username == (string?)claims["username"]);
+            return _tokens.Verify((string?)bearer?["claimsToken"]);
         }
         catch (Exception e) when (e is FormatException or JsonException)
         {

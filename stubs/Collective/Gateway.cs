@@ -2,6 +2,9 @@
 // VPN tunnel (READY on connect, PONG to PING, JSON-RPC in JSONRPC packets, zlib-compressed or not,
 // fragments) and answers the requests login, update-tokens and unreachable-sites after checking
 // the tokens against its Controller's signature, with the client's error codes when they fail.
+// An entitlement that requires something of the user is asked for with the matching notification
+// and granted once the client's tokens carry the claim.
+using System.Buffers.Text;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
@@ -17,15 +20,17 @@ public sealed class Gateway : IDisposable
 
     private readonly SiteConfig _site;
     private readonly TokenIssuer _tokens;
+    private readonly List<IdentityProviderConfig> _providers;
     private readonly List<TcpClient> _connections = [];
     private TcpListener? _listener;
     private CancellationTokenSource? _stopping;
 
-    public Gateway(GatewayConfig config, SiteConfig site, TokenIssuer tokens)
+    public Gateway(GatewayConfig config, SiteConfig site, TokenIssuer tokens, List<IdentityProviderConfig> providers)
     {
         Name = config.Name;
         _site = site;
         _tokens = tokens;
+        _providers = providers;
         Start(config.Port);
         config.Port = Port;
     }
@@ -93,7 +98,7 @@ public sealed class Gateway : IDisposable
     private void Serve(TcpClient client)
     {
         var stream = client.GetStream();
-        string? user = null;
+        var session = new Session();
         var fragments = new MemoryStream();
         try
         {
@@ -110,13 +115,13 @@ public sealed class Gateway : IDisposable
                         Send(stream, Pong, payload);
                         break;
                     case JsonRpc:
-                        Answer(stream, Unpack(payload[0], payload[1..]), ref user);
+                        Answer(stream, Unpack(payload[0], payload[1..]), session);
                         break;
                     case Fragment:
                         fragments.Write(payload, 6, payload.Length - 6);
                         if (payload[2] == 0 && payload[3] == 0 && payload[4] == 0 && payload[5] == 0)
                         {
-                            Answer(stream, Unpack(payload[1], fragments.ToArray()), ref user);
+                            Answer(stream, Unpack(payload[1], fragments.ToArray()), session);
                             fragments.SetLength(0);
                         }
 
@@ -126,24 +131,24 @@ public sealed class Gateway : IDisposable
         }
         catch (Exception e) when (e is IOException or ObjectDisposedException or EndOfStreamException)
         {
-            Log($"client of '{user ?? "nobody"}' disconnected");
+            Log($"client of '{session.User ?? "nobody"}' disconnected");
         }
     }
 
     /// <summary>
     /// Answers a JSON-RPC request; a login opens the session the other requests need.
     /// </summary>
-    private void Answer(Stream stream, string message, ref string? user)
+    private void Answer(Stream stream, string message, Session session)
     {
         var request = JsonNode.Parse(message)!.AsObject();
         var method = (string?)request["method"];
         var parameters = request["params"] as JsonObject ?? [];
         (int Code, string Message)? error = method switch
         {
-            "login" => CheckTokens(parameters, true, ref user),
-            "update-tokens" or "unreachable-sites" when user == null => (NoSession, "NoSession"),
-            "update-tokens" => CheckTokens(parameters, false, ref user),
-            "unreachable-sites" => Report($"'{user}' reports unreachable sites: {parameters["sites"]?.ToJsonString()}"),
+            "login" => CheckTokens(parameters, true, session),
+            "update-tokens" or "unreachable-sites" when session.User == null => (NoSession, "NoSession"),
+            "update-tokens" => CheckTokens(parameters, false, session),
+            "unreachable-sites" => Report($"'{session.User}' reports unreachable sites: {parameters["sites"]?.ToJsonString()}"),
             _ => (-32601, $"Unknown method '{method}'.")
         };
         if (request["id"] is not { } id)
@@ -162,14 +167,97 @@ public sealed class Gateway : IDisposable
         }
 
         SendJson(stream, answer.ToJsonString());
+        if (error == null && method is "login" or "update-tokens")
+        {
+            Remedy(stream, session);
+        }
+    }
+
+    /// <summary>
+    /// Grants each entitlement whose requirement the client's tokens meet, and asks once for the
+    /// others; a message needs only to be shown.
+    /// </summary>
+    private void Remedy(Stream stream, Session session)
+    {
+        foreach (var entitlement in _site.Entitlements.Where(entitlement => entitlement.Requires != null && !session.Granted.Contains(entitlement.Name)))
+        {
+            if (!Meets(session, entitlement) && session.Asked.Add(entitlement.Name))
+            {
+                var (method, parameters) = Notification(entitlement);
+                SendJson(stream, new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method, ["params"] = parameters }.ToJsonString());
+                Log($"asks '{session.User}' for {entitlement.Requires} before it grants '{entitlement.Name}'");
+            }
+
+            if (Meets(session, entitlement) || entitlement.Requires == "message")
+            {
+                session.Granted.Add(entitlement.Name);
+                Log($"grants '{entitlement.Name}' to '{session.User}'");
+            }
+        }
+    }
+
+    private static bool Meets(Session session, EntitlementConfig entitlement)
+    {
+        bool Has(JsonObject? claims, string kind) => claims?[kind] is JsonObject earned && earned.ContainsKey(entitlement.Name);
+        return entitlement.Requires switch
+        {
+            "otp" => Has(session.Claims, "otp"),
+            "password" => Has(session.Claims, "password"),
+            "oneOf" => Has(session.Claims, "otp") || Has(session.Claims, "password"),
+            "reason" => Has(session.DeviceClaims, "reason"),
+            _ => false
+        };
+    }
+
+    /// <summary>
+    /// The notification that asks for the entitlement's requirement; the entitlement's name is the
+    /// claim suffix.
+    /// </summary>
+    private (string Method, JsonObject Parameters) Notification(EntitlementConfig entitlement)
+    {
+        JsonObject Remedy(string type, string defaultMessage) => new()
+        {
+            ["type"] = type,
+            ["actionIdentifier"] = $"{_site.Id}-{entitlement.Name}-{type}",
+            ["message"] = entitlement.Message ?? defaultMessage,
+            ["claimSuffix"] = entitlement.Name,
+            ["displayName"] = entitlement.Name,
+            ["providerId"] = type switch
+            {
+                "otp-authentication" => _providers.Find(provider => provider.Name == entitlement.Provider)?.Id.ToString(),
+                "password-authentication" => _providers.Find(provider => provider.Type == "Credentials")?.Id.ToString(),
+                _ => null
+            }
+        };
+
+        var otp = Remedy("otp-authentication", $"'{entitlement.Name}' needs a second factor.");
+        var password = Remedy("password-authentication", $"Enter your password for '{entitlement.Name}'.");
+        return entitlement.Requires switch
+        {
+            "message" => ("display-message", Remedy("display-message", $"Access to '{entitlement.Name}' is logged.")),
+            "reason" => ("reason", Remedy("reason", $"Why do you need '{entitlement.Name}'?")),
+            "otp" => ("otp-authentication", otp),
+            "password" => ("password-authentication", password),
+            _ => ("remedy-actions-one-of", new JsonObject
+            {
+                ["groupId"] = $"{_site.Id}-{entitlement.Name}",
+                ["displayName"] = entitlement.Name,
+                ["actions"] = new JsonArray(otp, password)
+            })
+        };
     }
 
     /// <summary>
     /// Null when the tokens given are ones the Controller signed, for this site and not expired;
     /// else the error that refuses them.
     /// </summary>
-    private (int Code, string Message)? CheckTokens(JsonObject parameters, bool login, ref string? user)
+    private (int Code, string Message)? CheckTokens(JsonObject parameters, bool login, Session session)
     {
+        if ((string?)parameters["untrustedClaimsToken"] is { } deviceClaims)
+        {
+            session.DeviceClaims = JsonNode.Parse(Base64Url.DecodeFromChars(deviceClaims.Split('.')[1])) as JsonObject;
+        }
+
         var claimsToken = (string?)parameters["claimsToken"];
         if (claimsToken != null || login)
         {
@@ -180,7 +268,8 @@ public sealed class Gateway : IDisposable
                 return claims == null ? (ClaimsTokenInvalid, "ClaimsTokenInvalid") : (ClaimsTokenExpired, "ClaimsTokenExpired");
             }
 
-            user = (string?)claims["username"];
+            session.User = (string?)claims["username"];
+            session.Claims = claims;
         }
 
         var entitlementToken = (string?)parameters["entitlementToken"];
@@ -199,7 +288,7 @@ public sealed class Gateway : IDisposable
                 return (EntitlementTokenExpired, "EntitlementTokenExpired");
             }
 
-            Log($"{(login ? "login" : "token update")} of '{user}' for site '{_site.Name}' with claims token " +
+            Log($"{(login ? "login" : "token update")} of '{session.User}' for site '{_site.Name}' with claims token " +
                 $"{_tokens.Verify(claimsToken)?["tokenId"]} and entitlement token {entitlement["tokenId"]}");
         }
 
@@ -271,6 +360,19 @@ public sealed class Gateway : IDisposable
         {
             stream.Write([Ctrl, subtype, (byte)(payload.Length >> 8), (byte)payload.Length, .. payload]);
         }
+    }
+
+    /// <summary>
+    /// What the Gateway knows of one client: its user, the claims of its latest tokens, and the
+    /// entitlements it asked for and granted.
+    /// </summary>
+    private sealed class Session
+    {
+        public string? User { get; set; }
+        public JsonObject? Claims { get; set; }
+        public JsonObject? DeviceClaims { get; set; }
+        public HashSet<string> Asked { get; } = [];
+        public HashSet<string> Granted { get; } = [];
     }
 
     private void Log(string message)

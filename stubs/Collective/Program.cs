@@ -16,7 +16,7 @@ public static class Program
         using var server = CollectiveServer.Start(args[0], port);
         Console.WriteLine($"Controller on https://localhost:{server.Port}/");
         Console.WriteLine($"Profile link: {server.Link}");
-        Console.WriteLine("Commands: 'stop <gateway>', 'start <gateway>', 'quit'.");
+        Console.WriteLine("Commands: 'stop <gateway>', 'start <gateway>', 'approve <user>', 'quit'.");
         var stopped = new ManualResetEventSlim();
         using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal =>
         {
@@ -40,7 +40,7 @@ public static class Program
             var words = line.Split(' ', 2, StringSplitOptions.TrimEntries);
             try
             {
-                var gateway = words.Length == 2 ? server.GetGateway(words[1]) : null;
+                var gateway = words.Length == 2 && words[0] is "stop" or "start" ? server.GetGateway(words[1]) : null;
                 switch (words[0])
                 {
                     case "quit":
@@ -51,6 +51,9 @@ public static class Program
                         break;
                     case "start" when gateway != null:
                         gateway.Start(gateway.Port);
+                        break;
+                    case "approve" when words.Length == 2:
+                        Console.WriteLine(server.ApprovePush(words[1]) ? $"Push of '{words[1]}' approved." : $"No push of '{words[1]}' waits.");
                         break;
                     default:
                         Console.WriteLine("Unknown command.");

@@ -6,7 +6,8 @@ using Shared.Client.Tokens;
 namespace Shared.Client.Logic.IdentityProviders;
 
 /// <summary>
-/// Sign-in with user name and password.
+/// Sign-in with user name and password. They are kept after sign-in: a renewal signs in again
+/// with them, and an OTP or push may send the password.
 /// </summary>
 public class CredentialProvider(ProviderNameObject details) : IdentityProvider(details), IRememberMe
 {
@@ -23,6 +24,4 @@ public class CredentialProvider(ProviderNameObject details) : IdentityProvider(d
     }
 
     public override string? CreateDistinguishedOnBoardingCookieKey() => Credentials?.Username;
-
-    public override void DiscardToken(bool keepConnection = false) => Credentials = null;
 }

@@ -1,13 +1,24 @@
 using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Login.Tasks;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Resources;
+using Shared.Client.Tokens;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.UserAction;
@@ -15,13 +26,15 @@ namespace Shared.Client.Logic.Components.UserAction;
 /// <summary>
 /// Turns what the Controller and the Gateways ask of the user into prompts in the action center,
 /// and carries out the user's answers. What arrives from other threads waits for Process on the
-/// logic thread.
+/// logic thread. An answer that waits for the Controller (a code, a push) is checked in the
+/// background, and its outcome again waits for Process.
 /// </summary>
 public class UserActionLifeCycleLogic(
     ActionCenter actionCenter,
     IRemedyActionHandler remedyActionHandler,
     IDeviceClaimsHandler deviceClaimsHandler,
-    ProviderHandlerFactory providerHandlerFactory) : IRemedyConsumer, IDisposable
+    ProviderHandlerFactory providerHandlerFactory,
+    LoginData loginData) : IRemedyConsumer, IDisposable
 {
     private readonly ConcurrentQueue<System.Action> _work = new();
     private readonly List<Ui.UserAction> _actions = [];
@@ -71,9 +84,47 @@ public class UserActionLifeCycleLogic(
                 deviceClaimsHandler.AddReasonClaim(action.ClaimsSuffix, action.Reason);
             }));
 
-    public void HandleOtp(RemedyOtp otp) => throw new NotImplementedException();
+    public void HandleOtp(RemedyOtp otp) => _work.Enqueue(() =>
+    {
+        var action = new OtpAction(otp.ActionIdentifier, otp.Message, otp.Properties, otp.GroupId, false);
+        // Going back drops the answer the Controller is still checking; the action stays open.
+        action.OnCancel += () =>
+        {
+            if (action.PushTask != null)
+            {
+                action.PushTask.Canceled = true;
+            }
+        };
+        InitializeOtp(action);
+        Request(action, ValidateOtp);
+    });
 
-    public void HandleEnterPassword(RemedyEnterPassword enterPassword) => throw new NotImplementedException();
+    /// <summary>
+    /// The password is asked for as the session's identity provider takes it: its password, data
+    /// signed with its certificate (with the PIN when none is cached), or its external sign-in.
+    /// </summary>
+    public void HandleEnterPassword(RemedyEnterPassword enterPassword) => _work.Enqueue(() =>
+    {
+        var (id, message, properties, groupId) = (enterPassword.ActionIdentifier, enterPassword.Message, enterPassword.Properties, enterPassword.GroupId);
+        switch (loginData.IdentityProvider)
+        {
+            case SamlProvider or OidcProvider:
+                Request(new EnterPasswordExternalAction(id, message, properties, groupId, loginData.IdentityProvider.Name), ValidateExternalPassword);
+                break;
+            case CertificateProvider { SecureCertificate: { Pin: null } certificate }:
+                Request(new EnterPasswordCertificatePinAction(id, message, properties, groupId, pin => Sign(certificate, properties, pin)),
+                    action => ValidatePassword(action, new EnterPasswordInfo(properties, signedData: action.CreateSignedDataFunction(action.Pin))));
+                break;
+            case CertificateProvider { SecureCertificate: { } certificate }:
+                Request(new EnterPasswordCertificateAction(id, message, properties, groupId, () => Sign(certificate, properties, certificate.Pin)),
+                    action => ValidatePassword(action, new EnterPasswordInfo(properties, signedData: action.CreateSignedDataFunction())));
+                break;
+            default:
+                Request(new EnterPasswordCredentialsAction(id, message, properties, groupId),
+                    action => ValidatePassword(action, new EnterPasswordInfo(properties, action.Password)));
+                break;
+        }
+    });
 
     public void HandleTokenRenewal(TokenRenewal tokenRenewal) => throw new NotImplementedException();
 
@@ -114,6 +165,135 @@ public class UserActionLifeCycleLogic(
     }
 
     /// <summary>
+    /// Asks the Controller how the OTP is answered; until it has said, an answer asks again.
+    /// </summary>
+    private void InitializeOtp(OtpAction action)
+    {
+        if (!remedyActionHandler.InitializeOtpSeed(loginData.IdentityProvider, action.RemedyProperties.ProviderId, out var seed))
+        {
+            action.ErrorMessage = new ErrorMessage(DisplayMessages.ControllerConnectionError);
+            return;
+        }
+
+        action.Initializing = false;
+        action.ErrorMessage = null;
+        switch (seed)
+        {
+            case SecretOtp secret:
+                (action.Secret, action.Barcode, action.OtpUrl, action.InputType) = (secret.Secret, secret.Barcode, secret.OtpAuthUrl, secret.InputType);
+                break;
+            case RadiusChallenge radius:
+                (action.Message, action.RadiusState, action.Timeout, action.InputType) = (radius.ResponseMessage, radius.State, radius.Timeout, radius.InputType);
+                break;
+            case PushOtp push:
+                (action.IsPush, action.SendPassword, action.Timeout) = (true, push.SendPassword, push.Timeout);
+                break;
+            case FIDO2Otp:
+                action.IsFido2 = true;
+                break;
+            case NoSeed noSeed:
+                action.InputType = noSeed.InputType;
+                break;
+        }
+    }
+
+    private void ValidateOtp(OtpAction action)
+    {
+        if (action.Initializing)
+        {
+            InitializeOtp(action);
+            actionCenter.RequestNewInput(action);
+            return;
+        }
+
+        var info = new OtpRequestInformation(action.RemedyProperties, action.IsFido2 ? action.Fido2Pin : action.Otp, action.RadiusState,
+            action.Timeout, action.IsPush, action.IsFido2, action.SendPassword);
+        var task = action.PushTask = new PushOtpTask();
+        var identityProvider = loginData.IdentityProvider;
+        Task.Run(() => remedyActionHandler.ValidateOtp(identityProvider, info, () => task.Canceled))
+            .ContinueWith(validation => _work.Enqueue(() => OtpValidated(action, task, validation.Exception?.InnerException)));
+    }
+
+    /// <summary>
+    /// A valid answer ends the action; a refused one stays open with the error, and a refused RADIUS
+    /// answer asks the Controller for a new challenge.
+    /// </summary>
+    private void OtpValidated(OtpAction action, PushOtpTask task, Exception? error)
+    {
+        if (task.Canceled || !_actions.Contains(action))
+        {
+            return;
+        }
+
+        switch (error)
+        {
+            case null:
+                Remove(action);
+                return;
+            case RadiusReinitializeException radius:
+                InitializeOtp(action);
+                action.ExtraErrorMessage = new ErrorMessage(radius.Message);
+                break;
+            case ErrorMessageException refused:
+                action.ErrorMessage = refused.ErrorMessage;
+                break;
+            default:
+                Log.Error($"OTP validation failed: {error}");
+                action.ErrorMessage = new ErrorMessage(DisplayMessages.InternalError);
+                break;
+        }
+
+        actionCenter.RequestNewInput(action);
+    }
+
+    private void ValidatePassword(Ui.UserAction action, EnterPasswordInfo info)
+    {
+        if (remedyActionHandler.ValidateEnterPassword(info, out var errorMessage))
+        {
+            Remove(action);
+            return;
+        }
+
+        action.ErrorMessage = errorMessage;
+        actionCenter.RequestNewInput(action);
+    }
+
+    /// <summary>
+    /// Signs in again at the external identity provider, and sends its new token as the password.
+    /// </summary>
+    private void ValidateExternalPassword(EnterPasswordExternalAction action)
+    {
+        var identityProvider = loginData.IdentityProvider;
+        var handler = providerHandlerFactory.CreateProviderHandler(identityProvider);
+        handler.RenewToken(() => _work.Enqueue(() =>
+        {
+            handler.CleanUp();
+            ValidatePassword(action, new EnterPasswordInfo(action.RemedyProperties, samlToken: (identityProvider as SamlProvider)?.Token,
+                idToken: (identityProvider as OidcProvider)?.IdToken));
+        }), null, false, false);
+    }
+
+    /// <summary>
+    /// The claim suffix and the time, signed with the user's certificate from the user's store; the
+    /// PIN is kept for the next time.
+    /// </summary>
+    private static SignedData Sign(SecureCertificate certificate, RemedyProperties properties, string? pin)
+    {
+        certificate.Pin = pin;
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser, OpenFlags.ReadOnly);
+        using var found = store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Id, false).FirstOrDefault()
+                          ?? throw new ErrorMessageException(DisplayMessages.CertificateFailed);
+        var data = $"{properties.ClaimSuffix}:{DateTime.UtcNow:O}";
+        var bytes = Encoding.UTF8.GetBytes(data);
+        using var rsa = found.GetRSAPrivateKey();
+        using var ecdsa = rsa == null ? found.GetECDsaPrivateKey() : null;
+        var signature = rsa?.SignData(bytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                        ?? ecdsa?.SignData(bytes, HashAlgorithmName.SHA256)
+                        ?? throw new ErrorMessageException(DisplayMessages.CertificateFailed);
+        return new SignedData { Data = data, Signature = Convert.ToBase64String(signature), Certificate = Convert.ToBase64String(found.RawData) };
+    }
+
+    /// <summary>
     /// Shows the action; onAnswer runs when the user answers it.
     /// </summary>
     private void Request<TAction>(TAction action, Action<TAction> onAnswer) where TAction : Ui.UserAction
@@ -123,9 +303,12 @@ public class UserActionLifeCycleLogic(
         actionCenter.RequestNewInput(action);
     }
 
+    /// <summary>
+    /// The other actions of its groups leave with it.
+    /// </summary>
     private void Remove(Ui.UserAction action)
     {
-        _actions.Remove(action);
+        _actions.RemoveAll(other => other == action || other.GroupIds.Intersect(action.GroupIds).Any());
         actionCenter.RemoveRequest(action);
     }
 
