@@ -5,7 +5,7 @@ namespace Shared.Client.Tests.Support;
 
 /// <summary>
 /// The stand-in Controller with one user, alice, entitled to the sites Lab and Office, each with
-/// one Gateway, over a folder of its own.
+/// one Gateway, and a TOTP provider "otp", over a folder of its own.
 /// </summary>
 public sealed class TestCollective : IDisposable
 {
@@ -20,7 +20,7 @@ public sealed class TestCollective : IDisposable
         var config = new Dictionary<string, object>
         {
             ["profileName"] = "Lab",
-            ["identityProviders"] = new[] { new { name = "local", type = "Credentials" } },
+            ["identityProviders"] = new[] { new { name = "local", type = "Credentials" }, new { name = "otp", type = "Totp" } },
             ["users"] = new[] { new { username = Username, password = Password, sites = new[] { "Lab", "Office" } } },
             ["sites"] = new[] { Site("Lab", "10.200.0.2", "gateway-1"), Site("Office", "10.201.0.2", "gateway-2") }
         };
@@ -32,11 +32,17 @@ public sealed class TestCollective : IDisposable
 
     public CollectiveServer Server { get; private set; }
 
-    public static Dictionary<string, object> Site(string name, string ip, string gateway, int refuseEntitlementTokens = 0) => new()
+    /// <summary>
+    /// A site whose entitlement may require something of the user, an OTP from "otp".
+    /// </summary>
+    public static Dictionary<string, object> Site(string name, string ip, string gateway, int refuseEntitlementTokens = 0, string? requires = null) => new()
     {
         ["id"] = name.ToLowerInvariant(), ["name"] = name, ["shortName"] = name.ToLowerInvariant(), ["allocatedIpv4"] = ip,
         ["gateways"] = new[] { new { name = gateway, port = 0 } },
-        ["entitlements"] = new[] { new { name = name + " wiki", host = "wiki." + name.ToLowerInvariant() + ".example", policyNames = new[] { "Engineering" } } },
+        ["entitlements"] = new[]
+        {
+            new { name = name + " wiki", host = "wiki." + name.ToLowerInvariant() + ".example", policyNames = new[] { "Engineering" }, requires, provider = "otp" }
+        },
         ["refuseEntitlementTokens"] = refuseEntitlementTokens
     };
 

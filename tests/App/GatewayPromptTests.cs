@@ -1,0 +1,51 @@
+using System.Text.Json.Nodes;
+using Collective;
+using Shared.Client.Tests.Support;
+
+namespace Shared.Client.Tests.App;
+
+public class GatewayPromptTests
+{
+    private static TestCollective CollectiveRequiring(string site, string requires) => new(config => config["sites"] = new[]
+    {
+        TestCollective.Site("Lab", "10.200.0.2", "gateway-1", requires: site == "Lab" ? requires : null),
+        TestCollective.Site("Office", "10.201.0.2", "gateway-2", requires: site == "Office" ? requires : null)
+    });
+
+    private static JsonNode Action(JsonObject model, string type) => model.Actions().First(action => (string?)action!["type"] == type)!;
+
+    [Fact]
+    public void AWrongCodeShowsItsErrorAndTheComputedOneMakesTheGatewayGrantTheEntitlement()
+    {
+        using var collective = CollectiveRequiring("Lab", "otp");
+        using var client = new TestClient();
+        using var ui = client.ConnectReady();
+        ui.AddProfile(collective.Link);
+        ui.SignIn();
+        var otp = Action(ui.WaitForModel(model => model.HasAction("mfaCode")), "mfaCode");
+        var id = (string)otp["id"]!;
+
+        ui.Result("respondMfaCode", new { id, pin = "000000" });
+        ui.WaitForModel(model => model.Actions().Any(action => (string?)action!["id"] == id && action["error"] != null));
+        ui.Result("respondMfaCode", new { id, pin = Totp.Code(Totp.FromBase32((string)otp["details"]!["secret"]!), DateTime.UtcNow) });
+
+        ui.WaitForModel(model => !model.HasAction("mfaCode"));
+        collective.WaitForGatewayEvent("gateway-1", e => e == "grants 'Lab wiki' to 'alice'");
+    }
+
+    [Fact]
+    public void AnsweringOneActionOfAOneOfGroupRemovesTheOthers()
+    {
+        using var collective = CollectiveRequiring("Office", "oneOf");
+        using var client = new TestClient();
+        using var ui = client.ConnectReady();
+        ui.AddProfile(collective.Link);
+        ui.SignIn();
+        var model = ui.WaitForModel(model => model.HasAction("mfaCode") && model.HasAction("enterPasswordCredentials"));
+
+        ui.Result("respondEnterPassword", new { id = (string?)Action(model, "enterPasswordCredentials")["id"], password = TestCollective.Password });
+
+        ui.WaitForModel(model => model.Actions().Count == 0);
+        collective.WaitForGatewayEvent("gateway-2", e => e == "grants 'Office wiki' to 'alice'");
+    }
+}
