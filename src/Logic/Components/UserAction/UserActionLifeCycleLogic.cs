@@ -101,7 +101,7 @@ public class UserActionLifeCycleLogic(
 
     /// <summary>
     /// The password is asked for as the session's identity provider takes it: its password, data
-    /// signed with its certificate (with the PIN when none is cached), or its external sign-in.
+    /// signed with its certificate (asking for the PIN when none is cached), or its external sign-in.
     /// </summary>
     public void HandleEnterPassword(RemedyEnterPassword enterPassword) => _work.Enqueue(() =>
     {
@@ -112,16 +112,16 @@ public class UserActionLifeCycleLogic(
                 Request(new EnterPasswordExternalAction(id, message, properties, groupId, loginData.IdentityProvider.Name), ValidateExternalPassword);
                 break;
             case CertificateProvider { SecureCertificate: { Pin: null } certificate }:
-                Request(new EnterPasswordCertificatePinAction(id, message, properties, groupId, pin => Sign(certificate, properties, pin)),
-                    action => ValidatePassword(action, new EnterPasswordInfo(properties, signedData: action.CreateSignedDataFunction(action.Pin))));
+                Request(new EnterPasswordCertificatePinAction(id, message, properties, groupId, _ => Sign(certificate, properties)),
+                    action => ValidatePassword(action, () => new EnterPasswordInfo(properties, signedData: action.CreateSignedDataFunction(action.Pin))));
                 break;
             case CertificateProvider { SecureCertificate: { } certificate }:
-                Request(new EnterPasswordCertificateAction(id, message, properties, groupId, () => Sign(certificate, properties, certificate.Pin)),
-                    action => ValidatePassword(action, new EnterPasswordInfo(properties, signedData: action.CreateSignedDataFunction())));
+                Request(new EnterPasswordCertificateAction(id, message, properties, groupId, () => Sign(certificate, properties)),
+                    action => ValidatePassword(action, () => new EnterPasswordInfo(properties, signedData: action.CreateSignedDataFunction())));
                 break;
             default:
                 Request(new EnterPasswordCredentialsAction(id, message, properties, groupId),
-                    action => ValidatePassword(action, new EnterPasswordInfo(properties, action.Password)));
+                    action => ValidatePassword(action, () => new EnterPasswordInfo(properties, action.Password)));
                 break;
         }
     });
@@ -246,15 +246,23 @@ public class UserActionLifeCycleLogic(
         actionCenter.RequestNewInput(action);
     }
 
-    private void ValidatePassword(Ui.UserAction action, EnterPasswordInfo info)
+    private void ValidatePassword(Ui.UserAction action, Func<EnterPasswordInfo> info)
     {
-        if (remedyActionHandler.ValidateEnterPassword(info, out var errorMessage))
+        try
         {
-            Remove(action);
-            return;
+            if (remedyActionHandler.ValidateEnterPassword(info(), out var errorMessage))
+            {
+                Remove(action);
+                return;
+            }
+
+            action.ErrorMessage = errorMessage;
+        }
+        catch (ErrorMessageException e)
+        {
+            action.ErrorMessage = e.ErrorMessage;
         }
 
-        action.ErrorMessage = errorMessage;
         actionCenter.RequestNewInput(action);
     }
 
@@ -268,18 +276,17 @@ public class UserActionLifeCycleLogic(
         handler.RenewToken(() => _work.Enqueue(() =>
         {
             handler.CleanUp();
-            ValidatePassword(action, new EnterPasswordInfo(action.RemedyProperties, samlToken: (identityProvider as SamlProvider)?.Token,
+            ValidatePassword(action, () => new EnterPasswordInfo(action.RemedyProperties, samlToken: (identityProvider as SamlProvider)?.Token,
                 idToken: (identityProvider as OidcProvider)?.IdToken));
         }), null, false, false);
     }
 
     /// <summary>
-    /// The claim suffix and the time, signed with the user's certificate from the user's store; the
-    /// PIN is kept for the next time.
+    /// The claim suffix and the time, signed with the key of the user's certificate in the user's
+    /// store, which asks for no PIN.
     /// </summary>
-    private static SignedData Sign(SecureCertificate certificate, RemedyProperties properties, string? pin)
+    private static SignedData Sign(SecureCertificate certificate, RemedyProperties properties)
     {
-        certificate.Pin = pin;
         using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser, OpenFlags.ReadOnly);
         using var found = store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Id, false).FirstOrDefault()
                           ?? throw new ErrorMessageException(DisplayMessages.CertificateFailed);
