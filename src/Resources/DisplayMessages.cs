@@ -24,4 +24,5 @@ public static class DisplayMessages
     public static string OnBoardingFailedError => I18NHelper.Localize(nameof(OnBoardingFailedError));
     public static string PleaseContactYourAdministrator => I18NHelper.Localize(nameof(PleaseContactYourAdministrator));
     public static string SamlFailed => I18NHelper.Localize(nameof(SamlFailed));
+    public static string TokenRevoked => I18NHelper.Localize(nameof(TokenRevoked));
 }

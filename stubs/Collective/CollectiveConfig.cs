@@ -16,8 +16,6 @@ public class CollectiveConfig
     public List<string> DnsServers { get; set; } = [];
     public List<string> DnsSearchDomains { get; set; } = [];
     public JsonObject? ClientSettings { get; set; }
-    public JsonObject? ProfileSettings { get; set; }
-    public string? MessageOfTheDay { get; set; }
     public string? HelpUrl { get; set; }
 
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
@@ -41,6 +39,18 @@ public class UserConfig
     public string Username { get; set; } = "";
     public string Password { get; set; } = "";
     public List<string> Sites { get; set; } = [];
+    public string? MessageOfTheDay { get; set; }
+
+    /// <summary>
+    /// Days until the password expires; the Controller warns at each sign-in.
+    /// </summary>
+    public int? PasswordExpiresInDays { get; set; }
+
+    /// <summary>
+    /// The profile configuration pushed to the user's client, as the client's ProfileSettingsContract
+    /// holds it.
+    /// </summary>
+    public JsonObject? ProfileSettings { get; set; }
 }
 
 public class SiteConfig

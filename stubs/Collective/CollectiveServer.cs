@@ -62,6 +62,13 @@ public sealed class CollectiveServer : IDisposable
     public Gateway GetGateway(string name) => _gateways.Single(gateway => gateway.Name == name);
 
     /// <summary>
+    /// Has the Gateways send the notification to the clients of the user; the parameters are made
+    /// from the claims token id of each. False when no client of the user is connected.
+    /// </summary>
+    public bool Notify(string username, string method, Func<string?, JsonObject> parameters) =>
+        _gateways.Select(gateway => gateway.Notify(username, method, parameters)).ToList().Contains(true);
+
+    /// <summary>
     /// Approves the push sign-in the user's client waits for; false when none waits.
     /// </summary>
     public bool ApprovePush(string username) => _pushes.TryRemove(username, out var push) && push.TrySetResult();
@@ -133,7 +140,10 @@ public sealed class CollectiveServer : IDisposable
         {
             claimsToken = IssueClaimsToken(user),
             dnsServers = _config.DnsServers,
-            dnsSearchDomains = _config.DnsSearchDomains
+            dnsSearchDomains = _config.DnsSearchDomains,
+            passwordWarning = user.PasswordExpiresInDays is { } days
+                ? new { message = $"Your password expires in {days} day(s).", expires = DateTime.UtcNow.AddDays(days).ToString("O") }
+                : null
         });
     }
 
@@ -208,8 +218,8 @@ public sealed class CollectiveServer : IDisposable
         {
             entitlementTokens = tokens,
             clientSettings = _config.ClientSettings,
-            profileSettings = _config.ProfileSettings,
-            messageOfTheDay = _config.MessageOfTheDay,
+            profileSettings = user.ProfileSettings,
+            messageOfTheDay = user.MessageOfTheDay,
             helpUrl = _config.HelpUrl
         });
     }

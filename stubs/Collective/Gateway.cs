@@ -22,6 +22,7 @@ public sealed class Gateway : IDisposable
     private readonly TokenIssuer _tokens;
     private readonly List<IdentityProviderConfig> _providers;
     private readonly List<TcpClient> _connections = [];
+    private readonly List<(Stream Stream, Session Session)> _sessions = [];
     private TcpListener? _listener;
     private CancellationTokenSource? _stopping;
 
@@ -100,6 +101,11 @@ public sealed class Gateway : IDisposable
         var stream = client.GetStream();
         var session = new Session();
         var fragments = new MemoryStream();
+        lock (_sessions)
+        {
+            _sessions.Add((stream, session));
+        }
+
         try
         {
             Send(stream, Ready, []);
@@ -133,6 +139,32 @@ public sealed class Gateway : IDisposable
         {
             Log($"client of '{session.User ?? "nobody"}' disconnected");
         }
+
+        lock (_sessions)
+        {
+            _sessions.Remove((stream, session));
+        }
+    }
+
+    /// <summary>
+    /// Sends the notification to the clients of the user, with parameters made from the claims token
+    /// id each holds; false when none is connected.
+    /// </summary>
+    public bool Notify(string user, string method, Func<string?, JsonObject> parameters)
+    {
+        List<(Stream Stream, Session Session)> clients;
+        lock (_sessions)
+        {
+            clients = _sessions.Where(client => client.Session.User == user).ToList();
+        }
+
+        foreach (var (stream, session) in clients)
+        {
+            SendJson(stream, new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method, ["params"] = parameters((string?)session.Claims?["tokenId"]) }.ToJsonString());
+            Log($"sent '{method}' to '{user}'");
+        }
+
+        return clients.Count > 0;
     }
 
     /// <summary>

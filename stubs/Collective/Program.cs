@@ -1,5 +1,6 @@
 // Stand-in for a Controller and its Gateways; see CollectiveServer.
 using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
 
 namespace Collective;
 
@@ -16,7 +17,8 @@ public static class Program
         using var server = CollectiveServer.Start(args[0], port);
         Console.WriteLine($"Controller on https://localhost:{server.Port}/");
         Console.WriteLine($"Profile link: {server.Link}");
-        Console.WriteLine("Commands: 'stop <gateway>', 'start <gateway>', 'approve <user>', 'quit'.");
+        Console.WriteLine("Commands: 'stop <gateway>', 'start <gateway>', 'approve <user>', 'renew <user> <seconds>', " +
+                          "'revoke <user> <seconds> <reason>', 'remove <user> <reason>', 'quit'.");
         var stopped = new ManualResetEventSlim();
         using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal =>
         {
@@ -55,6 +57,9 @@ public static class Program
                     case "approve" when words.Length == 2:
                         Console.WriteLine(server.ApprovePush(words[1]) ? $"Push of '{words[1]}' approved." : $"No push of '{words[1]}' waits.");
                         break;
+                    case "renew" or "revoke" or "remove" when words.Length == 2:
+                        Notify(server, words[0], words[1]);
+                        break;
                     default:
                         Console.WriteLine("Unknown command.");
                         break;
@@ -65,5 +70,23 @@ public static class Program
                 Console.WriteLine($"No gateway '{words[1]}'.");
             }
         }
+    }
+
+    /// <summary>
+    /// Has the Gateways ask the user's client to renew its token, tell it the token is revoked, or
+    /// that its session was removed.
+    /// </summary>
+    private static void Notify(CollectiveServer server, string command, string arguments)
+    {
+        var words = arguments.Split(' ', command == "remove" ? 2 : 3, StringSplitOptions.TrimEntries);
+        var seconds = words.Length > 1 && int.TryParse(words[1], out var value) ? value : 0;
+        var reason = words.Length > 1 ? words[^1] : "";
+        var sent = command switch
+        {
+            "renew" => server.Notify(words[0], "token-renewal-notification", id => new JsonObject { ["id"] = id, ["timeLeft"] = seconds }),
+            "revoke" => server.Notify(words[0], "token-revocation", id => new JsonObject { ["id"] = id, ["reason"] = reason, ["timeLeft"] = seconds }),
+            _ => server.Notify(words[0], "session-removed", _ => new JsonObject { ["reason"] = reason })
+        };
+        Console.WriteLine(sent ? "Sent." : $"No client of '{words[0]}' is connected.");
     }
 }

@@ -72,7 +72,7 @@ public class ProfileTests
     [Fact]
     public void AProfileConfigurationFromTheControllerIsAppliedWhenTheUserAgrees()
     {
-        using var collective = new TestCollective(config => config["profileSettings"] = new
+        using var collective = new TestCollective(config => TestCollective.Alice(config)["profileSettings"] = new
         {
             profiles = new[] { "sdp://localhost:1/?caFingerprint=" + new string('a', 64) + "&identityProvider=local&profileName=Pushed" }
         });

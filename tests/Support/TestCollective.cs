@@ -21,7 +21,7 @@ public sealed class TestCollective : IDisposable
         {
             ["profileName"] = "Lab",
             ["identityProviders"] = new[] { new { name = "local", type = "Credentials" }, new { name = "otp", type = "Totp" } },
-            ["users"] = new[] { new { username = Username, password = Password, sites = new[] { "Lab", "Office" } } },
+            ["users"] = new[] { new Dictionary<string, object> { ["username"] = Username, ["password"] = Password, ["sites"] = new[] { "Lab", "Office" } } },
             ["sites"] = new[] { Site("Lab", "10.200.0.2", "gateway-1"), Site("Office", "10.201.0.2", "gateway-2") }
         };
         configure?.Invoke(config);
@@ -31,6 +31,11 @@ public sealed class TestCollective : IDisposable
     }
 
     public CollectiveServer Server { get; private set; }
+
+    /// <summary>
+    /// The configuration of alice, in the configuration of the stand-in.
+    /// </summary>
+    public static Dictionary<string, object> Alice(Dictionary<string, object> config) => ((Dictionary<string, object>[])config["users"])[0];
 
     /// <summary>
     /// A site whose entitlement may require something of the user, an OTP from "otp".

@@ -46,7 +46,7 @@ public class ConnectedLogicFactory(
         _vpnDriverLogic = new VpnDriverLogic(vpnDevice, siteStatusProvider, tokenProvider, certificateProvider);
 
     public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData) =>
-        new(actionCenter, controllerApi, deviceClaimsHandler, providerHandlerFactory, loginData);
+        new(actionCenter, controllerApi, deviceClaimsHandler, providerHandlerFactory, loginData, tokenProvider);
 
     public SitesLogic CreateSitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider)
     {

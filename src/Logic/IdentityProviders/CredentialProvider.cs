@@ -6,14 +6,13 @@ using Shared.Client.Tokens;
 namespace Shared.Client.Logic.IdentityProviders;
 
 /// <summary>
-/// Sign-in with user name and password. They are kept after sign-in: a renewal signs in again
-/// with them, and an OTP or push may send the password.
+/// Sign-in with user name and password. A renewal asks the user for the password again.
 /// </summary>
 public class CredentialProvider(ProviderNameObject details) : IdentityProvider(details), IRememberMe
 {
     public Credentials Credentials { get; set; }
     public bool RememberMe { get; set; }
-    public override bool RequireUiAction => false;
+    public override bool RequireUiAction => true;
 
     public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo)
     {
@@ -24,4 +23,9 @@ public class CredentialProvider(ProviderNameObject details) : IdentityProvider(d
     }
 
     public override string? CreateDistinguishedOnBoardingCookieKey() => Credentials?.Username;
+
+    /// <summary>
+    /// Forgets the password; the user name stays, for the renewal and the OTP of the session.
+    /// </summary>
+    public override void DiscardToken(bool keepConnection = false) => Credentials = new Credentials(Credentials?.Username, null);
 }

@@ -59,6 +59,11 @@ namespace Shared.Client.Logic.Components.Controller {
                     }
 
                     HandleLoginMfa(body);
+                } catch (HttpUnauthorizedException) when (_identityProvider.RequireUiAction) {
+                    // The user's answer was refused: the renewal prompt asks again, with the error.
+                    Log.Warn($"Controller '{_controllerUrl}' refused the renewal of the claims token.");
+                    _userActionLifeCycleLogic.TokenRenewalResult(new ErrorMessage(DisplayMessages.AuthenticationFailed));
+                    InitiateTokenRenewal();
                 }
             }
 

@@ -677,6 +677,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
                 }
 
                 _userActionLifeCycleLogic = _connectedLogicFactory.CreateUserActionLifeCycleLogic(_loginData);
+                _userActionLifeCycleLogic.OnLogout += Logout;
                 _userActionLifeCycleLogic.Consume(_loginData.Consumables);
                 _sitesLogic = _connectedLogicFactory.CreateSitesLogic(_tokenProvider, _userActionLifeCycleLogic,
                     _siteStatusProvider);
@@ -709,6 +710,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
                 _controllerLogic!.OnLogout -= Logout;
                 _controllerLogic.Dispose();
                 _controllerLogic = null;
+                _userActionLifeCycleLogic!.OnLogout -= Logout;
                 _userActionLifeCycleLogic!.Dispose();
                 _userActionLifeCycleLogic = null;
                 _vpnDriverLogic!.OnNetworkIdleStatus -= HandleNetworkIdleStatus;

@@ -17,6 +17,7 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Debug;
@@ -27,17 +28,23 @@ namespace Shared.Client.Logic.Components.UserAction;
 /// Turns what the Controller and the Gateways ask of the user into prompts in the action center,
 /// and carries out the user's answers. What arrives from other threads waits for Process on the
 /// logic thread. An answer that waits for the Controller (a code, a push) is checked in the
-/// background, and its outcome again waits for Process.
+/// background, and its outcome again waits for Process. A revoked or removed session is signed out
+/// through OnLogout.
 /// </summary>
 public class UserActionLifeCycleLogic(
     ActionCenter actionCenter,
     IRemedyActionHandler remedyActionHandler,
     IDeviceClaimsHandler deviceClaimsHandler,
     ProviderHandlerFactory providerHandlerFactory,
-    LoginData loginData) : IRemedyConsumer, IDisposable
+    LoginData loginData,
+    ITokenProvider tokenProvider) : IRemedyConsumer, IDisposable
 {
     private readonly ConcurrentQueue<System.Action> _work = new();
     private readonly List<Ui.UserAction> _actions = [];
+    private ErrorMessage? _renewalError;
+    private (DateTime SignOutTime, string Reason)? _revocation;
+
+    public event LogoutDelegate OnLogout;
 
     public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider, bool autoLogin) => providerHandlerFactory.CreateProviderHandler(identityProvider);
 
@@ -58,6 +65,12 @@ public class UserActionLifeCycleLogic(
         {
             work();
         }
+
+        if (_revocation is { } revocation && DateTime.UtcNow >= revocation.SignOutTime)
+        {
+            _revocation = null;
+            SignOut(revocation.Reason);
+        }
     }
 
     public void RemoveRequests(Type actionType)
@@ -68,8 +81,18 @@ public class UserActionLifeCycleLogic(
         }
     }
 
+    /// <summary>
+    /// How a renewal ended: an error is shown on the renewal prompt that asks again, anything else
+    /// ends the prompt.
+    /// </summary>
     public void TokenRenewalResult(object? result)
     {
+        if (result is ErrorMessage error)
+        {
+            _renewalError = error;
+            return;
+        }
+
         RemoveRequests(typeof(RenewUserAction));
     }
 
@@ -126,11 +149,27 @@ public class UserActionLifeCycleLogic(
         }
     });
 
-    public void HandleTokenRenewal(TokenRenewal tokenRenewal) => throw new NotImplementedException();
+    /// <summary>
+    /// The claims token runs out: the Controller logic renews it, with the user where the identity
+    /// provider needs one.
+    /// </summary>
+    public void HandleTokenRenewal(TokenRenewal tokenRenewal) => _work.Enqueue(() =>
+    {
+        if (!tokenProvider.UpdateTokenId(tokenRenewal.Id, tokenRenewal.TimeLeft))
+        {
+            Log.Warn($"A Gateway asked to renew the unknown token '{tokenRenewal.Id}'.");
+        }
+    });
 
-    public void HandleTokenRevocation(TokenRevocation tokenRevocation) => throw new NotImplementedException();
+    public void HandleTokenRevocation(TokenRevocation tokenRevocation) => _work.Enqueue(() =>
+    {
+        Log.Warn($"Token '{tokenRevocation.Id}' is revoked, {tokenRevocation.TimeLeft} s left: {tokenRevocation.Reason}");
+        Request(new DisplayMessageAction("token-revocation", string.Format(DisplayMessages.TokenRevoked, tokenRevocation.Reason, tokenRevocation.TimeLeft), null),
+            Remove);
+        _revocation = (DateTime.UtcNow.AddSeconds(tokenRevocation.TimeLeft), tokenRevocation.Reason);
+    });
 
-    public void HandleSessionRemoved(SessionRemoved sessionRemoved) => throw new NotImplementedException();
+    public void HandleSessionRemoved(SessionRemoved sessionRemoved) => _work.Enqueue(() => SignOut(sessionRemoved.Reason));
 
     public void UploadLogs(string id, string hostname, string zipPath) => remedyActionHandler.UploadLogs(id, hostname, zipPath);
 
@@ -142,7 +181,8 @@ public class UserActionLifeCycleLogic(
                 Request(new MessageOfTheDayAction(motd.Message), Remove);
                 break;
             case PasswordWarningConsumable warning:
-                Request(new PasswordExpirationAction(warning.Message, warning.Expires), Remove);
+                // The UI closes it with appCancelled.
+                Request(new PasswordExpirationAction(warning.Message, warning.Expires) { Dismissable = true }, Remove);
                 break;
             case ProfileConfigurationUpdateConsumable update:
                 Request(new ProfileConfigurationUpdateAction(), action =>
@@ -154,14 +194,106 @@ public class UserActionLifeCycleLogic(
             case UnsupportedShortcutConsumable shortcut:
                 Request(new DisplayMessageAction("unsupported-shortcut", $"'{shortcut.Source}' can't be opened on this system.", null), Remove);
                 break;
+            case TokenRenewalConsumable renewal:
+                ShowRenewal(renewal.OnRenewalRequired);
+                break;
+            case RenewalMfaConsumable mfa:
+                ShowRenewalMfa(mfa);
+                break;
             case UpdateClientConsumable:
-            case TokenRenewalConsumable:
-            case RenewalMfaConsumable:
                 throw new NotImplementedException($"{consumable.GetType().Name} is not handled yet.");
             default:
                 Log.Warn($"Unknown consumable {consumable.GetType().Name}.");
                 break;
         }
+    }
+
+    /// <summary>
+    /// The renewal prompt of the session's identity provider. Its answer gives the provider what it
+    /// signs in with and starts the renewal; a refused answer comes back as a new prompt with the
+    /// error.
+    /// </summary>
+    private void ShowRenewal(System.Action onRenewalRequired)
+    {
+        var identityProvider = loginData.IdentityProvider;
+        RenewUserAction action = identityProvider switch
+        {
+            SamlProvider or OidcProvider => new RenewExternalAction(identityProvider.Name),
+            CertificateProvider { SecureCertificate.Pin: null } => new RenewCertificatePinAction(identityProvider.Name),
+            CertificateProvider => new RenewCertificateAction(identityProvider.Name),
+            _ => new RenewCredentialsAction(identityProvider.Name)
+        };
+        RemoveRequests(typeof(RenewUserAction));
+        (action.ErrorMessage, _renewalError) = (_renewalError, null);
+        Request(action, answer =>
+        {
+            switch (answer)
+            {
+                case RenewCredentialsAction credentials when identityProvider is CredentialProvider provider:
+                    provider.Credentials = new Credentials(provider.Credentials?.Username, credentials.Password);
+                    break;
+                case RenewCertificatePinAction pin when identityProvider is CertificateProvider { SecureCertificate: { } certificate }:
+                    certificate.Pin = pin.Pin;
+                    break;
+                case RenewExternalAction:
+                    var handler = providerHandlerFactory.CreateProviderHandler(identityProvider);
+                    handler.RenewToken(() => _work.Enqueue(() =>
+                    {
+                        handler.CleanUp();
+                        onRenewalRequired();
+                    }), null, false, false);
+                    return;
+            }
+
+            onRenewalRequired();
+        });
+    }
+
+    /// <summary>
+    /// The second factor the Controller asks for before it renews the claims token; the consumable
+    /// is told how it ended.
+    /// </summary>
+    private void ShowRenewalMfa(RenewalMfaConsumable mfa)
+    {
+        var identityProvider = loginData.IdentityProvider;
+        var action = new OtpAction("renewal-mfa", mfa.OtpMessage, new RemedyProperties(null, Guid.Empty, identityProvider.Name), null, true);
+        IOtpSeed seed = null;
+        void Initialize()
+        {
+            seed = remedyActionHandler.InitializeOnBoardingOtpSeed(identityProvider);
+            ApplySeed(action, seed);
+        }
+
+        try
+        {
+            Initialize();
+        }
+        catch (ErrorMessageException e)
+        {
+            Log.Warn($"The OTP of the renewal could not be set up: {e.Message}");
+            mfa.OnFailure();
+            return;
+        }
+
+        Request(action, answer => CheckInBackground(answer,
+            isCanceled => remedyActionHandler.ValidateOnBoardingOtp(identityProvider, seed, answer.IsFido2 ? answer.Fido2Pin : answer.Otp, isCanceled),
+            mfa.OnNewClaimsToken, Initialize, error =>
+            {
+                if (error is not OnBoardingLoginException)
+                {
+                    return false;
+                }
+
+                Remove(answer);
+                mfa.OnAuthenticationExpired();
+                return true;
+            }));
+    }
+
+    private void SignOut(string reason)
+    {
+        Log.Info($"Signing out: {reason}");
+        OnLogout?.Invoke(false, new ErrorMessage(reason));
     }
 
     /// <summary>
@@ -175,6 +307,11 @@ public class UserActionLifeCycleLogic(
             return;
         }
 
+        ApplySeed(action, seed);
+    }
+
+    private static void ApplySeed(OtpAction action, IOtpSeed seed)
+    {
         action.Initializing = false;
         action.ErrorMessage = null;
         switch (seed)
@@ -208,42 +345,52 @@ public class UserActionLifeCycleLogic(
 
         var info = new OtpRequestInformation(action.RemedyProperties, action.IsFido2 ? action.Fido2Pin : action.Otp, action.RadiusState,
             action.Timeout, action.IsPush, action.IsFido2, action.SendPassword);
-        var task = action.PushTask = new PushOtpTask();
         var identityProvider = loginData.IdentityProvider;
-        Task.Run(() => remedyActionHandler.ValidateOtp(identityProvider, info, () => task.Canceled))
-            .ContinueWith(validation => _work.Enqueue(() => OtpValidated(action, task, validation.Exception?.InnerException)));
+        CheckInBackground(action, isCanceled =>
+        {
+            remedyActionHandler.ValidateOtp(identityProvider, info, isCanceled);
+            return true;
+        }, _ => { }, () => InitializeOtp(action));
     }
 
     /// <summary>
-    /// A valid answer ends the action; a refused one stays open with the error, and a refused RADIUS
-    /// answer asks the Controller for a new challenge.
+    /// Checks the answer away from the logic thread. A valid answer ends the action; a refused one
+    /// stays open with the error, and a refused RADIUS answer asks for a new challenge first.
+    /// handled takes the errors of the caller's own.
     /// </summary>
-    private void OtpValidated(OtpAction action, PushOtpTask task, Exception? error)
+    private void CheckInBackground<TResult>(OtpAction action, Func<Func<bool>, TResult> check, Action<TResult> onValid, System.Action initialize,
+        Func<Exception, bool>? handled = null)
     {
-        if (task.Canceled || !_actions.Contains(action))
+        var task = action.PushTask = new PushOtpTask();
+        Task.Run(() => check(() => task.Canceled)).ContinueWith(validation => _work.Enqueue(() =>
         {
-            return;
-        }
-
-        switch (error)
-        {
-            case null:
-                Remove(action);
+            var error = validation.Exception?.InnerException;
+            if (task.Canceled || !_actions.Contains(action) || (error != null && handled?.Invoke(error) == true))
+            {
                 return;
-            case RadiusReinitializeException radius:
-                InitializeOtp(action);
-                action.ExtraErrorMessage = new ErrorMessage(radius.Message);
-                break;
-            case ErrorMessageException refused:
-                action.ErrorMessage = refused.ErrorMessage;
-                break;
-            default:
-                Log.Error($"OTP validation failed: {error}");
-                action.ErrorMessage = new ErrorMessage(DisplayMessages.InternalError);
-                break;
-        }
+            }
 
-        actionCenter.RequestNewInput(action);
+            switch (error)
+            {
+                case null:
+                    Remove(action);
+                    onValid(validation.Result);
+                    return;
+                case RadiusReinitializeException radius:
+                    initialize();
+                    action.ExtraErrorMessage = new ErrorMessage(radius.Message);
+                    break;
+                case ErrorMessageException refused:
+                    action.ErrorMessage = refused.ErrorMessage;
+                    break;
+                default:
+                    Log.Error($"OTP validation failed: {error}");
+                    action.ErrorMessage = new ErrorMessage(DisplayMessages.InternalError);
+                    break;
+            }
+
+            actionCenter.RequestNewInput(action);
+        }));
     }
 
     private void ValidatePassword(Ui.UserAction action, Func<EnterPasswordInfo> info)
@@ -305,6 +452,9 @@ public class UserActionLifeCycleLogic(
     /// </summary>
     private void Request<TAction>(TAction action, Action<TAction> onAnswer) where TAction : Ui.UserAction
     {
+        // A prompt asked for again, as a notice of a fixed id is after each renewal, takes the place
+        // of the pending one; one of a group joins it in the action center.
+        _actions.Where(pending => pending.Id == action.Id && pending.GroupIds.Count == 0).ToList().ForEach(Remove);
         action.OnUserInput += () => onAnswer(action);
         _actions.Add(action);
         actionCenter.RequestNewInput(action);

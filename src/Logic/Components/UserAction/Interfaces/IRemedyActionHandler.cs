@@ -1,3 +1,4 @@
+using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
@@ -15,6 +16,10 @@ public interface IRemedyActionHandler
     void ValidateOtp(IdentityProvider identityProvider, OtpRequestInformation info, Func<bool> isCanceled);
 
     bool ValidateEnterPassword(EnterPasswordInfo info, out ErrorMessage errorMessage);
+
+    IOtpSeed InitializeOnBoardingOtpSeed(IdentityProvider provider);
+
+    PostAuthenticationResponse ValidateOnBoardingOtp(IdentityProvider identityProvider, IOtpSeed seed, string otp, Func<bool> isCanceled);
 
     void UploadLogs(string id, string hostname, string zipPath);
 }

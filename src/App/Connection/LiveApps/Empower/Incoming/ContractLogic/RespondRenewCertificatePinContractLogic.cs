@@ -1,5 +1,6 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -7,6 +8,9 @@ public class RespondRenewCertificatePinContractLogic(RespondCertificatePinContra
 {
     public override object Execute(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        var action = GetUserAction<RenewCertificatePinAction>(statusProvider, Contract.Id);
+        action.Pin = Contract.Pin;
+        action.Submit();
+        return true;
     }
 }

@@ -1,5 +1,6 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -7,6 +8,9 @@ public class RespondRenewCredentialsContractLogic(RespondCredentialsContract con
 {
     public override object Execute(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        var action = GetUserAction<RenewCredentialsAction>(statusProvider, Contract.Id);
+        action.Password = Contract.Password;
+        action.Submit();
+        return true;
     }
 }

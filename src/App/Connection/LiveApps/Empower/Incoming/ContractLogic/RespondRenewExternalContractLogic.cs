@@ -1,5 +1,6 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -7,6 +8,7 @@ public class RespondRenewExternalContractLogic(RespondGenericContract contract) 
 {
     public override object Execute(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        GetUserAction<RenewExternalAction>(statusProvider, Contract.Id).Submit();
+        return true;
     }
 }
