@@ -67,6 +67,17 @@ public sealed class UiConnection : IDisposable
     public JsonObject WaitForNotification(string method, Func<JsonObject, bool> matches, TimeSpan? timeout = null) =>
         WaitFor(message => (string?)message["method"] == method && matches(message["params"]!.AsObject()), timeout)["params"]!.AsObject();
 
+    /// <summary>
+    /// Later waits see only what is received from now on.
+    /// </summary>
+    public void ForgetReceived()
+    {
+        lock (_messages)
+        {
+            _messages.Clear();
+        }
+    }
+
     public JsonObject WaitForModel(Func<JsonObject, bool> matches, TimeSpan? timeout = null) => WaitForNotification("setModel", matches, timeout);
 
     private JsonObject WaitFor(Func<JsonObject, bool> matches, TimeSpan? timeout = null)
