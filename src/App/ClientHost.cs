@@ -62,7 +62,7 @@ public class ClientHost
         secureStorage.OnChanged += StatusProvider.SendStoredSettings;
         _vpnDevice = new ProxyVpnDevice(new EnvironmentProxyAutoConfig());
         var sessionLogicFactory = new SessionLogicFactory(appConfiguration, appSettings, StatusProvider, _vpnDevice, shortcutHandler,
-            new PackageUpdateLogic(settingsManager, Path.Combine(dataFolder, "updates")), logPackageHandler);
+            new PackageUpdateLogic(settingsManager, secureStorage, Path.Combine(dataFolder, "updates")), logPackageHandler);
         _sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, new ClientIdleLogic(systemInformationProvider));
         StatusProvider.SessionCollectionLogic = _sessionCollectionLogic;
         _dispatcher = LogicDispatcher.For(StatusProvider);

@@ -9,6 +9,7 @@ public static class DisplayMessages
     public static string ApiIncompatibleError => I18NHelper.Localize(nameof(ApiIncompatibleError));
     public static string AuthenticationFailed => I18NHelper.Localize(nameof(AuthenticationFailed));
     public static string CertificateFailed => I18NHelper.Localize(nameof(CertificateFailed));
+    public static string ClientUpdateFailed => I18NHelper.Localize(nameof(ClientUpdateFailed));
     public static string ControllerConnectionError => I18NHelper.Localize(nameof(ControllerConnectionError));
     public static string InternalError => I18NHelper.Localize(nameof(InternalError));
     public static string InvalidCertificateError => I18NHelper.Localize(nameof(InvalidCertificateError));

@@ -16,6 +16,13 @@ public class CollectiveConfig
     public List<string> DnsServers { get; set; } = [];
     public List<string> DnsSearchDomains { get; set; } = [];
     public JsonObject? ClientSettings { get; set; }
+
+    /// <summary>
+    /// A client package, beside the config file, that the Controller offers as the client update.
+    /// </summary>
+    public string? ClientUpdatePackage { get; set; }
+
+    public bool ForceClientUpdate { get; set; }
     public string? HelpUrl { get; set; }
 
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
@@ -65,6 +72,11 @@ public class SiteConfig
     public List<EntitlementConfig> Entitlements { get; set; } = [];
 
     /// <summary>
+    /// The apps the site's Gateways announce to a client after its login.
+    /// </summary>
+    public List<AppConfig> Apps { get; set; } = [];
+
+    /// <summary>
     /// The site's Gateways refuse this many entitlement tokens as expired before they take one.
     /// </summary>
     public int RefuseEntitlementTokens { get; set; }
@@ -80,6 +92,13 @@ public class GatewayConfig
     public int Port { get; set; }
 
     public int Weight { get; set; } = 1;
+}
+
+public class AppConfig
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Url { get; set; } = "";
 }
 
 public class EntitlementConfig

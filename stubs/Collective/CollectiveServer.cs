@@ -15,6 +15,7 @@ public sealed class CollectiveServer : IDisposable
     private const int MaxApiVersion = 4;
     private const int PushSeconds = 60;
 
+    private readonly string _folder;
     private readonly CollectiveConfig _config;
     private readonly TokenIssuer _tokens;
     private readonly CertificateAuthority _authority;
@@ -25,10 +26,10 @@ public sealed class CollectiveServer : IDisposable
 
     private CollectiveServer(string configPath, int port)
     {
-        var folder = Path.GetDirectoryName(Path.GetFullPath(configPath))!;
+        _folder = Path.GetDirectoryName(Path.GetFullPath(configPath))!;
         _config = CollectiveConfig.Load(configPath);
-        _tokens = new TokenIssuer(folder);
-        _authority = new CertificateAuthority(folder);
+        _tokens = new TokenIssuer(_folder);
+        _authority = new CertificateAuthority(_folder);
         _gateways = _config.Sites.SelectMany(site => site.Gateways.Select(gateway => new Gateway(gateway, site, _tokens, _config.IdentityProviders))).ToList();
 
         var builder = WebApplication.CreateSlimBuilder();
@@ -62,11 +63,14 @@ public sealed class CollectiveServer : IDisposable
     public Gateway GetGateway(string name) => _gateways.Single(gateway => gateway.Name == name);
 
     /// <summary>
-    /// Has the Gateways send the notification to the clients of the user; the parameters are made
-    /// from the claims token id of each. False when no client of the user is connected.
+    /// Has the Gateways send the notification (or one of them the request, whose answer it logs) to
+    /// the clients of the user; the parameters are made from the claims token id of each. False when no
+    /// client of the user is connected.
     /// </summary>
-    public bool Notify(string username, string method, Func<string?, JsonObject> parameters) =>
-        _gateways.Select(gateway => gateway.Notify(username, method, parameters)).ToList().Contains(true);
+    public bool Notify(string username, string method, Func<string?, JsonObject> parameters, bool request = false) =>
+        request
+            ? _gateways.Any(gateway => gateway.Notify(username, method, parameters, true))
+            : _gateways.Select(gateway => gateway.Notify(username, method, parameters)).ToList().Contains(true);
 
     /// <summary>
     /// Approves the push sign-in the user's client waits for; false when none waits.
@@ -105,6 +109,16 @@ public sealed class CollectiveServer : IDisposable
             (string?)body["password"] == user.Password
                 ? AddClaim(context, user, "password", (string)body["claimSuffix"]!)
                 : Refuse($"password of '{user.Username}' for '{body["claimSuffix"]}' refused", "Wrong password.")));
+        _app.MapPost("/logs/{id}", async (HttpContext context, string id) =>
+        {
+            var form = await context.Request.ReadFormAsync();
+            return WithUser(context, user => StoreLogs(user, id, context.Request.Query["hostname"], form.Files[0]));
+        });
+        if (_config.ClientUpdatePackage is { } package)
+        {
+            _app.MapGet("/client-update/" + Path.GetFileName(package), () => Results.File(Path.Combine(_folder, package), "application/octet-stream"));
+        }
+
         _app.MapPost("/authentication/logout/", (HttpContext context) => WithUser(context, user =>
         {
             Log($"'{user.Username}' signed out");
@@ -210,6 +224,21 @@ public sealed class CollectiveServer : IDisposable
         return Results.Json(new { message }, statusCode: 401);
     }
 
+    /// <summary>
+    /// Keeps the logs a client uploaded beside the config file.
+    /// </summary>
+    private IResult StoreLogs(UserConfig user, string id, string? hostname, IFormFile file)
+    {
+        var path = Path.Combine(_folder, $"logs-{id}.zip");
+        using (var stored = File.Create(path))
+        {
+            file.CopyTo(stored);
+        }
+
+        Log($"logs '{id}' of '{user.Username}' from '{hostname}' stored: {file.Length} bytes in {path}");
+        return Results.Ok(new { });
+    }
+
     private IResult Authorize(UserConfig user)
     {
         var tokens = _config.Sites.Where(site => user.Sites.Contains(site.Name)).Select(site => IssueEntitlementToken(site)).ToList();
@@ -220,6 +249,8 @@ public sealed class CollectiveServer : IDisposable
             clientSettings = _config.ClientSettings,
             profileSettings = user.ProfileSettings,
             messageOfTheDay = user.MessageOfTheDay,
+            clientUpdateUrl = _config.ClientUpdatePackage is { } package ? $"https://localhost:{Port}/client-update/{Path.GetFileName(package)}" : null,
+            forceClientUpdate = _config.ForceClientUpdate,
             helpUrl = _config.HelpUrl
         });
     }

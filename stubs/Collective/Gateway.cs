@@ -147,10 +147,10 @@ public sealed class Gateway : IDisposable
     }
 
     /// <summary>
-    /// Sends the notification to the clients of the user, with parameters made from the claims token
-    /// id each holds; false when none is connected.
+    /// Sends the notification, or the request, to the clients of the user, with parameters made from
+    /// the claims token id each holds; false when none is connected.
     /// </summary>
-    public bool Notify(string user, string method, Func<string?, JsonObject> parameters)
+    public bool Notify(string user, string method, Func<string?, JsonObject> parameters, bool request = false)
     {
         List<(Stream Stream, Session Session)> clients;
         lock (_sessions)
@@ -160,7 +160,13 @@ public sealed class Gateway : IDisposable
 
         foreach (var (stream, session) in clients)
         {
-            SendJson(stream, new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method, ["params"] = parameters((string?)session.Claims?["tokenId"]) }.ToJsonString());
+            var message = new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method, ["params"] = parameters((string?)session.Claims?["tokenId"]) };
+            if (request)
+            {
+                message["id"] = Guid.NewGuid().ToString();
+            }
+
+            SendJson(stream, message.ToJsonString());
             Log($"sent '{method}' to '{user}'");
         }
 
@@ -175,6 +181,12 @@ public sealed class Gateway : IDisposable
         var request = JsonNode.Parse(message)!.AsObject();
         var method = (string?)request["method"];
         var parameters = request["params"] as JsonObject ?? [];
+        if (method == null)
+        {
+            Log($"'{session.User}' answered {request["id"]}: {(request["error"] ?? request["result"])?.ToJsonString() ?? "null"}");
+            return;
+        }
+
         (int Code, string Message)? error = method switch
         {
             "login" => CheckTokens(parameters, true, session),
@@ -199,6 +211,14 @@ public sealed class Gateway : IDisposable
         }
 
         SendJson(stream, answer.ToJsonString());
+        if (error == null && method is "login" && _site.Apps.Count > 0)
+        {
+            var apps = new JsonObject();
+            _site.Apps.ForEach(app => apps[app.Id] = new JsonObject { ["name"] = app.Name, ["url"] = app.Url });
+            SendJson(stream, new JsonObject { ["jsonrpc"] = "2.0", ["method"] = "app-update", ["params"] = new JsonObject { ["apps"] = apps } }.ToJsonString());
+            Log($"announced {_site.Apps.Count} app(s) to '{session.User}'");
+        }
+
         if (error == null && method is "login" or "update-tokens")
         {
             Remedy(stream, session);

@@ -18,7 +18,7 @@ public static class Program
         Console.WriteLine($"Controller on https://localhost:{server.Port}/");
         Console.WriteLine($"Profile link: {server.Link}");
         Console.WriteLine("Commands: 'stop <gateway>', 'start <gateway>', 'approve <user>', 'renew <user> <seconds>', " +
-                          "'revoke <user> <seconds> <reason>', 'remove <user> <reason>', 'quit'.");
+                          "'revoke <user> <seconds> <reason>', 'remove <user> <reason>', 'send-logs <user>', 'quit'.");
         var stopped = new ManualResetEventSlim();
         using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal =>
         {
@@ -57,7 +57,7 @@ public static class Program
                     case "approve" when words.Length == 2:
                         Console.WriteLine(server.ApprovePush(words[1]) ? $"Push of '{words[1]}' approved." : $"No push of '{words[1]}' waits.");
                         break;
-                    case "renew" or "revoke" or "remove" when words.Length == 2:
+                    case "renew" or "revoke" or "remove" or "send-logs" when words.Length == 2:
                         Notify(server, words[0], words[1]);
                         break;
                     default:
@@ -73,8 +73,8 @@ public static class Program
     }
 
     /// <summary>
-    /// Has the Gateways ask the user's client to renew its token, tell it the token is revoked, or
-    /// that its session was removed.
+    /// Has the Gateways ask the user's client to renew its token or to send its logs, tell it the
+    /// token is revoked, or that its session was removed.
     /// </summary>
     private static void Notify(CollectiveServer server, string command, string arguments)
     {
@@ -85,6 +85,8 @@ public static class Program
         {
             "renew" => server.Notify(words[0], "token-renewal-notification", id => new JsonObject { ["id"] = id, ["timeLeft"] = seconds }),
             "revoke" => server.Notify(words[0], "token-revocation", id => new JsonObject { ["id"] = id, ["reason"] = reason, ["timeLeft"] = seconds }),
+            "send-logs" => server.Notify(words[0], "send-logs", _ => new JsonObject { ["id"] = Guid.NewGuid().ToString("N"), ["hostname"] = Environment.MachineName },
+                true),
             _ => server.Notify(words[0], "session-removed", _ => new JsonObject { ["reason"] = reason })
         };
         Console.WriteLine(sent ? "Sent." : $"No client of '{words[0]}' is connected.");

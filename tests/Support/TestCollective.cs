@@ -16,7 +16,7 @@ public sealed class TestCollective : IDisposable
 
     public TestCollective(Action<Dictionary<string, object>>? configure = null)
     {
-        var folder = Directory.CreateTempSubdirectory("collective-test-").FullName;
+        var folder = Folder = Directory.CreateTempSubdirectory("collective-test-").FullName;
         var config = new Dictionary<string, object>
         {
             ["profileName"] = "Lab",
@@ -31,6 +31,11 @@ public sealed class TestCollective : IDisposable
     }
 
     public CollectiveServer Server { get; private set; }
+
+    /// <summary>
+    /// The folder of its config, where it keeps what it makes and receives.
+    /// </summary>
+    public string Folder { get; }
 
     /// <summary>
     /// The configuration of alice, in the configuration of the stand-in.

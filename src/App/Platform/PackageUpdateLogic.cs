@@ -7,9 +7,11 @@ namespace Shared.Client.App.Platform;
 
 /// <summary>
 /// A downloaded client package is installed by opening it with xdg-open, which hands it to the
-/// system's package installer.
+/// system's package installer. A package on a Controller's host is downloaded with the trust in
+/// its CA that the client stored.
 /// </summary>
-public class PackageUpdateLogic(ISettingsManager settingsManager, string downloadPath) : VersionUpdateLogic(settingsManager, downloadPath)
+public class PackageUpdateLogic(ISettingsManager settingsManager, ISecureStorage secureStorage, string downloadPath)
+    : VersionUpdateLogic(settingsManager, downloadPath, new FileDownloader(downloadPath, host => secureStorage.FetchCaCertificate(host, false)))
 {
     private string? _package;
 

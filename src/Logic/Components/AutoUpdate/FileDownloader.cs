@@ -1,12 +1,15 @@
+using System.Net.Security;
+using Shared.Communication.Rpc.Fetcher;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.AutoUpdate
 {
     /// <summary>
     /// Downloads a file into a folder in the background. A file already there under the same name
-    /// is taken as it is (a cached file).
+    /// is taken as it is (a cached file). A server the system does not trust is trusted when its
+    /// certificate chains to the CA that caOfHost gives for its host, as a Controller's does.
     /// </summary>
-    public class FileDownloader(string downloadPath)
+    public class FileDownloader(string downloadPath, Func<string, string?>? caOfHost = null)
     {
         public event Action<string, bool, bool> OnDownloadCompleted;
         public event Action<Exception> OnDownloadErrored;
@@ -26,7 +29,11 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                         return;
                     }
 
-                    using var client = new HttpClient();
+                    using var client = new HttpClient(new HttpClientHandler
+                    {
+                        ServerCertificateCustomValidationCallback = (_, certificate, _, errors) => errors == SslPolicyErrors.None ||
+                            (certificate != null && caOfHost?.Invoke(new Uri(url).Host) is { Length: > 0 } ca && RestFetcher.ChainsTo(certificate, ca, out _))
+                    });
                     var bytes = await client.GetByteArrayAsync(url);
                     await File.WriteAllBytesAsync(filePath + ".part", bytes);
                     File.Move(filePath + ".part", filePath);

@@ -200,8 +200,9 @@ public class UserActionLifeCycleLogic(
             case RenewalMfaConsumable mfa:
                 ShowRenewalMfa(mfa);
                 break;
-            case UpdateClientConsumable:
-                throw new NotImplementedException($"{consumable.GetType().Name} is not handled yet.");
+            case UpdateClientConsumable update:
+                ShowClientUpdate(update.UpdateResult);
+                break;
             default:
                 Log.Warn($"Unknown consumable {consumable.GetType().Name}.");
                 break;
@@ -288,6 +289,32 @@ public class UserActionLifeCycleLogic(
                 mfa.OnAuthenticationExpired();
                 return true;
             }));
+    }
+
+    /// <summary>
+    /// The client update while it downloads, once it is ready (the answer starts it, or shows why
+    /// it could not) and when the download failed (the answer dismisses it).
+    /// </summary>
+    private void ShowClientUpdate(UpdateClientResult result)
+    {
+        var action = new NewClientUpdateAction
+        {
+            IsDownloading = result.State == UpdateClientState.Downloading,
+            UpdateLink = result.UpdateLink,
+            IsUpgradableGnomeSoftware = result.IsUpgradableGnomeSoftware,
+            ErrorMessage = result.State == UpdateClientState.Error ? new ErrorMessage(DisplayMessages.ClientUpdateFailed) : null
+        };
+        Request(action, answer =>
+        {
+            if (result.State != UpdateClientState.Complete || result.StartUpdateAction(out var errorMessage))
+            {
+                Remove(answer);
+                return;
+            }
+
+            answer.ErrorMessage = errorMessage;
+            actionCenter.RequestNewInput(answer);
+        });
     }
 
     private void SignOut(string reason)

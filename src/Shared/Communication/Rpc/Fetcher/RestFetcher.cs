@@ -161,6 +161,21 @@ public class RestFetcher(Uri baseUri, int apiVersion, string? caCertificate, str
         }
     }
 
+    /// <summary>
+    /// Whether the certificate chains to the CA in PEM; status tells why not.
+    /// </summary>
+    public static bool ChainsTo(X509Certificate certificate, string caCertificate, out string status)
+    {
+        using var ca = X509Certificate2.CreateFromPem(caCertificate);
+        using var customChain = new X509Chain();
+        customChain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        customChain.ChainPolicy.CustomTrustStore.Add(ca);
+        customChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        var chains = customChain.Build(X509CertificateLoader.LoadCertificate(certificate.GetRawCertData()));
+        status = string.Join(", ", customChain.ChainStatus.Select(s => s.Status));
+        return chains;
+    }
+
     private bool ValidateServerCertificate(object sender, X509Certificate? certificate, X509Chain? chain, SslPolicyErrors errors)
     {
         if (caCertificate == null)
@@ -174,14 +189,9 @@ public class RestFetcher(Uri baseUri, int apiVersion, string? caCertificate, str
             return false;
         }
 
-        using var ca = X509Certificate2.CreateFromPem(caCertificate);
-        using var customChain = new X509Chain();
-        customChain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-        customChain.ChainPolicy.CustomTrustStore.Add(ca);
-        customChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-        if (!customChain.Build(X509CertificateLoader.LoadCertificate(certificate.GetRawCertData())))
+        if (!ChainsTo(certificate, caCertificate, out var status))
         {
-            Log.Warn($"Server certificate of '{baseUri.Host}' does not chain to the CA: {string.Join(", ", customChain.ChainStatus.Select(s => s.Status))}");
+            Log.Warn($"Server certificate of '{baseUri.Host}' does not chain to the CA: {status}");
             _certificateError = new CertificateInvalidException(true);
             return false;
         }
