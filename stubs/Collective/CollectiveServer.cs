@@ -19,6 +19,7 @@ public sealed class CollectiveServer : IDisposable
     private readonly CollectiveConfig _config;
     private readonly TokenIssuer _tokens;
     private readonly CertificateAuthority _authority;
+    private readonly ExternalIdentityProviders _identityProviders;
     private readonly WebApplication _app;
     private readonly List<Gateway> _gateways;
     private readonly ConcurrentDictionary<string, string> _otpSecrets = new();
@@ -30,6 +31,7 @@ public sealed class CollectiveServer : IDisposable
         _config = CollectiveConfig.Load(configPath);
         _tokens = new TokenIssuer(_folder);
         _authority = new CertificateAuthority(_folder);
+        _identityProviders = new ExternalIdentityProviders(_config, _folder);
         _gateways = _config.Sites.SelectMany(site => site.Gateways.Select(gateway => new Gateway(gateway, site, _tokens, _config.IdentityProviders))).ToList();
 
         var builder = WebApplication.CreateSlimBuilder();
@@ -42,6 +44,7 @@ public sealed class CollectiveServer : IDisposable
         _app = builder.Build();
         _app.Use(CheckApiVersion);
         MapController();
+        _identityProviders.Map(_app, () => Port);
         _app.StartAsync().Wait();
         Port = new Uri(_app.Urls.First()).Port;
     }
@@ -126,9 +129,9 @@ public sealed class CollectiveServer : IDisposable
         }));
     }
 
-    private static IResult ProviderAnswer(IdentityProviderConfig? provider) => provider == null
+    private IResult ProviderAnswer(IdentityProviderConfig? provider) => provider == null
         ? Results.NotFound()
-        : Results.Json(new { id = provider.Id, name = provider.Name, type = provider.Type });
+        : Results.Json(new { id = provider.Id, name = provider.Name, type = provider.Type, redirectUrl = ExternalIdentityProviders.RedirectUrl(provider, Port) });
 
     /// <summary>
     /// Signs in with the provider's credentials, or again for the user of a valid claims token.
@@ -141,8 +144,20 @@ public sealed class CollectiveServer : IDisposable
             return Results.Json(new { message = "Unknown identity provider." }, statusCode: 400);
         }
 
-        var user = (string?)login["password"] == null ? UserOf(context) : null;
-        user ??= _config.Users.Find(u => u.Username == (string?)login["username"] && u.Password == (string?)login["password"]);
+        if (provider.Type == "Saml" && login["samlResponse"] == null)
+        {
+            // No answer of the identity provider yet: see there first.
+            context.Response.Headers.Location = ExternalIdentityProviders.RedirectUrl(provider, Port);
+            return Results.StatusCode(303);
+        }
+
+        var user = provider.Type switch
+        {
+            "Saml" => _identityProviders.CheckSamlResponse((string?)login["samlResponse"]),
+            "Oidc" => _identityProviders.CheckIdToken((string?)login["idToken"]),
+            _ => (string?)login["password"] == null ? UserOf(context) : null
+        };
+        user ??= provider.Type is "Saml" or "Oidc" ? null : _config.Users.Find(u => u.Username == (string?)login["username"] && u.Password == (string?)login["password"]);
         if (user == null)
         {
             Log($"sign-in of '{login["username"]}' at '{provider.Name}' refused");

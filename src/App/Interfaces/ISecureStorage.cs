@@ -25,6 +25,7 @@ public interface ISecureStorage
     void RemoveCredentials(string profile);
 
     string FetchOidcRefreshToken(string providerName);
+    void StoreOidcRefreshToken(string providerName, string refreshToken);
     void RemoveOidcRefreshToken(string providerName);
 
     string FetchOnBoardingCookie(string key);

@@ -68,6 +68,7 @@ public class SecureStorage : ISecureStorage
     public void StoreCredentials(string profile, Credentials credentials) => Write(s => s.Credentials[profile] = credentials);
     public void RemoveCredentials(string profile) => Write(s => s.Credentials.Remove(profile ?? ""));
     public string FetchOidcRefreshToken(string providerName) => Read(s => s.OidcRefreshTokens, providerName);
+    public void StoreOidcRefreshToken(string providerName, string refreshToken) => Write(s => s.OidcRefreshTokens[providerName] = refreshToken);
     public void RemoveOidcRefreshToken(string providerName) => Write(s => s.OidcRefreshTokens.Remove(providerName ?? ""));
     public string FetchOnBoardingCookie(string key) => Read(s => s.OnBoardingCookies, key);
     public void StoreOnBoardingCookie(string key, string cookie) => Write(s => s.OnBoardingCookies[key] = cookie);

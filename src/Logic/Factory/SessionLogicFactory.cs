@@ -39,7 +39,7 @@ public class SessionLogicFactory(
             appSettings.Setup, deviceClaimsHandler, new OverrideSrcIpProvider(), ConnectionTimeoutSeconds);
         var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider,
             appConfiguration.SettingsManager.ProtectionProfileMode);
-        var providerHandlerFactory = new ProviderHandlerFactory();
+        var providerHandlerFactory = new ProviderHandlerFactory(actionCenter, secureStorage);
         var loginLogicFactory = new LoginLogicFactory(profile, controllerLoginApi, actionCenter, appSettings, secureStorage, providerHandlerFactory);
         var connectedLogicFactory = new ConnectedLogicFactory(appConfiguration.SettingsManager.IsService, actionCenter, controllerApi,
             tokenProvider, certificateProvider, deviceClaimsHandler, appConfiguration.SystemInformationProvider, vpnDevice,

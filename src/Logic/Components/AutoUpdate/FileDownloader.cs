@@ -1,4 +1,3 @@
-using System.Net.Security;
 using Shared.Communication.Rpc.Fetcher;
 using Shared.Debug;
 
@@ -29,11 +28,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                         return;
                     }
 
-                    using var client = new HttpClient(new HttpClientHandler
-                    {
-                        ServerCertificateCustomValidationCallback = (_, certificate, _, errors) => errors == SslPolicyErrors.None ||
-                            (certificate != null && caOfHost?.Invoke(new Uri(url).Host) is { Length: > 0 } ca && RestFetcher.ChainsTo(certificate, ca, out _))
-                    });
+                    using var client = new HttpClient(RestFetcher.TrustingCaOf(host => caOfHost?.Invoke(host)));
                     var bytes = await client.GetByteArrayAsync(url);
                     await File.WriteAllBytesAsync(filePath + ".part", bytes);
                     File.Move(filePath + ".part", filePath);

@@ -176,6 +176,16 @@ public class RestFetcher(Uri baseUri, int apiVersion, string? caCertificate, str
         return chains;
     }
 
+    /// <summary>
+    /// A handler that trusts what the system trusts, and a server whose certificate chains to the CA
+    /// that caOfHost gives for its host.
+    /// </summary>
+    public static HttpClientHandler TrustingCaOf(Func<string, string?> caOfHost) => new()
+    {
+        ServerCertificateCustomValidationCallback = (request, certificate, _, errors) => errors == SslPolicyErrors.None ||
+            (certificate != null && caOfHost(request.RequestUri!.Host) is { Length: > 0 } ca && ChainsTo(certificate, ca, out var _))
+    };
+
     private bool ValidateServerCertificate(object sender, X509Certificate? certificate, X509Chain? chain, SslPolicyErrors errors)
     {
         if (caCertificate == null)
