@@ -109,7 +109,8 @@ public sealed class CollectiveServer : IDisposable
             InitializeOtp(user, _config.IdentityProviders.Find(p => p.Id.ToString() == (string?)body["providerId"]))));
         _app.MapPost("/authentication/otp/", (HttpContext context, JsonObject body) => WithUser(context, user => ValidateOtp(context, user, body)));
         _app.MapPost("/authentication/enter-password", (HttpContext context, JsonObject body) => WithUser(context, user =>
-            (string?)body["password"] == user.Password
+            (string?)body["password"] == user.Password || _identityProviders.CheckSamlResponse((string?)body["samlResponse"]) == user ||
+            _identityProviders.CheckIdToken((string?)body["idToken"]) == user
                 ? AddClaim(context, user, "password", (string)body["claimSuffix"]!)
                 : Refuse($"password of '{user.Username}' for '{body["claimSuffix"]}' refused", "Wrong password.")));
         _app.MapPost("/logs/{id}", async (HttpContext context, string id) =>

@@ -237,12 +237,7 @@ public class UserActionLifeCycleLogic(
                     certificate.Pin = pin.Pin;
                     break;
                 case RenewExternalAction:
-                    var handler = providerHandlerFactory.CreateProviderHandler(identityProvider);
-                    handler.RenewToken(() => _work.Enqueue(() =>
-                    {
-                        handler.CleanUp();
-                        onRenewalRequired();
-                    }), null, false, false);
+                    SignInAgainAtProvider(identityProvider, onRenewalRequired);
                     return;
             }
 
@@ -446,13 +441,27 @@ public class UserActionLifeCycleLogic(
     private void ValidateExternalPassword(EnterPasswordExternalAction action)
     {
         var identityProvider = loginData.IdentityProvider;
-        var handler = providerHandlerFactory.CreateProviderHandler(identityProvider);
-        handler.RenewToken(() => _work.Enqueue(() =>
+        SignInAgainAtProvider(identityProvider, () => ValidatePassword(action, () => new EnterPasswordInfo(action.RemedyProperties,
+            samlToken: (identityProvider as SamlProvider)?.Token, idToken: (identityProvider as OidcProvider)?.IdToken)));
+    }
+
+    /// <summary>
+    /// Gets a new token from the external identity provider, then goes on; a stored refresh token
+    /// may get it at once, without the browser.
+    /// </summary>
+    private void SignInAgainAtProvider(IdentityProvider identityProvider, System.Action then)
+    {
+        var handler = providerHandlerFactory.CreateProviderHandler(identityProvider)!;
+        void Done()
         {
             handler.CleanUp();
-            ValidatePassword(action, () => new EnterPasswordInfo(action.RemedyProperties, samlToken: (identityProvider as SamlProvider)?.Token,
-                idToken: (identityProvider as OidcProvider)?.IdToken));
-        }), null, false, false);
+            then();
+        }
+
+        if (handler.RenewToken(() => _work.Enqueue(Done), null, false, false))
+        {
+            Done();
+        }
     }
 
     /// <summary>
