@@ -5,7 +5,8 @@ namespace Shared.Client.Tests.Support;
 
 /// <summary>
 /// The stand-in Controller with one user, alice, entitled to the sites Lab and Office, each with
-/// one Gateway, and a TOTP provider "otp", over a folder of its own.
+/// one Gateway, a TOTP provider "otp" and the external identity providers "saml" and "oidc", over a
+/// folder of its own.
 /// </summary>
 public sealed class TestCollective : IDisposable
 {
@@ -20,7 +21,11 @@ public sealed class TestCollective : IDisposable
         var config = new Dictionary<string, object>
         {
             ["profileName"] = "Lab",
-            ["identityProviders"] = new[] { new { name = "local", type = "Credentials" }, new { name = "otp", type = "Totp" } },
+            ["identityProviders"] = new[]
+            {
+                new { name = "local", type = "Credentials" }, new { name = "otp", type = "Totp" }, new { name = "saml", type = "Saml" },
+                new { name = "oidc", type = "Oidc" }
+            },
             ["users"] = new[] { new Dictionary<string, object> { ["username"] = Username, ["password"] = Password, ["sites"] = new[] { "Lab", "Office" } } },
             ["sites"] = new[] { Site("Lab", "10.200.0.2", "gateway-1"), Site("Office", "10.201.0.2", "gateway-2") }
         };
