@@ -4,7 +4,16 @@ namespace Shared.Client.Tests.App;
 
 public class ExternalSignInTests
 {
-    private static string Link(TestCollective collective, string provider) => collective.Link.Replace("identityProvider=local", "identityProvider=" + provider);
+    /// <summary>
+    /// Adds the profile of the provider and asks for its sign-in link.
+    /// </summary>
+    private static string SignInLink(UiConnection ui, TestCollective collective, string provider)
+    {
+        ui.Result("setProvidedUrl", new { url = collective.Link.Replace("identityProvider=local", "identityProvider=" + provider) });
+        ui.WaitForModel(model => model.HasAction("loginExternal"));
+        ui.Result("loginSaml");
+        return (string)ui.WaitForNotification("samlLink", _ => true)["url"]!;
+    }
 
     [Fact]
     public void AWrongPasswordAtTheSamlFormKeepsTheClientWaitingAndTheRightOneSignsIn()
@@ -12,10 +21,7 @@ public class ExternalSignInTests
         using var collective = new TestCollective();
         using var client = new TestClient();
         using var ui = client.ConnectReady();
-        ui.Result("setProvidedUrl", new { url = Link(collective, "saml") });
-        ui.WaitForModel(model => model.HasAction("loginExternal"));
-        ui.Result("loginSaml");
-        var link = (string)ui.WaitForNotification("samlLink", _ => true)["url"]!;
+        var link = SignInLink(ui, collective, "saml");
 
         Assert.Null(Browser.SignIn(link, "wrong"));
         Browser.Open(Browser.SignIn(link, TestCollective.Password)!);
@@ -30,10 +36,7 @@ public class ExternalSignInTests
         using var collective = new TestCollective();
         using var client = new TestClient();
         using var ui = client.ConnectReady();
-        ui.Result("setProvidedUrl", new { url = Link(collective, "saml") });
-        ui.WaitForModel(model => model.HasAction("loginExternal"));
-        ui.Result("loginSaml");
-        var back = Browser.SignIn((string)ui.WaitForNotification("samlLink", _ => true)["url"]!, TestCollective.Password)!;
+        var back = Browser.SignIn(SignInLink(ui, collective, "saml"), TestCollective.Password)!;
 
         Browser.Open(back.Replace("SAMLResponse=PH", "SAMLResponse=QH"));
 
@@ -49,10 +52,7 @@ public class ExternalSignInTests
         using (var first = new TestClient(dataFolder))
         {
             using var ui = first.ConnectReady();
-            ui.Result("setProvidedUrl", new { url = Link(collective, "oidc") });
-            ui.WaitForModel(model => model.HasAction("loginExternal"));
-            ui.Result("loginSaml");
-            Browser.Open(Browser.SignIn((string)ui.WaitForNotification("samlLink", _ => true)["url"]!, TestCollective.Password)!);
+            Browser.Open(Browser.SignIn(SignInLink(ui, collective, "oidc"), TestCollective.Password)!);
             ui.WaitForModel(model => model.Username() == TestCollective.Username);
         }
 
