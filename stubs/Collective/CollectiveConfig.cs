@@ -49,6 +49,11 @@ public class UserConfig
     public string? MessageOfTheDay { get; set; }
 
     /// <summary>
+    /// A second factor at sign-in, Totp or Push, until the device is on-boarded.
+    /// </summary>
+    public string? Mfa { get; set; }
+
+    /// <summary>
     /// Days until the password expires; the Controller warns at each sign-in.
     /// </summary>
     public int? PasswordExpiresInDays { get; set; }

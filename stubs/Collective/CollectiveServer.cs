@@ -106,7 +106,15 @@ public sealed class CollectiveServer : IDisposable
         _app.MapPost("/certificate-authority/csr/client/", (HttpContext context, JsonObject body) => WithUser(context, user =>
             Results.Json(new { certificate = _authority.SignClientCertificate((string)body["publicKey"]!, $"CN={user.Username}") })));
         _app.MapPost("/authentication/otp/initialize/", (HttpContext context, JsonObject body) => WithUser(context, user =>
-            InitializeOtp(user, _config.IdentityProviders.Find(p => p.Id.ToString() == (string?)body["providerId"]))));
+            InitializeOtp(user, _config.IdentityProviders.Find(p => p.Id.ToString() == (string?)body["providerId"])?.Type)));
+        _app.MapPost("/authentication/on-boarding/otp/initialize/", (HttpContext context, JsonObject login) => SignedInUser(context, login) is { } user
+            ? InitializeOtp(user, user.Mfa)
+            : Refuse($"on-boarding of '{login["username"]}' refused", "Wrong user name or password."));
+        _app.MapPost("/authentication/on-boarding/otp/", (HttpContext context, JsonObject login) => SignedInUser(context, login) is not { } user
+            ? Results.Json(new { failureType = "Login", message = "Sign in again." }, statusCode: 401)
+            : OtpValid(user, user.Mfa, (string?)login["otp"]?["otp"])
+                ? SignedIn(user, "on-boarding", login)
+                : Refuse($"on-boarding OTP of '{user.Username}' refused", "Wrong code."));
         _app.MapPost("/authentication/otp/", (HttpContext context, JsonObject body) => WithUser(context, user => ValidateOtp(context, user, body)));
         _app.MapPost("/authentication/enter-password", (HttpContext context, JsonObject body) => WithUser(context, user =>
             (string?)body["password"] == user.Password || _identityProviders.CheckSamlResponse((string?)body["samlResponse"]) == user ||
@@ -152,23 +160,54 @@ public sealed class CollectiveServer : IDisposable
             return Results.StatusCode(303);
         }
 
-        var user = provider.Type switch
-        {
-            "Saml" => _identityProviders.CheckSamlResponse((string?)login["samlResponse"]),
-            "Oidc" => _identityProviders.CheckIdToken((string?)login["idToken"]),
-            _ => (string?)login["password"] == null ? UserOf(context) : null
-        };
-        user ??= provider.Type is "Saml" or "Oidc" ? null : _config.Users.Find(u => u.Username == (string?)login["username"] && u.Password == (string?)login["password"]);
+        var user = SignedInUser(context, login);
         if (user == null)
         {
             Log($"sign-in of '{login["username"]}' at '{provider.Name}' refused");
             return Results.Json(new { failureType = "Credentials", message = "Wrong user name or password." }, statusCode: 401);
         }
 
-        Log($"'{user.Username}' signed in at '{provider.Name}' from device '{login["deviceId"]}'");
+        if (user.Mfa != null && UserOf(context) == null && (string?)_tokens.Verify((string?)login["onBoardingCookie"])?["device"] != DeviceOf(user, login))
+        {
+            Log($"'{user.Username}' needs a second factor on device '{login["deviceId"]}'");
+            return Results.Json(new { message = "A second factor is required.", otpRequired = true, otpMessage = "Enter your one-time code.", username = user.Username },
+                statusCode: 412);
+        }
+
+        return SignedIn(user, provider.Name, login);
+    }
+
+    /// <summary>
+    /// The user that the sign-in proves: by the identity provider's answer, the password, or (for a
+    /// renewal without a password) the claims token of the bearer header.
+    /// </summary>
+    private UserConfig? SignedInUser(HttpContext context, JsonObject login)
+    {
+        var provider = _config.IdentityProviders.Find(p => p.Name == (string?)login["providerName"]);
+        var user = provider?.Type switch
+        {
+            "Saml" => _identityProviders.CheckSamlResponse((string?)login["samlResponse"]),
+            "Oidc" => _identityProviders.CheckIdToken((string?)login["idToken"]),
+            _ => (string?)login["password"] == null ? UserOf(context) : null
+        };
+        return user ?? (provider?.Type is "Saml" or "Oidc" ? null : _config.Users.Find(u => u.Username == (string?)login["username"] && u.Password == (string?)login["password"]));
+    }
+
+    private static string DeviceOf(UserConfig user, JsonObject login) => $"{user.Username}@{login["deviceId"]}";
+
+    /// <summary>
+    /// The claims token of the user, and after a second factor the on-boarding cookie that spares
+    /// the device the next one.
+    /// </summary>
+    private IResult SignedIn(UserConfig user, string how, JsonObject login)
+    {
+        Log($"'{user.Username}' signed in at '{how}' from device '{login["deviceId"]}'");
         return Results.Json(new
         {
             claimsToken = IssueClaimsToken(user),
+            onBoardingCookie = how == "on-boarding"
+                ? _tokens.Issue(new JsonObject { ["device"] = DeviceOf(user, login), ["expirationTime"] = DateTime.UtcNow.AddYears(1) })
+                : null,
             dnsServers = _config.DnsServers,
             dnsSearchDomains = _config.DnsSearchDomains,
             passwordWarning = user.PasswordExpiresInDays is { } days
@@ -181,9 +220,9 @@ public sealed class CollectiveServer : IDisposable
     /// A TOTP provider hands out the user's secret the first time; a push provider waits for the
     /// approval.
     /// </summary>
-    private IResult InitializeOtp(UserConfig user, IdentityProviderConfig? provider)
+    private IResult InitializeOtp(UserConfig user, string? kind)
     {
-        switch (provider?.Type)
+        switch (kind)
         {
             case "Totp" when !_otpSecrets.ContainsKey(user.Username):
                 var secret = _otpSecrets[user.Username] = Totp.ToBase32(RandomNumberGenerator.GetBytes(20));
@@ -205,19 +244,24 @@ public sealed class CollectiveServer : IDisposable
     private IResult ValidateOtp(HttpContext context, UserConfig user, JsonObject body)
     {
         var suffix = (string)body["claimSuffix"]!;
-        var provider = _config.IdentityProviders.Find(p => p.Id.ToString() == (string?)body["providerId"]);
-        if (provider?.Type == "Push")
+        return OtpValid(user, _config.IdentityProviders.Find(p => p.Id.ToString() == (string?)body["providerId"])?.Type, (string?)body["otp"])
+            ? AddClaim(context, user, "otp", suffix)
+            : Refuse($"OTP of '{user.Username}' for '{suffix}' refused", "Wrong code.");
+    }
+
+    /// <summary>
+    /// A TOTP code computed from the user's secret, or a push approved in time.
+    /// </summary>
+    private bool OtpValid(UserConfig user, string? kind, string? code)
+    {
+        if (kind == "Push")
         {
             var push = _pushes[user.Username] = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             Log($"push for '{user.Username}' waits: type 'approve {user.Username}'");
-            return push.Task.Wait(TimeSpan.FromSeconds(PushSeconds))
-                ? AddClaim(context, user, "otp", suffix)
-                : Refuse($"push of '{user.Username}' for '{suffix}' not approved", "The push was not approved in time.");
+            return push.Task.Wait(TimeSpan.FromSeconds(PushSeconds));
         }
 
-        return provider?.Type == "Totp" && _otpSecrets.TryGetValue(user.Username, out var secret) && Totp.IsValid(Totp.FromBase32(secret), (string?)body["otp"])
-            ? AddClaim(context, user, "otp", suffix)
-            : Refuse($"OTP of '{user.Username}' for '{suffix}' refused", "Wrong code.");
+        return kind == "Totp" && _otpSecrets.TryGetValue(user.Username, out var secret) && Totp.IsValid(Totp.FromBase32(secret), code);
     }
 
     /// <summary>

@@ -7,6 +7,7 @@ using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
@@ -40,6 +41,7 @@ public class LoginLogic : IDisposable
     private ILoginHandler? _handler;
     private Task<LoginHandlerResult>? _pending;
     private DisplayMessageAction? _setupError;
+    private OnBoardingOtpAction? _onBoardingOtp;
     private ErrorMessage? _logoutErrorMessage;
     private bool _autoLoginRetrying;
     private bool _autoLoginCancelled;
@@ -87,6 +89,11 @@ public class LoginLogic : IDisposable
 
         var result = _pending.Result;
         _pending = null;
+        if (result.LoginState != LoginState.OnBoardingOtp)
+        {
+            RemoveOnBoardingOtp();
+        }
+
         switch (result.LoginState)
         {
             case LoginState.NeedsProcessing:
@@ -101,7 +108,8 @@ public class LoginLogic : IDisposable
                 StartLogin(false, currentTime, result.ErrorMessage);
                 return false;
             case LoginState.OnBoardingOtp:
-                throw new NotImplementedException("On-boarding with an OTP is not supported yet.");
+                ShowOnBoardingOtp(result.ErrorMessage);
+                return false;
             default:
                 _handler?.Dispose();
                 _handler = null;
@@ -235,10 +243,93 @@ public class LoginLogic : IDisposable
         _setupError = null;
     }
 
+    /// <summary>
+    /// The second factor the Controller asks for at sign-in, set up from the on-boarding seed. Each
+    /// answer is checked away from the logic thread: a refused one shows its error on the open
+    /// action, a valid one finishes the sign-in, and an expired first step starts it again.
+    /// </summary>
+    private void ShowOnBoardingOtp(ErrorMessage? errorMessage)
+    {
+        if (_onBoardingOtp == null)
+        {
+            _onBoardingOtp = new OnBoardingOtpAction { Message = _loginData.OnBoardingOtpMessage };
+            _onBoardingOtp.OnUserInput += ValidateOnBoardingOtp;
+        }
+
+        // A refused RADIUS answer brings a new challenge.
+        switch (_loginData.OnBoardingOtpSeed)
+        {
+            case SecretOtp secret:
+                (_onBoardingOtp.Secret, _onBoardingOtp.Barcode, _onBoardingOtp.OtpAuthUrl, _onBoardingOtp.InputType) =
+                    (secret.Secret, secret.Barcode, secret.OtpAuthUrl, secret.InputType);
+                break;
+            case RadiusChallenge radius:
+                (_onBoardingOtp.Message, _onBoardingOtp.InputType) = (radius.ResponseMessage, radius.InputType);
+                break;
+            case PushOtp:
+                _onBoardingOtp.Push = true;
+                break;
+            case FIDO2Otp:
+                _onBoardingOtp.FIDO2 = true;
+                break;
+            case NoSeed noSeed:
+                _onBoardingOtp.InputType = noSeed.InputType;
+                break;
+        }
+
+        (_onBoardingOtp.ErrorMessage, _onBoardingOtp.Authenticating, _onBoardingOtp.WaitingPush) = (errorMessage, false, false);
+        _actionCenter.RequestNewInput(_onBoardingOtp);
+    }
+
+    private void ValidateOnBoardingOtp()
+    {
+        var action = _onBoardingOtp!;
+        var otp = action.FIDO2 ? action.Fido2Pin : action.Otp;
+        action.WaitingPush = action.Push;
+        _pending = Task.Run(() =>
+        {
+            try
+            {
+                // An answer whose action has gone, as after cancelLogin, is discarded.
+                _controllerLoginApi.LoginWithOnBoardingOtp(_loginData, otp, () => _onBoardingOtp != action);
+                return new LoginHandlerResult(LoginState.LoggingIn);
+            }
+            catch (OnBoardingLoginException e)
+            {
+                return new LoginHandlerResult(LoginState.Login, new ErrorMessage(e.Message));
+            }
+            catch (RadiusReinitializeException e)
+            {
+                _loginData.OnBoardingOtpSeed = _controllerLoginApi.InitializeOnBoardingOtpSeed();
+                return new LoginHandlerResult(LoginState.OnBoardingOtp, new ErrorMessage(e.Message));
+            }
+            catch (ErrorMessageException e)
+            {
+                return new LoginHandlerResult(LoginState.OnBoardingOtp, e.ErrorMessage);
+            }
+            catch (Exception e)
+            {
+                Log.Error($"Sign-in with the OTP failed: {e}");
+                return new LoginHandlerResult(LoginState.OnBoardingOtp, new ErrorMessage(DisplayMessages.InternalError));
+            }
+        });
+    }
+
+    private void RemoveOnBoardingOtp()
+    {
+        if (_onBoardingOtp != null)
+        {
+            _onBoardingOtp.OnUserInput -= ValidateOnBoardingOtp;
+            _actionCenter.RemoveRequest(_onBoardingOtp);
+            _onBoardingOtp = null;
+        }
+    }
+
     public void Dispose()
     {
         _actionCenter.OnAutoLoginCancelled -= HandleAutoLoginCancelled;
         RemoveSetupError();
+        RemoveOnBoardingOtp();
         _handler?.Dispose();
         _handler = null;
     }
