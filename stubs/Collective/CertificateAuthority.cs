@@ -51,6 +51,30 @@ public class CertificateAuthority
     public string CaFingerprint => Ca.GetCertHashString(HashAlgorithmName.SHA256).ToLowerInvariant();
 
     /// <summary>
+    /// The thumbprint of the user's certificate, issued by this CA with its key into
+    /// &lt;user&gt;-certificate.pfx in the folder (no password) at the first start, for a run to import.
+    /// </summary>
+    public string UserCertificate(string folder, string username)
+    {
+        var path = Path.Combine(folder, $"{username}-certificate.pfx");
+        if (!File.Exists(path))
+        {
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest($"CN={username}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.2")], false));
+            using var caKey = Ca.GetECDsaPrivateKey()!;
+            using var signed = request.Create(Ca.SubjectName, X509SignatureGenerator.CreateForECDsa(caKey),
+                DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1), RandomNumberGenerator.GetBytes(16));
+            using var withKey = signed.CopyWithPrivateKey(key);
+            File.WriteAllBytes(path, withKey.Export(X509ContentType.Pfx));
+            Console.WriteLine($"User certificate of '{username}' for import: {path}");
+        }
+
+        using var certificate = X509CertificateLoader.LoadPkcs12FromFile(path, null);
+        return certificate.Thumbprint;
+    }
+
+    /// <summary>
     /// A client certificate for the PEM public key, named after the user.
     /// </summary>
     public string SignClientCertificate(string publicKeyPem, string subject)

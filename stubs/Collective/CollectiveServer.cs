@@ -20,6 +20,7 @@ public sealed class CollectiveServer : IDisposable
     private readonly TokenIssuer _tokens;
     private readonly CertificateAuthority _authority;
     private readonly ExternalIdentityProviders _identityProviders;
+    private readonly Dictionary<string, UserConfig> _userCertificates = [];
     private readonly WebApplication _app;
     private readonly List<Gateway> _gateways;
     private readonly ConcurrentDictionary<string, string> _otpSecrets = new();
@@ -32,6 +33,10 @@ public sealed class CollectiveServer : IDisposable
         _tokens = new TokenIssuer(_folder);
         _authority = new CertificateAuthority(_folder);
         _identityProviders = new ExternalIdentityProviders(_config, _folder);
+        if (_config.IdentityProviders.Any(provider => provider.Type == "Certificate"))
+        {
+            _config.Users.ForEach(user => _userCertificates[_authority.UserCertificate(_folder, user.Username)] = user);
+        }
         _gateways = _config.Sites.SelectMany(site => site.Gateways.Select(gateway => new Gateway(gateway, site, _tokens, _config.IdentityProviders))).ToList();
 
         var builder = WebApplication.CreateSlimBuilder();
@@ -188,9 +193,10 @@ public sealed class CollectiveServer : IDisposable
         {
             "Saml" => _identityProviders.CheckSamlResponse((string?)login["samlResponse"]),
             "Oidc" => _identityProviders.CheckIdToken((string?)login["idToken"]),
+            "Certificate" => _userCertificates.GetValueOrDefault((string?)login["certificate"] ?? ""),
             _ => (string?)login["password"] == null ? UserOf(context) : null
         };
-        return user ?? (provider?.Type is "Saml" or "Oidc" ? null : _config.Users.Find(u => u.Username == (string?)login["username"] && u.Password == (string?)login["password"]));
+        return user ?? (provider?.Type is "Saml" or "Oidc" or "Certificate" ? null : _config.Users.Find(u => u.Username == (string?)login["username"] && u.Password == (string?)login["password"]));
     }
 
     private static string DeviceOf(UserConfig user, JsonObject login) => $"{user.Username}@{login["deviceId"]}";

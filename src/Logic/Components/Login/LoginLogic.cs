@@ -198,7 +198,7 @@ public class LoginLogic : IDisposable
             CredentialProvider => new CredentialsLoginHandler(_actionCenter, _controllerLoginApi, _loginData, _appSettings, _secureStorage, _profile),
             SamlProvider saml => new ConnectSamlLoginHandler(_actionCenter, _controllerLoginApi, _loginData, _appSettings, _providerHandlerFactory, saml),
             OidcProvider oidc => new ConnectOidcLoginHandler(_actionCenter, _controllerLoginApi, _loginData, _appSettings, _secureStorage, _providerHandlerFactory, oidc),
-            _ => throw new NotImplementedException($"Sign-in with {_loginData.IdentityProvider} is not supported yet.")
+            _ => new CertificateLoginHandler(_actionCenter, _controllerLoginApi, _loginData, _appSettings)
         };
     }
 

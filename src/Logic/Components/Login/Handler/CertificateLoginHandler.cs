@@ -1,0 +1,93 @@
+using System.Security.Cryptography.X509Certificates;
+using Shared.Client.App;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Tokens;
+
+namespace Shared.Client.Logic.Components.Login.Handler
+{
+    /// <summary>
+    /// Login step for a user certificate: the certificates with a private key in the user's store
+    /// are listed, and the one the user chooses signs in. The chosen one stays for auto sign-in and
+    /// renewal while the client runs.
+    /// </summary>
+    public class CertificateLoginHandler(IActionCenter actionCenter, ControllerLoginApi controllerLoginApi, LoginData loginData,
+        AppSettings appSettings)
+        : ConnectLoginHandler<CertificateLoginAction>(actionCenter, controllerLoginApi, loginData, appSettings)
+    {
+        private CertificateProvider Provider => (CertificateProvider)LoginData.IdentityProvider;
+
+        protected override bool CanAutoLogin(bool allowAutoLogin) => allowAutoLogin && Provider.SecureCertificate != null;
+
+        protected override void DefaultActionData(CertificateLoginAction action)
+        {
+            action.Certificates = UserCertificates();
+            action.SetCertificateThumbprint(Provider.SecureCertificate?.Id);
+            action.UsePinCaching = AppSettings.PinCaching;
+        }
+
+        protected override void HandleInput(CertificateLoginAction action)
+        {
+            if (action.Refresh)
+            {
+                action.Certificates = UserCertificates();
+                action.SetCertificateThumbprint(action.SelectedCertificate?.Id);
+                action.Refresh = false;
+                RequestNewInput(action);
+                return;
+            }
+
+            if (action.SelectedCertificate == null)
+            {
+                RequestNewInput(action);
+                return;
+            }
+
+            Provider.SecureCertificate = action.SelectedCertificate;
+            try
+            {
+                Login();
+                Finish(LoginState.LoggingIn);
+            }
+            catch (OnBoardingOtpException e)
+            {
+                try
+                {
+                    LoginData.OnBoardingOtpMessage = e.OtpMessage;
+                    LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
+                    Finish(LoginState.OnBoardingOtp);
+                }
+                catch (ErrorMessageException e2)
+                {
+                    action.ErrorMessage = e2.ErrorMessage;
+                    RequestNewInput(action);
+                }
+            }
+            catch (ErrorMessageException e)
+            {
+                action.ErrorMessage = e.ErrorMessage;
+                RequestNewInput(action);
+            }
+        }
+
+        protected override void HandleCancel(CertificateLoginAction action)
+        {
+            action.ErrorMessage = null;
+            RequestNewInput(action);
+        }
+
+        protected override void RemoveErrorMessages(CertificateLoginAction action)
+        {
+        }
+
+        private static List<SecureCertificate> UserCertificates()
+        {
+            using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser, OpenFlags.ReadOnly);
+            return store.Certificates.Where(certificate => certificate.HasPrivateKey)
+                .Select(certificate => new SecureCertificate(certificate.Thumbprint, certificate.Subject)).ToList();
+        }
+    }
+}
