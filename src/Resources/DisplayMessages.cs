@@ -26,4 +26,5 @@ public static class DisplayMessages
     public static string PleaseContactYourAdministrator => I18NHelper.Localize(nameof(PleaseContactYourAdministrator));
     public static string SamlFailed => I18NHelper.Localize(nameof(SamlFailed));
     public static string TokenRevoked => I18NHelper.Localize(nameof(TokenRevoked));
+    public static string WrongPin => I18NHelper.Localize(nameof(WrongPin));
 }

@@ -52,11 +52,12 @@ public class CertificateAuthority
 
     /// <summary>
     /// The thumbprint of the user's certificate, issued by this CA with its key into
-    /// &lt;user&gt;-certificate.pfx in the folder (no password) at the first start, for a run to import.
+    /// &lt;user&gt;-certificate.pfx in the folder (no password) at the first start, for a run to import;
+    /// with a PIN, a smart card: &lt;user&gt;-card.cer and &lt;user&gt;-card.pfx, which the PIN opens.
     /// </summary>
-    public string UserCertificate(string folder, string username)
+    public string UserCertificate(string folder, string username, string? pin = null)
     {
-        var path = Path.Combine(folder, $"{username}-certificate.pfx");
+        var path = Path.Combine(folder, pin == null ? $"{username}-certificate.pfx" : $"{username}-card.pfx");
         if (!File.Exists(path))
         {
             using var key = RSA.Create(2048);
@@ -66,11 +67,16 @@ public class CertificateAuthority
             using var signed = request.Create(Ca.SubjectName, X509SignatureGenerator.CreateForECDsa(caKey),
                 DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1), RandomNumberGenerator.GetBytes(16));
             using var withKey = signed.CopyWithPrivateKey(key);
-            File.WriteAllBytes(path, withKey.Export(X509ContentType.Pfx));
+            File.WriteAllBytes(path, withKey.Export(X509ContentType.Pfx, pin));
+            if (pin != null)
+            {
+                File.WriteAllText(Path.ChangeExtension(path, ".cer"), signed.ExportCertificatePem());
+            }
+
             Console.WriteLine($"User certificate of '{username}' for import: {path}");
         }
 
-        using var certificate = X509CertificateLoader.LoadPkcs12FromFile(path, null);
+        using var certificate = X509CertificateLoader.LoadPkcs12FromFile(path, pin);
         return certificate.Thumbprint;
     }
 

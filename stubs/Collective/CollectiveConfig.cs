@@ -49,6 +49,11 @@ public class UserConfig
     public string? MessageOfTheDay { get; set; }
 
     /// <summary>
+    /// With a certificate identity provider, the PIN of a smart card the stand-in issues the user.
+    /// </summary>
+    public string? CertificatePin { get; set; }
+
+    /// <summary>
     /// A second factor at sign-in, Totp or Push, until the device is on-boarded.
     /// </summary>
     public string? Mfa { get; set; }

@@ -35,7 +35,14 @@ public sealed class CollectiveServer : IDisposable
         _identityProviders = new ExternalIdentityProviders(_config, _folder);
         if (_config.IdentityProviders.Any(provider => provider.Type == "Certificate"))
         {
-            _config.Users.ForEach(user => _userCertificates[_authority.UserCertificate(_folder, user.Username)] = user);
+            _config.Users.ForEach(user =>
+            {
+                _userCertificates[_authority.UserCertificate(_folder, user.Username)] = user;
+                if (user.CertificatePin != null)
+                {
+                    _userCertificates[_authority.UserCertificate(_folder, user.Username, user.CertificatePin)] = user;
+                }
+            });
         }
         _gateways = _config.Sites.SelectMany(site => site.Gateways.Select(gateway => new Gateway(gateway, site, _tokens, _config.IdentityProviders))).ToList();
 

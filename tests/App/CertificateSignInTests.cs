@@ -31,4 +31,38 @@ public class CertificateSignInTests
             store.Remove(certificate);
         }
     }
+
+    [Fact]
+    public void ASmartCardAsksForItsPinRefusesAWrongOneAndSignsInWithTheRightOne()
+    {
+        using var collective = new TestCollective(config =>
+        {
+            config["identityProviders"] = new[] { new { name = "certificate", type = "Certificate" } };
+            TestCollective.Alice(config)["certificatePin"] = "1234";
+        });
+        var reader = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".smartcard");
+        Directory.CreateDirectory(reader);
+        var card = new[] { "alice-card.cer", "alice-card.pfx" }.Select(file => Path.Combine(reader, "test-" + file)).ToArray();
+        File.Copy(Path.Combine(collective.Folder, "alice-card.cer"), card[0], true);
+        File.Copy(Path.Combine(collective.Folder, "alice-card.pfx"), card[1], true);
+        try
+        {
+            using var client = new TestClient();
+            using var ui = client.ConnectReady();
+            ui.Result("setProvidedUrl", new { url = collective.Link });
+            ui.WaitForModel(model => model.HasAction("loginCertificate"));
+
+            ui.Result("loginCertificate", new { thumbprint = X509CertificateLoader.LoadCertificateFromFile(card[0]).Thumbprint });
+            ui.WaitForModel(model => model.Actions().Any(action => (bool?)action!["details"]?["showPinUi"] == true));
+            ui.Result("loginCertificatePin", new { pin = "0000" });
+            ui.WaitForModel(model => model.Actions().Any(action => (string?)action!["type"] == "loginCertificate" && action["error"] != null));
+            ui.Result("loginCertificatePin", new { pin = "1234" });
+
+            ui.WaitForModel(model => model.Username() == TestCollective.Username);
+        }
+        finally
+        {
+            Array.ForEach(card, File.Delete);
+        }
+    }
 }
