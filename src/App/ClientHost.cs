@@ -13,9 +13,12 @@ using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Factory;
 using Shared.Debug;
 using Shared.Proxy;
+using Shared.Service.Exceptions;
 
 namespace Shared.Client.App;
 
@@ -35,6 +38,7 @@ public class ClientHost
     private readonly SessionCollectionLogic _sessionCollectionLogic;
     private readonly ProxyVpnDevice _vpnDevice;
     private readonly LogicDispatcher _dispatcher;
+    private readonly ConfiguratorManager? _configurator;
     private volatile bool _ready;
 
     private ClientHost(string dataFolder, int uiPort)
@@ -69,6 +73,17 @@ public class ClientHost
 
         var waitsForUi = clientType is ClientType.Desktop or ClientType.User;
         _ready = !waitsForUi;
+        if (clientType is ClientType.Headless or ClientType.Service)
+        {
+            // No UI answers the sign-in: the stored configuration does, for the profile of its Controller.
+            _configurator = new ConfiguratorManager(Path.Combine(dataFolder, "configuration.json"), secureStorage, setupLogic, setup);
+            _configurator.ReloadConfiguration();
+            if (_configurator.ControllerUrl != null)
+            {
+                setupLogic.AddProfile(_configurator.ControllerUrl.OriginalString);
+            }
+        }
+
         StatusProvider.OnReady += () => _ready = true;
         StatusProvider.OnShutdown += Stop;
         _liveAppHandler = new LiveAppHandler(new EmpowerLiveAppFactory(StatusProvider, clientType == ClientType.Web), waitsForUi, Stop);
@@ -110,6 +125,27 @@ public class ClientHost
         }
     }
 
+    /// <summary>
+    /// Answers each sign-in form that waits, and has no error, from the stored configuration; one it
+    /// can't answer shows why.
+    /// </summary>
+    private void AnswerLoginActions(ConfiguratorManager configurator)
+    {
+        foreach (var action in StatusProvider.GetPendingConsumerActions().OfType<LoginAction>().Where(action => !action.Processing && !action.ErrorMessage.HasError()))
+        {
+            try
+            {
+                (action as CertificateLoginAction)?.SetCertificateThumbprint(configurator.GetAuthenticationCert()?.Id);
+                action.PlapResponse(configurator);
+            }
+            catch (Exception e) when (e is ProviderNotSupportedException or OnboardingProviderNotSupportedException)
+            {
+                Log.Error($"The stored configuration can't sign in: {e.Message}");
+                action.ErrorMessage = new ErrorMessage(e.Message);
+            }
+        }
+    }
+
     private void RunLogic()
     {
         _dispatcher.Attach();
@@ -121,6 +157,11 @@ public class ClientHost
                 if (_ready)
                 {
                     _sessionCollectionLogic.Process(Time.GetTimeInSecondsSinceStart());
+                }
+
+                if (_configurator != null)
+                {
+                    AnswerLoginActions(_configurator);
                 }
             }
             catch (Exception e)

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
@@ -12,6 +13,7 @@ public class SettingsManager : ISettingsManager
 {
     private class Settings
     {
+        [JsonConverter(typeof(JsonStringEnumConverter))]
         public ClientType ClientType { get; set; } = ClientType.Desktop;
         public bool AutoStart { get; set; }
         public bool AutoSaml { get; set; }
