@@ -18,6 +18,17 @@ public class CollectiveConfig
     public JsonObject? ClientSettings { get; set; }
 
     /// <summary>
+    /// The on-demand claims the client gathers for its device claims: claimName, command (a kind
+    /// the client knows, or runScript) and parameters.
+    /// </summary>
+    public JsonArray OnDemandClaims { get; set; } = [];
+
+    /// <summary>
+    /// Device scripts, files beside the config, that runScript claims name.
+    /// </summary>
+    public List<string> DeviceScripts { get; set; } = [];
+
+    /// <summary>
     /// A client package, beside the config file, that the Controller offers as the client update.
     /// </summary>
     public string? ClientUpdatePackage { get; set; }
@@ -119,9 +130,17 @@ public class EntitlementConfig
 
     /// <summary>
     /// What the Gateway asks for before it grants the entitlement: message, reason, otp, password,
-    /// or oneOf (an OTP or the password); null for nothing.
+    /// or oneOf (an OTP or the password), or claim (a device claim value it waits for); null for
+    /// nothing.
     /// </summary>
     public string? Requires { get; set; }
+
+    /// <summary>
+    /// For claim: the device claim, and the value it must have.
+    /// </summary>
+    public string? Claim { get; set; }
+
+    public string? Value { get; set; }
 
     /// <summary>
     /// The name of the identity provider of the OTP.

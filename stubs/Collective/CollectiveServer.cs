@@ -114,7 +114,7 @@ public sealed class CollectiveServer : IDisposable
         _app.MapPost("/authentication/", Authenticate);
         _app.MapGet("/authentication/refresh-token", (HttpContext context) =>
             WithUser(context, user => Results.Json(new { claimsToken = IssueClaimsToken(user) })));
-        _app.MapGet("/authorization/", (HttpContext context) => WithUser(context, Authorize));
+        _app.MapGet("/authorization/", (HttpContext context) => WithUser(context, user => Authorize(context, user)));
         _app.MapPost("/certificate-authority/csr/client/", (HttpContext context, JsonObject body) => WithUser(context, user =>
             Results.Json(new { certificate = _authority.SignClientCertificate((string)body["publicKey"]!, $"CN={user.Username}") })));
         _app.MapPost("/authentication/otp/initialize/", (HttpContext context, JsonObject body) => WithUser(context, user =>
@@ -133,6 +133,11 @@ public sealed class CollectiveServer : IDisposable
             _identityProviders.CheckIdToken((string?)body["idToken"]) == user
                 ? AddClaim(context, user, "password", (string)body["claimSuffix"]!)
                 : Refuse($"password of '{user.Username}' for '{body["claimSuffix"]}' refused", "Wrong password.")));
+        _app.MapGet("/device-scripts/download", (HttpContext context) => WithUser(context, _ => Results.Json(new
+        {
+            data = context.Request.Query["name"].Where(name => _config.DeviceScripts.Contains(name!))
+                .Select(name => new { name, content = File.ReadAllText(Path.Combine(_folder, name!)) })
+        })));
         _app.MapPost("/logs/{id}", async (HttpContext context, string id) =>
         {
             var form = await context.Request.ReadFormAsync();
@@ -218,6 +223,11 @@ public sealed class CollectiveServer : IDisposable
         return Results.Json(new
         {
             claimsToken = IssueClaimsToken(user),
+            onDemandClaims = _config.OnDemandClaims,
+            deviceScriptChecksums = _config.DeviceScripts.Select(name => new
+            {
+                name, checksum = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(Path.Combine(_folder, name))))
+            }),
             onBoardingCookie = how == "on-boarding"
                 ? _tokens.Issue(new JsonObject { ["device"] = DeviceOf(user, login), ["expirationTime"] = DateTime.UtcNow.AddYears(1) })
                 : null,
@@ -312,8 +322,9 @@ public sealed class CollectiveServer : IDisposable
         return Results.Ok(new { });
     }
 
-    private IResult Authorize(UserConfig user)
+    private IResult Authorize(HttpContext context, UserConfig user)
     {
+        Log($"device claims of '{user.Username}': {Gateway.DeviceClaims(BearerOf(context)?["untrustedClaimsToken"])?.ToJsonString()}");
         var tokens = _config.Sites.Where(site => user.Sites.Contains(site.Name)).Select(site => IssueEntitlementToken(site)).ToList();
         Log($"'{user.Username}' authorized for {tokens.Count} site(s)");
         return Results.Json(new
@@ -371,18 +382,17 @@ public sealed class CollectiveServer : IDisposable
     /// </summary>
     private UserConfig? UserOf(HttpContext context) => ClaimsOf(context) is { } claims ? _config.Users.Find(u => u.Username == (string?)claims["username"]) : null;
 
-    private JsonObject? ClaimsOf(HttpContext context)
+    private JsonObject? ClaimsOf(HttpContext context) => _tokens.Verify((string?)BearerOf(context)?["claimsToken"]);
+
+    /// <summary>
+    /// The tokens of the bearer header.
+    /// </summary>
+    private static JsonNode? BearerOf(HttpContext context)
     {
         var header = context.Request.Headers.Authorization.ToString();
-        if (!header.StartsWith("Bearer "))
-        {
-            return null;
-        }
-
         try
         {
-            var bearer = JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(header[7..])));
-            return _tokens.Verify((string?)bearer?["claimsToken"]);
+            return header.StartsWith("Bearer ") ? JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(header[7..]))) : null;
         }
         catch (Exception e) when (e is FormatException or JsonException)
         {

@@ -233,7 +233,7 @@ public sealed class Gateway : IDisposable
     {
         foreach (var entitlement in _site.Entitlements.Where(entitlement => entitlement.Requires != null && !session.Granted.Contains(entitlement.Name)))
         {
-            if (!Meets(session, entitlement) && session.Asked.Add(entitlement.Name))
+            if (!Meets(session, entitlement) && entitlement.Requires != "claim" && session.Asked.Add(entitlement.Name))
             {
                 var (method, parameters) = Notification(entitlement);
                 SendJson(stream, new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method, ["params"] = parameters }.ToJsonString());
@@ -248,6 +248,12 @@ public sealed class Gateway : IDisposable
         }
     }
 
+    /// <summary>
+    /// The claims of a device claims token, which the client does not sign.
+    /// </summary>
+    public static JsonObject? DeviceClaims(JsonNode? token) =>
+        (string?)token is { } text ? JsonNode.Parse(Base64Url.DecodeFromChars(text.Split('.')[1])) as JsonObject : null;
+
     private static bool Meets(Session session, EntitlementConfig entitlement)
     {
         bool Has(JsonObject? claims, string kind) => claims?[kind] is JsonObject earned && earned.ContainsKey(entitlement.Name);
@@ -257,6 +263,7 @@ public sealed class Gateway : IDisposable
             "password" => Has(session.Claims, "password"),
             "oneOf" => Has(session.Claims, "otp") || Has(session.Claims, "password"),
             "reason" => Has(session.DeviceClaims, "reason"),
+            "claim" => session.DeviceClaims?[entitlement.Claim!]?.ToString() == entitlement.Value,
             _ => false
         };
     }
@@ -305,10 +312,6 @@ public sealed class Gateway : IDisposable
     /// </summary>
     private (int Code, string Message)? CheckTokens(JsonObject parameters, bool login, Session session)
     {
-        if ((string?)parameters["untrustedClaimsToken"] is { } deviceClaims)
-        {
-            session.DeviceClaims = JsonNode.Parse(Base64Url.DecodeFromChars(deviceClaims.Split('.')[1])) as JsonObject;
-        }
 
         var claimsToken = (string?)parameters["claimsToken"];
         if (claimsToken != null || login)
@@ -342,6 +345,12 @@ public sealed class Gateway : IDisposable
 
             Log($"{(login ? "login" : "token update")} of '{session.User}' for site '{_site.Name}' with claims token " +
                 $"{_tokens.Verify(claimsToken)?["tokenId"]} and entitlement token {entitlement["tokenId"]}");
+        }
+
+        if (DeviceClaims(parameters["untrustedClaimsToken"]) is { } deviceClaims && deviceClaims.ToJsonString() != session.DeviceClaims?.ToJsonString())
+        {
+            session.DeviceClaims = deviceClaims;
+            Log($"device claims of '{session.User}': {deviceClaims.ToJsonString()}");
         }
 
         return null;
