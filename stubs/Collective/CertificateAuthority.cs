@@ -9,42 +9,74 @@ namespace Collective;
 
 public class CertificateAuthority
 {
+    private readonly string _caPath;
+    private readonly string _serverPath;
+
     public CertificateAuthority(string folder)
     {
-        var caPath = Path.Combine(folder, "ca.pfx");
-        if (!File.Exists(caPath))
+        _caPath = Path.Combine(folder, "ca.pfx");
+        _serverPath = Path.Combine(folder, "server.pfx");
+        if (!File.Exists(_caPath))
         {
-            using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            var request = new CertificateRequest("CN=Collective Stand-in CA", key, HashAlgorithmName.SHA256);
-            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-            request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
-            using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
-            File.WriteAllBytes(caPath, created.Export(X509ContentType.Pfx));
+            using var created = NewCa("CN=Collective Stand-in CA");
+            File.WriteAllBytes(_caPath, created.Export(X509ContentType.Pfx));
         }
 
-        Ca = X509CertificateLoader.LoadPkcs12FromFile(caPath, null);
-
-        var serverPath = Path.Combine(folder, "server.pfx");
-        if (!File.Exists(serverPath))
+        Ca = X509CertificateLoader.LoadPkcs12FromFile(_caPath, null);
+        if (!File.Exists(_serverPath))
         {
-            using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256);
-            var names = new SubjectAlternativeNameBuilder();
-            names.AddDnsName("localhost");
-            names.AddIpAddress(IPAddress.Loopback);
-            request.CertificateExtensions.Add(names.Build());
-            request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
-            using var signed = request.Create(Ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(2), RandomNumberGenerator.GetBytes(16));
-            using var withKey = signed.CopyWithPrivateKey(key);
-            File.WriteAllBytes(serverPath, withKey.Export(X509ContentType.Pfx));
+            using var created = NewServer(Ca);
+            File.WriteAllBytes(_serverPath, created.Export(X509ContentType.Pfx));
         }
 
-        Server = X509CertificateLoader.LoadPkcs12FromFile(serverPath, null);
+        Server = X509CertificateLoader.LoadPkcs12FromFile(_serverPath, null);
     }
 
-    public X509Certificate2 Ca { get; }
+    public X509Certificate2 Ca { get; private set; }
 
-    public X509Certificate2 Server { get; }
+    public X509Certificate2 Server { get; private set; }
+
+    /// <summary>
+    /// The CA the Controller moves to, once made.
+    /// </summary>
+    public X509Certificate2? NextCa { get; private set; }
+
+    public void MakeNextCa() => NextCa = NewCa($"CN=Collective Stand-in CA {DateTime.UtcNow:yyyyMMddHHmmss}");
+
+    /// <summary>
+    /// The next CA becomes the CA and signs a new server certificate; both are kept in the folder.
+    /// </summary>
+    public void SwitchToNextCa()
+    {
+        (Ca, NextCa) = (NextCa!, null);
+        Server = NewServer(Ca);
+        File.WriteAllBytes(_caPath, Ca.Export(X509ContentType.Pfx));
+        File.WriteAllBytes(_serverPath, Server.Export(X509ContentType.Pfx));
+    }
+
+    private static X509Certificate2 NewCa(string subject)
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var request = new CertificateRequest(subject, key, HashAlgorithmName.SHA256);
+        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
+        using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
+        return X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null);
+    }
+
+    private static X509Certificate2 NewServer(X509Certificate2 ca)
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName("localhost");
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
+        using var signed = request.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(2), RandomNumberGenerator.GetBytes(16));
+        using var withKey = signed.CopyWithPrivateKey(key);
+        return X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pfx), null);
+    }
 
     public string CaPem => Ca.ExportCertificatePem();
 

@@ -18,6 +18,18 @@ public class CollectiveConfig
     public JsonObject? ClientSettings { get; set; }
 
     /// <summary>
+    /// Minutes of user (and, when enabled, network) inactivity after which the client signs out.
+    /// </summary>
+    public int InactivityTimeoutMinutes { get; set; }
+
+    public bool NetworkInactivityTimeoutEnabled { get; set; }
+
+    /// <summary>
+    /// A DNS suffix that marks a trusted network, on which the client suspends.
+    /// </summary>
+    public string? TrustedNetworkCheckDnsSuffix { get; set; }
+
+    /// <summary>
     /// The on-demand claims the client gathers for its device claims: claimName, command (a kind
     /// the client knows, or runScript) and parameters.
     /// </summary>

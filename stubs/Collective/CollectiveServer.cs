@@ -51,7 +51,7 @@ public sealed class CollectiveServer : IDisposable
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen =>
         {
             listen.Protocols = HttpProtocols.Http1;
-            listen.UseHttps(_authority.Server);
+            listen.UseHttps(https => https.ServerCertificateSelector = (_, _) => _authority.Server);
         }));
         _app = builder.Build();
         _app.Use(CheckApiVersion);
@@ -88,6 +88,15 @@ public sealed class CollectiveServer : IDisposable
             : _gateways.Select(gateway => gateway.Notify(username, method, parameters)).ToList().Contains(true);
 
     /// <summary>
+    /// Makes the next CA, which the Controller serves until a client has it.
+    /// </summary>
+    public void MakeNextCa()
+    {
+        _authority.MakeNextCa();
+        Log("next CA made; it is served at /certificate-authority/ca/next");
+    }
+
+    /// <summary>
     /// Approves the push sign-in the user's client waits for; false when none waits.
     /// </summary>
     public bool ApprovePush(string username) => _pushes.TryRemove(username, out var push) && push.TrySetResult();
@@ -108,7 +117,21 @@ public sealed class CollectiveServer : IDisposable
     private void MapController()
     {
         _app.MapGet("/certificate-authority/ca/", () => Results.Json(new { certificate = _authority.CaPem }));
-        _app.MapGet("/certificate-authority/ca/next", () => Results.NotFound());
+        _app.MapGet("/certificate-authority/ca/next", () =>
+        {
+            if (_authority.NextCa is not { } next)
+            {
+                return Results.NotFound();
+            }
+
+            // Once a client has it, the server moves to a certificate the next CA signed.
+            Task.Delay(2000).ContinueWith(_ =>
+            {
+                _authority.SwitchToNextCa();
+                Log("the server certificate is now signed by the next CA");
+            });
+            return Results.Json(new { certificate = next.ExportCertificatePem() });
+        });
         _app.MapGet("/identity-providers/{name}", (string name) => ProviderAnswer(_config.IdentityProviders.Find(p => p.Name == name)));
         _app.MapGet("/identity-providers/by-id/{id:guid}", (Guid id) => ProviderAnswer(_config.IdentityProviders.Find(p => p.Id == id)));
         _app.MapPost("/authentication/", Authenticate);
@@ -233,6 +256,8 @@ public sealed class CollectiveServer : IDisposable
                 : null,
             dnsServers = _config.DnsServers,
             dnsSearchDomains = _config.DnsSearchDomains,
+            inactivityTimeoutMinutes = _config.InactivityTimeoutMinutes,
+            networkInactivityTimeoutEnabled = _config.NetworkInactivityTimeoutEnabled,
             passwordWarning = user.PasswordExpiresInDays is { } days
                 ? new { message = $"Your password expires in {days} day(s).", expires = DateTime.UtcNow.AddDays(days).ToString("O") }
                 : null
@@ -335,7 +360,8 @@ public sealed class CollectiveServer : IDisposable
             messageOfTheDay = user.MessageOfTheDay,
             clientUpdateUrl = _config.ClientUpdatePackage is { } package ? $"https://localhost:{Port}/client-update/{Path.GetFileName(package)}" : null,
             forceClientUpdate = _config.ForceClientUpdate,
-            helpUrl = _config.HelpUrl
+            helpUrl = _config.HelpUrl,
+            trustedNetworkCheckDnsSuffix = _config.TrustedNetworkCheckDnsSuffix
         });
     }
 

@@ -18,7 +18,7 @@ public static class Program
         Console.WriteLine($"Controller on https://localhost:{server.Port}/");
         Console.WriteLine($"Profile link: {server.Link}");
         Console.WriteLine("Commands: 'stop <gateway>', 'start <gateway>', 'approve <user>', 'renew <user> <seconds>', " +
-                          "'revoke <user> <seconds> <reason>', 'remove <user> <reason>', 'send-logs <user>', 'quit'.");
+                          "'revoke <user> <seconds> <reason>', 'remove <user> <reason>', 'send-logs <user>', 'next-ca', 'quit'.");
         var stopped = new ManualResetEventSlim();
         using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal =>
         {
@@ -48,6 +48,9 @@ public static class Program
                     case "quit":
                         stopped.Set();
                         return;
+                    case "next-ca":
+                        server.MakeNextCa();
+                        break;
                     case "stop" when gateway != null:
                         gateway.Stop();
                         break;

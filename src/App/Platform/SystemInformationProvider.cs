@@ -29,7 +29,19 @@ public class SystemInformationProvider : ISystemInformationProvider
 
     public Os OsInformation { get; }
 
-    public int SystemIdleTime { get; set; }
+    /// <summary>
+    /// Seconds since the newest input at a terminal of a logged-in user (the access time of its
+    /// /dev/pts device, as w shows it); 0 while no such terminal is open.
+    /// </summary>
+    public int SystemIdleTime
+    {
+        get
+        {
+            var terminals = Directory.Exists("/dev/pts") ? Directory.GetFiles("/dev/pts").Where(path => Path.GetFileName(path) != "ptmx").ToList() : [];
+            return terminals.Count == 0 ? 0 : (int)Math.Max(0, (DateTime.UtcNow - terminals.Max(File.GetLastAccessTimeUtc)).TotalSeconds);
+        }
+        set { }
+    }
 
     public ComparableList GetMacAddresses() => DeviceClaimCollector.GetMacAddresses();
 

@@ -1,6 +1,7 @@
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Debug;
@@ -23,6 +24,11 @@ namespace Shared.Client.Logic.Components.Controller {
 
             if (!_controllerApi.IsInitialized) {
                 return;
+            }
+
+            // The Controller's certificate was refused for its CA: the next CA stored for it is tried.
+            if (_certificateProvider.CertificationForceUpdate == CertificationForceUpdate.NextCaCert) {
+                _controllerApi.MigrateNextCaCertificate();
             }
 
             _tokenProvider.CheckExpiration(DateTime.Now);
