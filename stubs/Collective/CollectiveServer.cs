@@ -21,6 +21,7 @@ public sealed class CollectiveServer : IDisposable
     private readonly CertificateAuthority _authority;
     private readonly ExternalIdentityProviders _identityProviders;
     private readonly Dictionary<string, UserConfig> _userCertificates = [];
+    private bool _closeConnections;
     private readonly WebApplication _app;
     private readonly List<Gateway> _gateways;
     private readonly ConcurrentDictionary<string, string> _otpSecrets = new();
@@ -55,6 +56,16 @@ public sealed class CollectiveServer : IDisposable
         }));
         _app = builder.Build();
         _app.Use(CheckApiVersion);
+        _app.Use((context, next) =>
+        {
+            // After a move to the next CA, clients connect again and see the new certificate.
+            if (_closeConnections)
+            {
+                context.Response.Headers.Connection = "close";
+            }
+
+            return next(context);
+        });
         MapController();
         _identityProviders.Map(_app, () => Port);
         _app.StartAsync().Wait();
@@ -128,6 +139,7 @@ public sealed class CollectiveServer : IDisposable
             Task.Delay(2000).ContinueWith(_ =>
             {
                 _authority.SwitchToNextCa();
+                _closeConnections = true;
                 Log("the server certificate is now signed by the next CA");
             });
             return Results.Json(new { certificate = next.ExportCertificatePem() });
