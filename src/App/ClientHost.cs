@@ -126,8 +126,8 @@ public class ClientHost
     }
 
     /// <summary>
-    /// Answers each sign-in form that waits, and has no error, from the stored configuration; one it
-    /// can't answer shows why.
+    /// Answers each sign-in form and each renewal prompt that waits, and has no error, from the
+    /// stored configuration: its password, or its certificate; a form it can't answer shows why.
     /// </summary>
     private void AnswerLoginActions(ConfiguratorManager configurator)
     {
@@ -142,6 +142,20 @@ public class ClientHost
             {
                 Log.Error($"The stored configuration can't sign in: {e.Message}");
                 action.ErrorMessage = new ErrorMessage(e.Message);
+            }
+        }
+
+        foreach (var renewal in StatusProvider.GetPendingConsumerActions().OfType<RenewUserAction>()
+                     .Where(action => action.State == ActionState.Waiting && !action.ErrorMessage.HasError()))
+        {
+            if (renewal is RenewCredentialsAction credentials)
+            {
+                credentials.Password = configurator.GetCredentials()?.Password;
+            }
+
+            if (renewal is RenewCredentialsAction or RenewCertificateAction)
+            {
+                renewal.Submit();
             }
         }
     }

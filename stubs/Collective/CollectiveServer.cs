@@ -3,6 +3,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -165,7 +166,7 @@ public sealed class CollectiveServer : IDisposable
         _app.MapPost("/authentication/otp/", (HttpContext context, JsonObject body) => WithUser(context, user => ValidateOtp(context, user, body)));
         _app.MapPost("/authentication/enter-password", (HttpContext context, JsonObject body) => WithUser(context, user =>
             (string?)body["password"] == user.Password || _identityProviders.CheckSamlResponse((string?)body["samlResponse"]) == user ||
-            _identityProviders.CheckIdToken((string?)body["idToken"]) == user
+            _identityProviders.CheckIdToken((string?)body["idToken"]) == user || SignedBy(body["signedData"], (string)body["claimSuffix"]!) == user
                 ? AddClaim(context, user, "password", (string)body["claimSuffix"]!)
                 : Refuse($"password of '{user.Username}' for '{body["claimSuffix"]}' refused", "Wrong password.")));
         _app.MapGet("/device-scripts/download", (HttpContext context) => WithUser(context, _ => Results.Json(new
@@ -244,6 +245,32 @@ public sealed class CollectiveServer : IDisposable
             _ => (string?)login["password"] == null ? UserOf(context) : null
         };
         return user ?? (provider?.Type is "Saml" or "Oidc" or "Certificate" ? null : _config.Users.Find(u => u.Username == (string?)login["username"] && u.Password == (string?)login["password"]));
+    }
+
+    /// <summary>
+    /// The user whose issued certificate signed the data, where the data is for the claim suffix.
+    /// </summary>
+    private UserConfig? SignedBy(JsonNode? signedData, string suffix)
+    {
+        if (signedData == null)
+        {
+            return null;
+        }
+
+        try
+        {
+            using var certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String((string)signedData["certificate"]!));
+            using var key = certificate.GetRSAPublicKey();
+            var data = (string?)signedData["data"] ?? "";
+            return data.StartsWith(suffix + ":") && key?.VerifyData(Encoding.UTF8.GetBytes(data), Convert.FromBase64String((string)signedData["signature"]!),
+                HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1) == true
+                ? _userCertificates.GetValueOrDefault(certificate.Thumbprint)
+                : null;
+        }
+        catch (Exception e) when (e is ArgumentException or FormatException or CryptographicException)
+        {
+            return null;
+        }
     }
 
     private static string DeviceOf(UserConfig user, JsonObject login) => $"{user.Username}@{login["deviceId"]}";

@@ -18,9 +18,23 @@ public static class SmartCardReader
         : [];
 
     /// <summary>
+    /// Whether the certificate with the thumbprint is on an inserted card.
+    /// </summary>
+    public static bool Holds(string thumbprint) => Certificates().Any(certificate => certificate.Thumbprint == thumbprint);
+
+    /// <summary>
     /// Whether the PIN opens the key of the card whose certificate has the thumbprint.
     /// </summary>
     public static bool VerifyPin(string thumbprint, string pin)
+    {
+        using var key = OpenKey(thumbprint, pin);
+        return key != null;
+    }
+
+    /// <summary>
+    /// The card's certificate with its key, which the PIN opens; null for a wrong PIN.
+    /// </summary>
+    public static X509Certificate2? OpenKey(string thumbprint, string? pin)
     {
         foreach (var file in Directory.Exists(Folder) ? Directory.GetFiles(Folder, "*.cer") : [])
         {
@@ -32,15 +46,15 @@ public static class SmartCardReader
 
             try
             {
-                using var key = X509CertificateLoader.LoadPkcs12FromFile(Path.ChangeExtension(file, ".pfx"), pin);
-                return key.HasPrivateKey;
+                var key = X509CertificateLoader.LoadPkcs12FromFile(Path.ChangeExtension(file, ".pfx"), pin);
+                return key.HasPrivateKey ? key : null;
             }
             catch (CryptographicException)
             {
-                return false;
+                return null;
             }
         }
 
-        return false;
+        return null;
     }
 }

@@ -9,13 +9,28 @@ public class HeadlessSignInTests
     public void AHeadlessClientSignsInFromItsStoredConfigurationWithoutAUi()
     {
         using var collective = new TestCollective();
+
+        using var client = StartHeadless(collective);
+
+        collective.WaitForGatewayEvent("gateway-1", e => e.StartsWith("login of 'alice'"));
+        Assert.DoesNotContain(TestCollective.Password, File.ReadAllText(Path.Combine(client.DataFolder, "configuration.json")));
+    }
+
+    [Fact]
+    public void AHeadlessClientAnswersTheRenewalWithTheStoredPassword()
+    {
+        using var collective = new TestCollective(config => config["claimsTokenSeconds"] = 62);
+
+        using var client = StartHeadless(collective);
+
+        collective.WaitForGatewayEvent("gateway-1", e => e.StartsWith("token update of 'alice'"));
+    }
+
+    private static TestClient StartHeadless(TestCollective collective)
+    {
         var dataFolder = Directory.CreateTempSubdirectory("client-test-").FullName;
         File.WriteAllText(Path.Combine(dataFolder, "configuration.json"),
             JsonSerializer.Serialize(new { controllerUrl = collective.Link, username = TestCollective.Username, password = TestCollective.Password }));
-
-        using var client = new TestClient(dataFolder, "{\"clientType\": \"Headless\"}");
-
-        collective.WaitForGatewayEvent("gateway-1", e => e.StartsWith("login of 'alice'"));
-        Assert.DoesNotContain(TestCollective.Password, File.ReadAllText(Path.Combine(dataFolder, "configuration.json")));
+        return new TestClient(dataFolder, "{\"clientType\": \"Headless\"}");
     }
 }

@@ -10,7 +10,7 @@ namespace Shared.Client.Logic.IdentityProviders;
 public class CertificateProvider(ProviderNameObject details) : IdentityProvider(details)
 {
     public SecureCertificate SecureCertificate { get; set; }
-    public override bool RequireUiAction => false;
+    public override bool RequireUiAction => true;
 
     public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo)
     {

@@ -21,6 +21,7 @@ using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Debug;
+using Shared.SmartCard;
 
 namespace Shared.Client.Logic.Components.UserAction;
 
@@ -134,12 +135,12 @@ public class UserActionLifeCycleLogic(
             case SamlProvider or OidcProvider:
                 Request(new EnterPasswordExternalAction(id, message, properties, groupId, loginData.IdentityProvider.Name), ValidateExternalPassword);
                 break;
-            case CertificateProvider { SecureCertificate: { Pin: null } certificate }:
-                Request(new EnterPasswordCertificatePinAction(id, message, properties, groupId, _ => Sign(certificate, properties)),
+            case CertificateProvider { SecureCertificate: { Pin: null } certificate } when SmartCardReader.Holds(certificate.Id):
+                Request(new EnterPasswordCertificatePinAction(id, message, properties, groupId, pin => Sign(certificate, properties, pin)),
                     action => ValidatePassword(action, () => new EnterPasswordInfo(properties, signedData: action.CreateSignedDataFunction(action.Pin))));
                 break;
             case CertificateProvider { SecureCertificate: { } certificate }:
-                Request(new EnterPasswordCertificateAction(id, message, properties, groupId, () => Sign(certificate, properties)),
+                Request(new EnterPasswordCertificateAction(id, message, properties, groupId, () => Sign(certificate, properties, certificate.Pin)),
                     action => ValidatePassword(action, () => new EnterPasswordInfo(properties, signedData: action.CreateSignedDataFunction())));
                 break;
             default:
@@ -220,7 +221,8 @@ public class UserActionLifeCycleLogic(
         RenewUserAction action = identityProvider switch
         {
             SamlProvider or OidcProvider => new RenewExternalAction(identityProvider.Name),
-            CertificateProvider { SecureCertificate.Pin: null } => new RenewCertificatePinAction(identityProvider.Name),
+            CertificateProvider { SecureCertificate: { Pin: null } certificate } when SmartCardReader.Holds(certificate.Id) =>
+                new RenewCertificatePinAction(identityProvider.Name),
             CertificateProvider => new RenewCertificateAction(identityProvider.Name),
             _ => new RenewCredentialsAction(identityProvider.Name)
         };
@@ -233,9 +235,11 @@ public class UserActionLifeCycleLogic(
                 case RenewCredentialsAction credentials when identityProvider is CredentialProvider provider:
                     provider.Credentials = new Credentials(provider.Credentials?.Username, credentials.Password);
                     break;
-                case RenewCertificatePinAction pin when identityProvider is CertificateProvider { SecureCertificate: { } certificate }:
-                    certificate.Pin = pin.Pin;
-                    break;
+                case RenewCertificatePinAction pin when identityProvider is CertificateProvider { SecureCertificate: { } certificate }
+                                                        && !SmartCardReader.VerifyPin(certificate.Id, pin.Pin):
+                    pin.ErrorMessage = new ErrorMessage(DisplayMessages.WrongPin);
+                    actionCenter.RequestNewInput(pin);
+                    return;
                 case RenewExternalAction:
                     SignInAgainAtProvider(identityProvider, onRenewalRequired);
                     return;
@@ -465,14 +469,16 @@ public class UserActionLifeCycleLogic(
     }
 
     /// <summary>
-    /// The claim suffix and the time, signed with the key of the user's certificate in the user's
-    /// store, which asks for no PIN.
+    /// The claim suffix and the time, signed with the key of the user's certificate: a card's, which
+    /// the PIN opens, or the one in the user's store, which asks for no PIN.
     /// </summary>
-    private static SignedData Sign(SecureCertificate certificate, RemedyProperties properties)
+    private static SignedData Sign(SecureCertificate certificate, RemedyProperties properties, string? pin)
     {
         using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser, OpenFlags.ReadOnly);
-        using var found = store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Id, false).FirstOrDefault()
-                          ?? throw new ErrorMessageException(DisplayMessages.CertificateFailed);
+        using var found = SmartCardReader.Holds(certificate.Id)
+            ? SmartCardReader.OpenKey(certificate.Id, pin) ?? throw new ErrorMessageException(DisplayMessages.WrongPin)
+            : store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Id, false).FirstOrDefault()
+              ?? throw new ErrorMessageException(DisplayMessages.CertificateFailed);
         var data = $"{properties.ClaimSuffix}:{DateTime.UtcNow:O}";
         var bytes = Encoding.UTF8.GetBytes(data);
         using var rsa = found.GetRSAPrivateKey();

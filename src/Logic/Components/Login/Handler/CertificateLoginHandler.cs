@@ -17,7 +17,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
     /// Login step for a user certificate: the certificates with a private key in the user's store
     /// and those of the inserted smart cards are listed, and the one the user chooses signs in. A
     /// card's key is opened with its PIN, which is kept only with PIN caching on. The chosen one
-    /// stays for auto sign-in and renewal while the client runs.
+    /// stays with this setup's provider for the session's renewals; after a sign-out the form
+    /// preselects none.
     /// </summary>
     public class CertificateLoginHandler(IActionCenter actionCenter, ControllerLoginApi controllerLoginApi, LoginData loginData,
         AppSettings appSettings)
@@ -102,7 +103,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         private bool PinOpensCard(CertificateLoginAction action)
         {
             var certificate = action.SelectedCertificate;
-            if (SmartCardReader.Certificates().All(card => card.Thumbprint != certificate.Id))
+            if (!SmartCardReader.Holds(certificate.Id))
             {
                 return true;
             }
