@@ -10,6 +10,12 @@ public class CollectiveConfig
     public string ProfileName { get; set; } = "Collective";
     public int ClaimsTokenSeconds { get; set; } = 3600;
     public int EntitlementTokenSeconds { get; set; } = 3600;
+
+    /// <summary>
+    /// How long the on-boarding that a user's second factor earns lasts; a renewal after it asks
+    /// for the second factor again.
+    /// </summary>
+    public int OnBoardingSeconds { get; set; } = 365 * 24 * 3600;
     public List<IdentityProviderConfig> IdentityProviders { get; set; } = [];
     public List<UserConfig> Users { get; set; } = [];
     public List<SiteConfig> Sites { get; set; } = [];
@@ -59,7 +65,8 @@ public class IdentityProviderConfig
     public string Name { get; set; } = "";
 
     /// <summary>
-    /// Credentials to sign in with; Totp or Push for the one-time codes a Gateway asks for.
+    /// Credentials to sign in with; Totp, Push, Radius or Fido2 for the one-time codes a Gateway asks
+    /// for.
     /// </summary>
     public string Type { get; set; } = "Credentials";
 }
@@ -77,9 +84,19 @@ public class UserConfig
     public string? CertificatePin { get; set; }
 
     /// <summary>
-    /// A second factor at sign-in, Totp or Push, until the device is on-boarded.
+    /// A second factor at sign-in, Totp, Push, Radius or Fido2, until the device is on-boarded.
     /// </summary>
     public string? Mfa { get; set; }
+
+    /// <summary>
+    /// The code the RADIUS server takes for the user's latest challenge.
+    /// </summary>
+    public string? RadiusCode { get; set; }
+
+    /// <summary>
+    /// The PIN of the user's FIDO2 authenticator, which must come with the answer.
+    /// </summary>
+    public string? Fido2Pin { get; set; }
 
     /// <summary>
     /// Days until the password expires; the Controller warns at each sign-in.

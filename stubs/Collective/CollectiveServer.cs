@@ -15,6 +15,7 @@ public sealed class CollectiveServer : IDisposable
 {
     private const int MaxApiVersion = 4;
     private const int PushSeconds = 60;
+    private const int Fido2Seconds = 25;
 
     private readonly string _folder;
     private readonly CollectiveConfig _config;
@@ -27,6 +28,7 @@ public sealed class CollectiveServer : IDisposable
     private readonly List<Gateway> _gateways;
     private readonly ConcurrentDictionary<string, string> _otpSecrets = new();
     private readonly ConcurrentDictionary<string, TaskCompletionSource> _pushes = new();
+    private readonly ConcurrentDictionary<string, string> _radiusStates = new();
 
     private CollectiveServer(string configPath, int port)
     {
@@ -109,7 +111,8 @@ public sealed class CollectiveServer : IDisposable
     }
 
     /// <summary>
-    /// Approves the push sign-in the user's client waits for; false when none waits.
+    /// Approves the push or the FIDO2 authenticator's touch the user's client waits for; false when
+    /// none waits.
     /// </summary>
     public bool ApprovePush(string username) => _pushes.TryRemove(username, out var push) && push.TrySetResult();
 
@@ -160,7 +163,7 @@ public sealed class CollectiveServer : IDisposable
             : Refuse($"on-boarding of '{login["username"]}' refused", "Wrong user name or password."));
         _app.MapPost("/authentication/on-boarding/otp/", (HttpContext context, JsonObject login) => SignedInUser(context, login) is not { } user
             ? Results.Json(new { failureType = "Login", message = "Sign in again." }, statusCode: 401)
-            : OtpValid(user, user.Mfa, (string?)login["otp"]?["otp"])
+            : OtpValid(user, user.Mfa, (string?)login["otp"]?["otp"], (string?)login["otp"]?["state"])
                 ? SignedIn(user, "on-boarding", login)
                 : Refuse($"on-boarding OTP of '{user.Username}' refused", "Wrong code."));
         _app.MapPost("/authentication/otp/", (HttpContext context, JsonObject body) => WithUser(context, user => ValidateOtp(context, user, body)));
@@ -220,7 +223,7 @@ public sealed class CollectiveServer : IDisposable
             return Results.Json(new { failureType = "Credentials", message = "Wrong user name or password." }, statusCode: 401);
         }
 
-        if (user.Mfa != null && UserOf(context) == null && (string?)_tokens.Verify((string?)login["onBoardingCookie"])?["device"] != DeviceOf(user, login))
+        if (user.Mfa != null && (string?)_tokens.Verify((string?)login["onBoardingCookie"])?["device"] != DeviceOf(user, login))
         {
             Log($"'{user.Username}' needs a second factor on device '{login["deviceId"]}'");
             return Results.Json(new { message = "A second factor is required.", otpRequired = true, otpMessage = "Enter your one-time code.", username = user.Username },
@@ -291,7 +294,7 @@ public sealed class CollectiveServer : IDisposable
                 name, checksum = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(Path.Combine(_folder, name))))
             }),
             onBoardingCookie = how == "on-boarding"
-                ? _tokens.Issue(new JsonObject { ["device"] = DeviceOf(user, login), ["expirationTime"] = DateTime.UtcNow.AddYears(1) })
+                ? _tokens.Issue(new JsonObject { ["device"] = DeviceOf(user, login), ["expirationTime"] = DateTime.UtcNow.AddSeconds(_config.OnBoardingSeconds) })
                 : null,
             dnsServers = _config.DnsServers,
             dnsSearchDomains = _config.DnsSearchDomains,
@@ -305,7 +308,8 @@ public sealed class CollectiveServer : IDisposable
 
     /// <summary>
     /// A TOTP provider hands out the user's secret the first time; a push provider waits for the
-    /// approval.
+    /// approval; a RADIUS provider hands out a new challenge each time; a FIDO2 provider a challenge
+    /// for the authenticator.
     /// </summary>
     private IResult InitializeOtp(UserConfig user, string? kind)
     {
@@ -323,6 +327,12 @@ public sealed class CollectiveServer : IDisposable
                 return Results.Json(new { type = "Initialized", inputType = "numeric" });
             case "Push":
                 return Results.Json(new { type = "Push", timeout = PushSeconds });
+            case "Radius":
+                var state = _radiusStates[user.Username] = Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
+                Log($"RADIUS challenge {state} for '{user.Username}'");
+                return Results.Json(new { type = "RadiusChallenge", responseMessage = $"Enter the code sent to {user.Username}.", state, inputType = "numeric" });
+            case "Fido2":
+                return Results.Json(new { type = "Fido2", challenge = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)) });
             default:
                 return Results.Json(new { message = "Unknown OTP provider." }, statusCode: 400);
         }
@@ -331,24 +341,36 @@ public sealed class CollectiveServer : IDisposable
     private IResult ValidateOtp(HttpContext context, UserConfig user, JsonObject body)
     {
         var suffix = (string)body["claimSuffix"]!;
-        return OtpValid(user, _config.IdentityProviders.Find(p => p.Id.ToString() == (string?)body["providerId"])?.Type, (string?)body["otp"])
+        return OtpValid(user, _config.IdentityProviders.Find(p => p.Id.ToString() == (string?)body["providerId"])?.Type, (string?)body["otp"], (string?)body["state"])
             ? AddClaim(context, user, "otp", suffix)
             : Refuse($"OTP of '{user.Username}' for '{suffix}' refused", "Wrong code.");
     }
 
     /// <summary>
-    /// A TOTP code computed from the user's secret, or a push approved in time.
+    /// A TOTP code computed from the user's secret, the user's RADIUS code with the state of the
+    /// latest challenge, or a push or an authenticator's touch (with its PIN, where the user has
+    /// one) approved in time.
     /// </summary>
-    private bool OtpValid(UserConfig user, string? kind, string? code)
+    private bool OtpValid(UserConfig user, string? kind, string? code, string? state)
     {
-        if (kind == "Push")
+        if (kind == "Fido2" && user.Fido2Pin != null && code != user.Fido2Pin)
         {
-            var push = _pushes[user.Username] = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            Log($"push for '{user.Username}' waits: type 'approve {user.Username}'");
-            return push.Task.Wait(TimeSpan.FromSeconds(PushSeconds));
+            return false;
         }
 
-        return kind == "Totp" && _otpSecrets.TryGetValue(user.Username, out var secret) && Totp.IsValid(Totp.FromBase32(secret), code);
+        if (kind is "Push" or "Fido2")
+        {
+            var push = _pushes[user.Username] = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            Log($"{kind} of '{user.Username}' waits: type 'approve {user.Username}'");
+            return push.Task.Wait(TimeSpan.FromSeconds(kind == "Push" ? PushSeconds : Fido2Seconds));
+        }
+
+        return kind switch
+        {
+            "Totp" => _otpSecrets.TryGetValue(user.Username, out var secret) && Totp.IsValid(Totp.FromBase32(secret), code),
+            "Radius" => state != null && _radiusStates.TryGetValue(user.Username, out var latest) && state == latest && code == user.RadiusCode,
+            _ => false
+        };
     }
 
     /// <summary>

@@ -58,7 +58,7 @@ public static class Program
                         gateway.Start(gateway.Port);
                         break;
                     case "approve" when words.Length == 2:
-                        Console.WriteLine(server.ApprovePush(words[1]) ? $"Push of '{words[1]}' approved." : $"No push of '{words[1]}' waits.");
+                        Console.WriteLine(server.ApprovePush(words[1]) ? $"'{words[1]}' approved." : $"Nothing of '{words[1]}' waits for approval.");
                         break;
                     case "renew" or "revoke" or "remove" or "send-logs" when words.Length == 2:
                         Notify(server, words[0], words[1]);

@@ -22,4 +22,20 @@ public class SecondFactorTests
         ui.WaitForModel(model => model.Username() == TestCollective.Username && !model.HasAction("loginMfa"));
         collective.WaitForGatewayEvent("gateway-1", e => e.StartsWith("login of 'alice'"));
     }
+
+    [Fact]
+    public void ASignInThatNeedsFido2SignsInOnceTheAuthenticatorIsTouched()
+    {
+        using var collective = new TestCollective(config => TestCollective.Alice(config)["mfa"] = "Fido2");
+        using var client = new TestClient();
+        using var ui = client.ConnectReady();
+        ui.AddProfile(collective.Link);
+        ui.Result("loginCredentials", new { username = TestCollective.Username, password = TestCollective.Password });
+        ui.WaitForModel(model => model.Actions().Any(action => (string?)action!["type"] == "loginMfa" && (bool?)action["details"]!["fido2"] == true));
+
+        ui.Result("loginMfaFido2");
+        collective.Approve(TestCollective.Username);
+
+        ui.WaitForModel(model => model.Username() == TestCollective.Username && !model.HasAction("loginMfa"));
+    }
 }

@@ -81,6 +81,20 @@ public sealed class TestCollective : IDisposable
         throw new TimeoutException($"Gateway {gateway} did not log the event awaited: {string.Join(" | ", events)}");
     }
 
+    /// <summary>
+    /// Approves the push or the FIDO2 touch once the user's client waits for it.
+    /// </summary>
+    public void Approve(string username)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(30); !Server.ApprovePush(username); Thread.Sleep(100))
+        {
+            if (DateTime.UtcNow > end)
+            {
+                throw new TimeoutException($"Nothing of '{username}' waited for approval.");
+            }
+        }
+    }
+
     public string Link => Server.Link;
 
     /// <summary>
