@@ -49,49 +49,49 @@ namespace Shared.Client.DeviceClaims
                 var customClaims = GetEnvironmentVariableClaims();
                 foreach (var customClaim in customClaims)
                 {
-                    data.Add(customClaim.Key, customClaim.Value);
+                    data[customClaim.Key] = customClaim.Value;
                 }
             }
             
             var isAdmin = systemInformationProvider.IsAdmin();
-            data.Add(NameAdminClaim, isAdmin);
+            data[NameAdminClaim] = isAdmin;
             
             var clientVersion = systemInformationProvider.GetClientVersion();
-            data.Add(NameClientVersion, clientVersion);
+            data[NameClientVersion] = clientVersion;
             
             var os = systemInformationProvider.OsInformation;
-            data.Add(NameOs, os);
+            data[NameOs] = os;
 
             var locale = systemInformationProvider.GetLocale();                
-            data.Add(NameLocale, locale);
+            data[NameLocale] = locale;
 
             var isFirewallEnabled = systemInformationProvider.IsFirewallEnabled();
-            data.Add(NameFirewallEnabled, isFirewallEnabled);
+            data[NameFirewallEnabled] = isFirewallEnabled;
 
             var macList = systemInformationProvider.GetFilteredMacAddresses();
-            data.Add(NameMacAddresses, macList);
+            data[NameMacAddresses] = macList;
             try
             {
                 var dnsSuffixes = new ComparableList(systemInformationProvider.GetFilteredDnsSuffixes());
-                data.Add(NameDnsSuffixes, dnsSuffixes);
+                data[NameDnsSuffixes] = dnsSuffixes;
             }
             catch (Exception ex)
             {
                 Log.Warn($"Failed to collect DNS suffixes: {ex.Message}");
             }
 
-            data.Add(NameMultiUser, systemInformationProvider.IsMultiUser());
-            data.Add(NameIsAlwaysOn, systemInformationProvider.IsAlwaysOn());
+            data[NameMultiUser] = systemInformationProvider.IsMultiUser();
+            data[NameIsAlwaysOn] = systemInformationProvider.IsAlwaysOn();
 
             var ipAddresses = clientType is ClientType.User or ClientType.WebWorker ? new ComparableList() : GetClientIps();
-            data.Add(NameClientIps, ipAddresses);
+            data[NameClientIps] = ipAddresses;
 
-            data.Add(NameClientType, clientType.ToString().ToLower());
+            data[NameClientType] = clientType.ToString().ToLower();
             
             var currentUser = systemInformationProvider.GetCurrentUser();
             if (!string.IsNullOrEmpty(currentUser))
             {
-                data.Add(CurrentUser, currentUser);
+                data[CurrentUser] = currentUser;
             }
 
             return new ComparableDictionary(data);
@@ -224,7 +224,7 @@ namespace Shared.Client.DeviceClaims
 
         public static IDictionary<string, string> GetEnvironmentVariableClaims()
         {
-            var ti = CultureInfo.CurrentCulture.TextInfo;
+            var ti = CultureInfo.InvariantCulture.TextInfo;
             var customClaims = new Dictionary<string, string>();
             var environmentVariables = Environment.GetEnvironmentVariables();
             foreach (var key in environmentVariables.Keys)
@@ -232,11 +232,11 @@ namespace Shared.Client.DeviceClaims
                 if (((string)key).StartsWith(ClaimPrefix))
                 {
                     var claimName = ((string)key)[ClaimPrefix.Length..];
-                    claimName = claimName.ToLower().Replace("_", " ");
+                    claimName = claimName.ToLowerInvariant().Replace("_", " ");
                     claimName = ti.ToTitleCase(claimName);
                     claimName = claimName.Replace(" ", "");
-                    claimName = $"{claimName[0].ToString().ToLower()}{claimName[1..]}";
-                    customClaims.Add(claimName, Environment.GetEnvironmentVariable((string)key));
+                    claimName = $"{claimName[0].ToString().ToLowerInvariant()}{claimName[1..]}";
+                    customClaims[claimName] = Environment.GetEnvironmentVariable((string)key);
                 }
             }
             return customClaims;

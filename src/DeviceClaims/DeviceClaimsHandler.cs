@@ -220,9 +220,10 @@ namespace Shared.Client.DeviceClaims
             }
 
             // Script claims and their continuations share one timeout window; scripts still
-            // running afterwards simply miss this token.
+            // running afterwards simply miss this token. A failed or canceled script is logged by
+            // its continuation, so the wait does not throw for it.
             if (scriptsAndClaimsTasks.Count > 0
-                && !Task.WaitAll(scriptsAndClaimsTasks.ToArray(), runScriptTimeout))
+                && !Task.WhenAll(scriptsAndClaimsTasks).ContinueWith(_ => { }, TaskScheduler.Default).Wait(runScriptTimeout))
             {
                 Log.Warn($"Not all on-demand device scripts are complete after {runScriptTimeout} milliseconds.");
             }

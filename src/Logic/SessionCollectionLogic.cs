@@ -60,7 +60,14 @@ namespace Shared.Client.Logic
         /// </summary>
         public void AbortProfileSelection()
         {
-            _profileSelectionCts?.Cancel();
+            try
+            {
+                _profileSelectionCts?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The selection has just ended, so there is nothing left to abort.
+            }
         }
 
         /// <summary>

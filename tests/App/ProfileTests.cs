@@ -1,3 +1,4 @@
+using Shared.Client.Logic.Components.Session;
 using Shared.Client.Tests.Support;
 
 namespace Shared.Client.Tests.App;
@@ -20,6 +21,34 @@ public class ProfileTests
         var model = ui.WaitForModel(model => model["profiles"]!.AsArray().Count == 1);
         Assert.Equal(id, (string?)model["profiles"]![0]!["id"]);
         Assert.Contains(id, File.ReadAllText(Path.Combine(client.DataFolder, "profiles.json")));
+    }
+
+    [Fact]
+    public void WebStatusUpdatesComeFromTheCurrentSessionToEachListener()
+    {
+        using var collective = new TestCollective();
+        using var client = new TestClient();
+        var status = client.Host.StatusProvider;
+        var handlersSeen = new List<SessionDetailsHandler>();
+        status.OnWebStatusUpdated += () =>
+        {
+            lock (handlersSeen)
+            {
+                handlersSeen.Add(status.SessionDetailsHandler);
+            }
+        };
+        using var ui = client.ConnectReady();
+        ui.AddProfile(collective.Link);
+        lock (handlersSeen)
+        {
+            Assert.Same(status.SessionDetailsHandler, handlersSeen[0]);
+        }
+
+        using var laterListener = new ManualResetEventSlim();
+        status.OnWebStatusUpdated += laterListener.Set;
+        ui.SignIn();
+
+        Assert.True(laterListener.Wait(TimeSpan.FromSeconds(30)));
     }
 
     [Fact]

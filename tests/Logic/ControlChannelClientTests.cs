@@ -18,10 +18,37 @@ public class ControlChannelClientTests
         public bool Login(object tokens) => throw new LocalRpcException("refused") { ErrorCode = code };
     }
 
-    private static Exception? LoginRefusedWith(int code)
+    /// <summary>
+    /// A Gateway that answers a login with a result of another type.
+    /// </summary>
+    private class MisansweringGateway
+    {
+        [JsonRpcMethod("login", UseSingleObjectParameterDeserialization = true)]
+        public string Login(object tokens) => "yes";
+    }
+
+    /// <summary>
+    /// A Gateway that leaves a login unanswered until the client cancels it.
+    /// </summary>
+    private class SilentGateway
+    {
+        [JsonRpcMethod("login", UseSingleObjectParameterDeserialization = true)]
+        public async Task<bool> Login(object tokens, CancellationToken cancellation)
+        {
+            await Task.Delay(Timeout.Infinite, cancellation);
+            return true;
+        }
+    }
+
+    private static Exception? LoginRefusedWith(int code) => LoginAnsweredBy(new RefusingGateway(code));
+
+    /// <summary>
+    /// What the login's result throws.
+    /// </summary>
+    private static Exception? LoginAnsweredBy(object gatewayTarget, int waitSeconds = 10)
     {
         var (gatewayStream, clientStream) = FullDuplexStream.CreatePair();
-        using var gateway = JsonRpc.Attach(gatewayStream, new RefusingGateway(code));
+        using var gateway = JsonRpc.Attach(gatewayStream, gatewayTarget);
         var rpc = new JsonRpc(clientStream);
         rpc.StartListening();
         using var client = new ControlChannelClient(rpc, 4, "test");
@@ -29,7 +56,7 @@ public class ControlChannelClientTests
         var entitlement = new EntitlementToken("entitlement", new EntitlementTokenInfo { TokenId = "entitlement-id" }, new SiteInfo(), new SiteEntitlements());
 
         var request = client.BeginLogin(claims, new DeviceClaimsToken(), entitlement);
-        SpinWait.SpinUntil(request.ResultCollected, TimeSpan.FromSeconds(10));
+        Assert.True(SpinWait.SpinUntil(request.ResultCollected, TimeSpan.FromSeconds(waitSeconds)));
         return Record.Exception(() => request.GetResult());
     }
 
@@ -47,6 +74,18 @@ public class ControlChannelClientTests
         }
 
         Assert.IsType<InvalidDeviceClaimsException>(LoginRefusedWith(9));
+    }
+
+    [Fact]
+    public void AnAnswerThatIsNotTheResultIsAnIoFailure()
+    {
+        Assert.IsType<IOException>(LoginAnsweredBy(new MisansweringGateway()));
+    }
+
+    [Fact]
+    public void ALoginTheGatewayLeavesUnansweredTimesOutAsAnIoFailure()
+    {
+        Assert.IsType<IOException>(LoginAnsweredBy(new SilentGateway(), 40));
     }
 
     [Fact]

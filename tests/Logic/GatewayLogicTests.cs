@@ -61,6 +61,20 @@ public class GatewayLogicTests : IControlChannelFactory, IControlChannelClient, 
     }
 
     [Fact]
+    public void AChannelUpBeforeTheClaimsTokenLogsInOnceTheTokenArrives()
+    {
+        _tokens.ClaimsToken = null;
+        Process();
+        Assert.Empty(_requests);
+        Assert.False(_gateway.IsConnected);
+
+        _tokens.ClaimsToken = ClaimsToken("c2");
+        Process();
+
+        Assert.Equal(["login:c2"], Sent());
+    }
+
+    [Fact]
     public void ARejectedClaimsTokenIsRenewedBeforeTheNextLogin()
     {
         Process();

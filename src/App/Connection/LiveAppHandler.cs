@@ -101,15 +101,14 @@ public class LiveAppHandler
 
 	private void StartConnectionWorker(EmpowerLiveApp liveApp)
 	{
-		liveApp.Start();
-		// The handler is attached after Start, so a disconnect raised before it is attached is not
-		// seen here.
+		// The handler is attached before Start, so a disconnect raised right away is seen here.
 		liveApp.OnDisconnect += () =>
 		{
 			var connectionType = liveApp.IsMainConnection ? "main connection" : "connection";
 			Log.Info($"UI {connectionType} has disconnected.");
 			TearDownLiveApp(liveApp);
 		};
+		liveApp.Start();
 	}
 
 	private void TearDownLiveApp(EmpowerLiveApp liveApp)
@@ -131,12 +130,13 @@ public class LiveAppHandler
 		Log.Debug($"Removing main connection");
 		lock(_connections)
 		{
-			// Frees the main slot so the next connection becomes main and can cancel the timer.
+			// Frees the main slot so the next connection becomes main and can cancel the timer; the
+			// timer is made under the same lock, so a connection that takes the slot cancels it.
 			_mainConnectionAvailable = true;
-		}
-		if(!_disposing && _quitOnConnectionLost)
-		{
-			DelayedShutdown();
+			if(!_disposing && _quitOnConnectionLost)
+			{
+				DelayedShutdown();
+			}
 		}
 
 		// Only the main connection is disposed here; the others are left to whoever holds the

@@ -19,7 +19,7 @@ namespace Shared.Client.Logic.Provider
             var allocatedIpv6 = entitlementToken.TokenInfo.AllocatedIpv6;
             // The protocol is passed as a lowercase string of the enum name, for example a value
             // named Ipsec becomes "ipsec". Gateways is not null-checked, unlike the routes.
-            var gateways = entitlementToken.SiteInfo.Gateways.Select(gatewayInfo => new Gateway(gatewayInfo.Name, gatewayInfo.Host, gatewayInfo.VpnProtocol.ToString().ToLower(), gatewayInfo.Weight)).ToList();
+            var gateways = entitlementToken.SiteInfo.Gateways.Select(gatewayInfo => new Gateway(gatewayInfo.Name, gatewayInfo.Host, gatewayInfo.VpnProtocol.ToString().ToLowerInvariant(), gatewayInfo.Weight)).ToList();
             var site = new Site(siteName, siteShortName, allocatedIpv4, allocatedIpv6, gateways,
                 entitlementToken.SiteInfo.EntitlementBasedRouting, siteRoutes, excludedRoutes, spaConfigWithMode);
             return site;

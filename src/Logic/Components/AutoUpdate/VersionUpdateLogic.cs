@@ -54,6 +54,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 catch (DirectoryNotFoundException)
                 {
                 }
+                UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
             }
             else
             {
@@ -62,8 +63,10 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 {
                     OnDownloadComplete(completeFilePath);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    Log.Error($"Handling the downloaded package failed: {e.Message}");
+                    UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
                     return;
                 }
                 SettingsManager.HasPendingVersionUpdate = true;

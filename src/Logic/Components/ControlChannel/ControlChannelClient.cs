@@ -169,8 +169,8 @@ public class ControlChannelClient : IControlChannelClient
 
     /// <summary>
     /// The fault is unwrapped from the AggregateException so the gateway error code can be read; a
-    /// fault of a type ConvertFromErrorCode does not map yields a null error in the result.
-    /// Cancellation, such as the timeout, is reported as an IOException.
+    /// fault of a type ConvertFromErrorCode does not map is reported as an IOException, as is
+    /// cancellation, such as the timeout.
     /// </summary>
     private void ContinueTaskResult<T>(Task<T> task, Action<AsyncRequestResult<T>, string> callback,
         string requesterName)
@@ -178,7 +178,7 @@ public class ControlChannelClient : IControlChannelClient
         if (task.IsFaulted)
         {
             var e = task.Exception.InnerException ?? task.Exception;
-            callback.Invoke(new AsyncRequestResult<T>(default, ConvertFromErrorCode(e)), requesterName);
+            callback.Invoke(new AsyncRequestResult<T>(default, ConvertFromErrorCode(e) ?? new IOException(e.Message)), requesterName);
         }
         else if (task.IsCanceled)
         {
@@ -201,10 +201,12 @@ public class ControlChannelClient : IControlChannelClient
         // running call arrive through the returned task instead.
         try
         {
-            // The token source is disposed when this method returns, which may be before the
-            // returned task completes.
-            using var tcs = CommunicationHelper.GetTimeoutTokenSource();
-            return _rpc.InvokeWithParameterObjectAsync<T>(method, data, tcs.Token);
+            // The token source is disposed only once the request has ended, so its time-out still
+            // cancels a request the gateway does not answer.
+            var tcs = CommunicationHelper.GetTimeoutTokenSource();
+            var task = _rpc.InvokeWithParameterObjectAsync<T>(method, data, tcs.Token);
+            task.ContinueWith(_ => tcs.Dispose(), TaskScheduler.Default);
+            return task;
         }
         catch (RpcException e)
         {

@@ -28,7 +28,7 @@ public class ControllerCoreApi
     /// </summary>
     private readonly ControllerFetcherFactory _factory;
     /// <summary>
-    /// Null until Initialize or ReinitializeFetcher runs, and again after CleanUp; every call
+    /// Null until Initialize or ReinitializeFetcher connects, and again after CleanUp; every call
     /// except ResetConnection and Logout checks this first.
     /// </summary>
     private IControllerFetcher? _implementation;
@@ -83,13 +83,14 @@ public class ControllerCoreApi
     /// <param name="caCert">CA Certificate (optional).</param>
     public void ReinitializeFetcher(ControllerUrl controllerUrl, int apiVersion, string? caCert)
     {
-        // The old fetcher is disposed before the new one is created and connected; if Connect
-        // throws, _implementation holds an unconnected fetcher and IsInitialized still reports
-        // true.
+        // The old fetcher is disposed before the new one is created and connected; the new one is
+        // kept only once it has connected, so a failed Connect leaves IsInitialized false.
         ControllerUrl = controllerUrl;
         _implementation?.Dispose();
-        _implementation = CreateFetcherImpl(controllerUrl, apiVersion, caCert);
-        _implementation.Connect();
+        _implementation = null;
+        var implementation = CreateFetcherImpl(controllerUrl, apiVersion, caCert);
+        implementation.Connect();
+        _implementation = implementation;
     }
 
     /// <summary>

@@ -414,10 +414,9 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
                 throw;
             }
 
-            // One retry after migration; a second certificate failure here is not caught by this
-            // try.
-            var response = controllerApi.UpdateClaimsToken(loginData.IdentityProvider);
-            AddPasswordWarningUserActionIfNeeded(loginData, response.PasswordWarning);
+            // One retry after migration, through this method's handlers again; a second
+            // certificate failure finds no next CA left and is rethrown.
+            LoginController(loginData, authenticationDisplayMessage);
         }
         catch (HttpSeeOtherException)
         {

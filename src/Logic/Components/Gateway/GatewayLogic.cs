@@ -492,10 +492,9 @@ namespace Shared.Client.Logic.Components.Gateway
 
             if (_loginRequestHandler == null && !CreateLoginRequest(controlChannelClient, out _loginRequestHandler))
             {
-                // No claims token yet: Success with Login still pending. ProcessApis then sets
-                // Nothing unless a token arrived, and HandleClaimsTokenUpdated later raises Update
-                // rather than Login.
-                return ProcessResult.Success;
+                // No claims token yet: Login stays pending and is tried again on the next call,
+                // without counting as logged in.
+                return ProcessResult.Continue;
             }
 
             if (!_loginRequestHandler.ResultCollected())

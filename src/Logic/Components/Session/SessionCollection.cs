@@ -18,6 +18,11 @@ public class SessionCollection(Setup.Setup setup)
     /// </summary>
     public event Action<ISessionLogic> OnSessionChanging;
 
+    /// <summary>
+    /// Raised with the new session once it is current.
+    /// </summary>
+    public event Action<ISessionLogic> OnSessionChanged;
+
     public IEnumerable<Profile> Profiles => setup.Profiles.ToList();
 
     public List<ISessionLogic> SessionLogics { get; } = [];
@@ -34,6 +39,7 @@ public class SessionCollection(Setup.Setup setup)
 
             OnSessionChanging?.Invoke(value);
             _currentSessionLogic = value;
+            OnSessionChanged?.Invoke(value);
         }
     }
 

@@ -218,6 +218,8 @@ public class SessionLogic : IStateLogic, ISessionLogic
         _logoutErrorMessage = null;
 
         _controllerLogic?.Dispose();
+        _userActionLifeCycleLogic?.Dispose();
+        _clientAppLogic?.Dispose();
         _loginLogic?.Dispose();
         _sitesLogic?.Dispose();
         _siteStatusProvider?.Dispose();
@@ -431,7 +433,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
     {
         if (!succeeded)
         {
-            _userActionLifeCycleLogic!.Consume(new UnsupportedShortcutConsumable(source));
+            AddConsumable(new UnsupportedShortcutConsumable(source));
         }
     }
 

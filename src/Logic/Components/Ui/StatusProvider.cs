@@ -57,6 +57,7 @@ public class StatusProvider : IActionCenterConsumer
         // Lets the provider move its event subscriptions from the old session to the new one
         // before the switch.
         _sessionCollection.OnSessionChanging += HandleSessionChanging;
+        _sessionCollection.OnSessionChanged += HandleSessionChanged;
     }
 
     public SetupLogic SetupLogic { get; }
@@ -149,7 +150,7 @@ public class StatusProvider : IActionCenterConsumer
         // a no-op.
         if (SessionDetailsHandler != null)
         {
-            SessionDetailsHandler.OnWebStatusUpdated -= OnWebStatusUpdated;
+            SessionDetailsHandler.OnWebStatusUpdated -= NotifyOnWebStatusUpdated;
         }
         if (sessionLogic == null)
         {
@@ -157,15 +158,24 @@ public class StatusProvider : IActionCenterConsumer
         }
         else
         {
-            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += OnWebStatusUpdated;
-            // Raised right away so the UI reads web status from the new session without waiting
-            // for its first event.
-            OnWebStatusUpdated?.Invoke();
+            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += NotifyOnWebStatusUpdated;
             Log.Debug("Session has been updated");
             sessionLogic.ActionCenter.OnPendingConsumerActionsUpdated += NotifyOnPendingConsumerActionsUpdated;
             sessionLogic.ActionCenter.OnSendWeblink += NotifyOnSendWeblink;
             sessionLogic.ActionCenter.OnSendSamlLink += NotifyOnSendSamlLink;
             sessionLogic.ActionCenter.OnSendCurrentState += SendCurrentState;
+        }
+    }
+
+    /// <summary>
+    /// Called once the new session is current, so the UI reads web status from the new session
+    /// without waiting for its first event.
+    /// </summary>
+    private void HandleSessionChanged(ISessionLogic sessionLogic)
+    {
+        if (sessionLogic != null)
+        {
+            NotifyOnWebStatusUpdated();
         }
     }
 
@@ -432,6 +442,11 @@ public class StatusProvider : IActionCenterConsumer
         {
             OnSendSamlLink?.Invoke(url, instance);
         }
+    }
+
+    private void NotifyOnWebStatusUpdated()
+    {
+        OnWebStatusUpdated?.Invoke();
     }
 
     private void NotifyOnSendWeblink(string url)
