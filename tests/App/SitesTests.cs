@@ -51,6 +51,24 @@ public class SitesTests
     }
 
     [Fact]
+    public void AResumeWhileConnectedReconnectsTheSitesAndClosesTheirOldTunnels()
+    {
+        using var collective = new TestCollective();
+        using var client = new TestClient();
+        using var ui = client.ConnectReady();
+        ui.AddProfile(collective.Link);
+        ui.SignIn();
+        ui.WaitForModel(model => SiteStatus(model, "Lab") == "connected" && SiteStatus(model, "Office") == "connected");
+        ui.ForgetReceived();
+
+        ui.Call("resume");
+
+        collective.WaitForGatewayEvent("gateway-1", e => e == "client of 'alice' disconnected");
+        collective.WaitForGatewayEvent("gateway-2", e => e == "client of 'alice' disconnected");
+        ui.WaitForModel(model => SiteStatus(model, "Lab") == "connected" && SiteStatus(model, "Office") == "connected");
+    }
+
+    [Fact]
     public void AnEntitlementTokenTheGatewayRefusesIsRenewed()
     {
         using var collective = new TestCollective(config => config["sites"] = new[] { TestCollective.Site("Lab", "10.200.0.2", "gateway-1", refuseEntitlementTokens: 1) });

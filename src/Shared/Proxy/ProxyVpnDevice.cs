@@ -46,6 +46,7 @@ namespace Shared.Proxy
         private string _ip4;
         private string _ip6;
         private bool _keepConnecting = true;
+        private int _connectingSites;
         private const string _debugName = "VPN Proxy Device";
 
         public ProxyVpnDevice(IProxyAutoConfig proxyAutoConfig = null, string listenHost = "localhost", ushort listenPort = 3128, ushort listenPacScriptPort = 3198, sbyte maxListenPorts = 10)
@@ -327,7 +328,7 @@ namespace Shared.Proxy
                 @"""(claimsToken|entitlementToken|untrustedClaimsToken)""[^""]*""[^""]*""",
                 @"""$1"":""*""");
             bool success = false;
-            lock (_vpnDeployment.Sites)
+            lock (_vpnProxySites)
             {
                 // This lookup throws if the site has not registered yet, because the dictionary is
                 // only filled after a successful connect.
@@ -425,7 +426,10 @@ namespace Shared.Proxy
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
-                    _vpnProxySites.Clear();
+                    lock (_vpnProxySites)
+                    {
+                        _vpnProxySites.Clear();
+                    }
                 }
                 // Allow leaving the new Pac Url set from the new Vpn Configuration if flag is enabled in the vpnConfiguration
                 if (deployment.ProxyAutoConfigUrlPersist && !string.IsNullOrEmpty(deployment.ProxyAutoConfigUrl))
@@ -487,11 +491,18 @@ namespace Shared.Proxy
             _keepConnecting = true;
 
             // Old gateways are cleared in the native proxy before new ones are added, so routes
-            // for stale site IDs are dropped.
-            if (_vpnProxySites.Count > 0)
+            // for stale site IDs are dropped, and their tunnels are closed.
+            lock (_vpnProxySites)
             {
-                SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-                _vpnProxySites.Clear();
+                if (_vpnProxySites.Count > 0)
+                {
+                    SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                    foreach (VpnProxySite oldSite in _vpnProxySites.Values)
+                    {
+                        oldSite.CloseTunnel(false);
+                    }
+                    _vpnProxySites.Clear();
+                }
             }
 
             // The device addresses come from the first site that has each family. For example, if
@@ -519,16 +530,25 @@ namespace Shared.Proxy
             _proxyPacUpdateDisabled = true;
 
             // This waits until at least one site has registered in the native proxy. It does not
-            // wait for all of them. With no reachable site it loops for as long as none registers.
+            // wait for all of them. With no reachable site it loops for as long as a site is still
+            // trying to connect; with no site, or once each has given up or been logged out, it
+            // stops.
             bool connectInProgress = true;
             do
             {
                 lock (_vpnProxySites)
                 {
-                    connectInProgress = _vpnProxySites.Count == 0;
+                    connectInProgress = _vpnProxySites.Count == 0 && _connectingSites > 0;
                 }
                 Thread.Sleep(500);
             } while (connectInProgress);
+
+            // A logout during the wait leaves nothing to set up.
+            if (_vpnDeployment is null)
+            {
+                _proxyPacUpdateDisabled = false;
+                return;
+            }
 
             bool dnsRewrite = false;
             List<String> dnsRewriterIp4 = new List<string>();
@@ -677,7 +697,12 @@ namespace Shared.Proxy
                 Debug.Log.Info("Reconnecting to Site: '" + site.Name + "'");
             }
 
-            Thread reconnect = new Thread(() => ConnectSite(site))
+            Interlocked.Increment(ref _connectingSites);
+            Thread reconnect = new Thread(() =>
+            {
+                ConnectSite(site);
+                Interlocked.Decrement(ref _connectingSites);
+            })
             {
                 IsBackground = true
             };
@@ -818,7 +843,7 @@ namespace Shared.Proxy
             {
                 if (SdpProxyWrapper.sdp_proxy_run(_proxyPtr) != 0)
                 {
-                    throw new ApplicationException("SdpProxy Aborted!");
+                    Debug.Log.Error(_debugName.CreateCallerLog("SdpProxy Aborted!"));
                 }
             }
             _proxyRunning = false;

@@ -693,7 +693,7 @@ public class VpnProxySite
 
                 // Fragment subheaders
                 xmitbuf[4] = VpnSubTypeJsonRpc;   // type of packet
-                xmitbuf[5] = ZlibCompression;     // type of compression
+                xmitbuf[5] = buf[4];              // type of compression, as packed above
 
                 // total len of remaining fragments, after this one
                 var thisLen = msgBytes - origPos - fragLen;
