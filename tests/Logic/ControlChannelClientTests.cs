@@ -27,28 +27,15 @@ public class ControlChannelClientTests
         public string Login(object tokens) => "yes";
     }
 
-    /// <summary>
-    /// A Gateway that leaves a login unanswered until the client cancels it.
-    /// </summary>
-    private class SilentGateway
-    {
-        [JsonRpcMethod("login", UseSingleObjectParameterDeserialization = true)]
-        public async Task<bool> Login(object tokens, CancellationToken cancellation)
-        {
-            await Task.Delay(Timeout.Infinite, cancellation);
-            return true;
-        }
-    }
-
     private static Exception? LoginRefusedWith(int code) => LoginAnsweredBy(new RefusingGateway(code));
 
     /// <summary>
-    /// What the login's result throws.
+    /// What the login's result throws; a null gateway reads nothing and never answers.
     /// </summary>
-    private static Exception? LoginAnsweredBy(object gatewayTarget, int waitSeconds = 10)
+    private static Exception? LoginAnsweredBy(object? gatewayTarget, int waitSeconds = 10)
     {
         var (gatewayStream, clientStream) = FullDuplexStream.CreatePair();
-        using var gateway = JsonRpc.Attach(gatewayStream, gatewayTarget);
+        using var gateway = gatewayTarget == null ? null : JsonRpc.Attach(gatewayStream, gatewayTarget);
         var rpc = new JsonRpc(clientStream);
         rpc.StartListening();
         using var client = new ControlChannelClient(rpc, 4, "test");
@@ -57,6 +44,7 @@ public class ControlChannelClientTests
 
         var request = client.BeginLogin(claims, new DeviceClaimsToken(), entitlement);
         Assert.True(SpinWait.SpinUntil(request.ResultCollected, TimeSpan.FromSeconds(waitSeconds)));
+        GC.KeepAlive(gatewayStream);
         return Record.Exception(() => request.GetResult());
     }
 
@@ -83,9 +71,9 @@ public class ControlChannelClientTests
     }
 
     [Fact]
-    public void ALoginTheGatewayLeavesUnansweredTimesOutAsAnIoFailure()
+    public void ALoginTheGatewayNeverAnswersTimesOutAsAnIoFailure()
     {
-        Assert.IsType<IOException>(LoginAnsweredBy(new SilentGateway(), 40));
+        Assert.IsType<IOException>(LoginAnsweredBy(null, 40));
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.VisualStudio.Threading;
 using Shared.Base.Exceptions;
 using Shared.Client.Logic.Components.ControlChannel.Interfaces;
 using Shared.Client.Logic.Components.ControlChannel.Types;
@@ -202,9 +203,9 @@ public class ControlChannelClient : IControlChannelClient
         try
         {
             // The token source is disposed only once the request has ended, so its time-out still
-            // cancels a request the gateway does not answer.
+            // ends a request the gateway does not answer, even one it never reads.
             var tcs = CommunicationHelper.GetTimeoutTokenSource();
-            var task = _rpc.InvokeWithParameterObjectAsync<T>(method, data, tcs.Token);
+            var task = _rpc.InvokeWithParameterObjectAsync<T>(method, data, tcs.Token).WithCancellation(tcs.Token);
             task.ContinueWith(_ => tcs.Dispose(), TaskScheduler.Default);
             return task;
         }
