@@ -16,7 +16,7 @@ using ApplicationVersion = Utility.Version.ApplicationVersion;
 public class VpnProxySite
 {
     [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-    private readonly ProxyVpnDevice jd;
+    private readonly ProxyVpnDevice _vpnDevice;
     private const string _debugName = "VPN Proxy Site";
 
     private const int CTRL_MSG_HDR_SIZE = 4;
@@ -86,7 +86,7 @@ public class VpnProxySite
 
     public VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
     {
-        jd = vpn;
+        _vpnDevice = vpn;
 
         _tunnel = 0;
         _tunnelRulesReady = false;
@@ -117,8 +117,8 @@ public class VpnProxySite
         try
         {
             DNSLookup.Resolve(host, DnsTimeoutSeconds, out var answer);
-            var index = new Random();
-            return answer.AddressList[index.Next(0, answer.AddressList.Length)].ToString();
+            var random = new Random();
+            return answer.AddressList[random.Next(0, answer.AddressList.Length)].ToString();
         }
         catch (System.Net.Sockets.SocketException e)
         {
@@ -236,7 +236,7 @@ public class VpnProxySite
         if (_tunnel == 0 || driverError.VpnErrorCode != VpnErrorCode.None)
         {
             _currentVpnGateway.DeadAt = DateTime.Now;
-            jd.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, driverError.VpnErrorCode);
+            _vpnDevice.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, driverError.VpnErrorCode);
             Log.Info(_debugName.CreateCallerLog(
                 $"Connection to {_currentHost} ({_currentIP}) failed: {driverError.ToLogString()}"));
 
@@ -249,7 +249,7 @@ public class VpnProxySite
         }
         else
         {
-            jd.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Connected, VpnErrorCode.None);
+            _vpnDevice.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Connected, VpnErrorCode.None);
             Log.Info(_debugName.CreateCallerLog($"Connection opened with {_currentHost} ({_currentIP})"));
         }
 
@@ -269,7 +269,7 @@ public class VpnProxySite
     public void CloseTunnel(bool sendStatus = true)
     {
         if (sendStatus)
-            jd.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.None);
+            _vpnDevice.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.None);
 
         _tunnelRulesReady = false;
         if (_tunnel == 0)
@@ -331,7 +331,7 @@ public class VpnProxySite
         {
         case VpnSubTypeReady:
             Log.Debug(_debugName.CreateCallerLog("READY"));
-            jd.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Up, VpnErrorCode.None);
+            _vpnDevice.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Up, VpnErrorCode.None);
             break;
         case VpnSubTypeStatistics:
             break;
@@ -384,7 +384,7 @@ public class VpnProxySite
                 return;
             }
 
-            jd.SendTo(Name, System.Text.Encoding.UTF8.GetString(pkt, pos, messagelen));
+            _vpnDevice.SendTo(Name, System.Text.Encoding.UTF8.GetString(pkt, pos, messagelen));
             break;
         case VpnSubTypeRoutes: case VpnSubTypeExcludedRoutes:
             Log.Debug(_debugName.CreateCallerLog("ROUTES"));
@@ -558,7 +558,7 @@ public class VpnProxySite
 
                 if (!CheckAppHealth())
                 {
-                    jd.ReconnectSite(this);
+                    _vpnDevice.ReconnectSite(this);
                 }
             }
             else
@@ -616,18 +616,18 @@ public class VpnProxySite
             {
                 Log.Debug(_debugName.CreateCallerLog($"Route '{route}' was removed, removing from SdpProxy"));
                 if (excluded)
-                    jd.RemoveSiteExcludedRoute(ProxySiteId, route);
+                    _vpnDevice.RemoveSiteExcludedRoute(ProxySiteId, route);
                 else
-                    jd.RemoveSiteRoute(ProxySiteId, route);
+                    _vpnDevice.RemoveSiteRoute(ProxySiteId, route);
             }
         foreach (var route in routes)
             if (!oldRoutes.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
             {
                 Log.Debug(_debugName.CreateCallerLog($"Route '{route}' was added, updating in SdpProxy"));
                 if (excluded)
-                    jd.AddSiteExcludedRoute(ProxySiteId, route);
+                    _vpnDevice.AddSiteExcludedRoute(ProxySiteId, route);
                 else
-                    jd.AddSiteRoute(ProxySiteId, route);
+                    _vpnDevice.AddSiteRoute(ProxySiteId, route);
             }
 
         if (excluded)
