@@ -794,43 +794,43 @@ namespace Shared.Proxy
         /// The route must be "address/prefix". The two parts go to the native call as separate
         /// strings.
         /// </summary>
-        public void AddSiteRoute(long siteId, string routeIp4)
+        public void AddSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                string[] tmp = routeIp4.Split('/');
-                Debug.Log.Debug($"Adding route {routeIp4} through site {siteId}");
-                SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, tmp[0], tmp[1], siteId);
+                string[] addressAndPrefix = route.Split('/');
+                Debug.Log.Debug($"Adding route {route} through site {siteId}");
+                SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, addressAndPrefix[0], addressAndPrefix[1], siteId);
             }
         }
 
-        public void AddSiteExcludedRoute(long siteId, string routeIp4)
+        public void AddSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                string[] tmp = routeIp4.Split('/');
-                Debug.Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
-                SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, tmp[0], tmp[1], siteId);
+                string[] addressAndPrefix = route.Split('/');
+                Debug.Log.Debug($"Adding Excluded route {route} through site {siteId}");
+                SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, addressAndPrefix[0], addressAndPrefix[1], siteId);
             }
         }
 
 
-        public void RemoveSiteRoute(long siteId, string routeIp4)
+        public void RemoveSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                string[] tmp = routeIp4.Split('/');
-                Debug.Log.Debug($"Removing route {routeIp4} from site {siteId}");
-                SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, tmp[0], tmp[1], siteId);
+                string[] addressAndPrefix = route.Split('/');
+                Debug.Log.Debug($"Removing route {route} from site {siteId}");
+                SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, addressAndPrefix[0], addressAndPrefix[1], siteId);
             }
         }
-        public void RemoveSiteExcludedRoute(long siteId, string routeIp4)
+        public void RemoveSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                string[] tmp = routeIp4.Split('/');
-                Debug.Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
-                SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, tmp[0], tmp[1], siteId);
+                string[] addressAndPrefix = route.Split('/');
+                Debug.Log.Debug($"Removing Excluded route {route} from site {siteId}");
+                SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, addressAndPrefix[0], addressAndPrefix[1], siteId);
             }
         }
 

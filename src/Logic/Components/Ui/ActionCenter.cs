@@ -244,9 +244,9 @@ public class ActionCenter : IActionCenter, IActionCenterSession, IActionCenterCo
         {
             // At most one client update notice is kept; an older one gives way to the newest.
             List<IAction> former = _actions.FindAll(a => a is NewClientUpdateAction);
-            foreach (IAction exc in former)
+            foreach (IAction formerAction in former)
             {
-                _actions.Remove(exc);
+                _actions.Remove(formerAction);
             }
         }
 
