@@ -479,7 +479,7 @@ public class VpnProxySite
                     Log.Debug("Got dynamic route: " + newroute);
                 }
             }
-            UpdateDynamicRoutes(routesList, packet[1] == 10); // Ugly hack to get which routes to update from subtype
+            UpdateDynamicRoutes(routesList, packet[1] == VpnSubTypeExcludedRoutes); // Ugly hack to get which routes to update from subtype
             break;
         case VpnSubTypeFragment:
             if (messagelen <= CTRL_FRAGMENT_HDR_SIZE) // Also means "must have some data in it".
