@@ -428,7 +428,7 @@ public class VpnProxySite
                 }
 
                 var addrfam = pktRoutes[posRoutes];
-                var accessbits = (int)pktRoutes[posRoutes + 1];
+                var accessbits = pktRoutes[posRoutes + 1];
                 posRoutes += 2;
 
                 string newroute = null;

@@ -111,7 +111,7 @@ public class StatusProvider : IActionCenterConsumer
     /// Casts through int, so this enum and the session's status enum must keep the same numeric
     /// values. With no session the value is 0, which must mean the idle or disconnected state.
     /// </summary>
-    public ConnectionStatus ConnectionStatus => (ConnectionStatus)(int)(CurrentSessionLogic?.ConnectionStatus ?? default);
+    public ConnectionStatus ConnectionStatus => CurrentSessionLogic?.ConnectionStatus ?? default;
     public bool Suspended => CurrentSessionLogic?.IsSuspended ?? false;
     /// <summary>
     /// Null when there is no session; throws if a session has no Profile.
