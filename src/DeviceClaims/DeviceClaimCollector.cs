@@ -172,8 +172,7 @@ namespace Shared.Client.DeviceClaims
                 Log.Warn($"Unable to get client IPs for device claims: {e.GetMessage()}");
             }
 
-            var comparableIpAddresses = new ComparableList(ipAddresses.Distinct().ToList());
-            return comparableIpAddresses;
+            return new ComparableList(ipAddresses.Distinct().ToList());
         }
 
         public static ComparableList GetMacAddresses(Func<IEnumerable<NetworkInterface>> getNetworkFilters = null)

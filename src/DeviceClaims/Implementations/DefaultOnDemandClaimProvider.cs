@@ -14,8 +14,7 @@ namespace Shared.Client.DeviceClaims.Implementations
     {
         private static string ResolveEnvironmentVariable(Match match)
         {
-            string result = Environment.ExpandEnvironmentVariables(match.Value);
-            return result;
+            return Environment.ExpandEnvironmentVariables(match.Value);
         }
 
         /// <summary>

@@ -602,9 +602,8 @@ public class VpnProxySite
 
     private uint GetUInt32(byte[] x, int pos)
     {
-        var n = (uint)x[pos] << 24 | (uint)x[pos + 1] << 16
+        return (uint)x[pos] << 24 | (uint)x[pos + 1] << 16
             | (uint)x[pos + 2] << 8 | x[pos + 3];
-        return n;
     }
 
     void UpdateDynamicRoutes(List<string> routes, bool excluded)

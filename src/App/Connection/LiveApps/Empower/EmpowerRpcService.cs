@@ -557,8 +557,7 @@ public class EmpowerRpcService
     public string? saveLogs(string? a = null)
     {
         Debug.Log.Debug("saveLogs");
-        var result = _statusProvider.SaveLogs();
-        return result;
+        return _statusProvider.SaveLogs();
     }
 
     public object getEntitlements(string? a = null)

@@ -34,8 +34,7 @@ public class ControllerUrl
     public override int GetHashCode()
     {
         unchecked {
-            var hashCode = Url != null ? Url.ToString().GetStableHashCode() : 0;
-            return hashCode;
+            return Url != null ? Url.ToString().GetStableHashCode() : 0;
         }
     }
 
